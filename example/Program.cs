@@ -1,0 +1,59 @@
+// The host: stands in for the game's executable. It starts the stand-in game, lets BepInEx's
+// Chainloader load every plug-in from its plugins folder, then runs the game's frames and hands
+// each line of standard input to the game, as a player's keyboard and mouse would.
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        HostSettings.PluginsDir = Path.Combine(AppContext.BaseDirectory, "plugins");
+        for (int i = 0; i < args.Length; i++)
+        {
+            string value = i + 1 < args.Length ? args[i + 1] : null;
+            switch (args[i])
+            {
+                case "--server": HostSettings.Server = true; continue;
+                case "--world": HostSettings.WorldName = value; break;
+                case "--seed": HostSettings.Seed = value; break;
+                case "--name": HostSettings.PlayerName = value; break;
+                case "--save": HostSettings.SaveRoot = Path.GetFullPath(value); break;
+                case "--port": HostSettings.Port = int.Parse(value); break;
+                case "--connect": HostSettings.Connect = value; break;
+                case "--password": HostSettings.Password = value; break;
+                case "--plugins": HostSettings.PluginsDir = Path.GetFullPath(value); break;
+                default:
+                    System.Console.Error.WriteLine("Unknown argument " + args[i]);
+                    return 2;
+            }
+            i++;
+        }
+        HostSettings.SaveRoot ??= Path.Combine(AppContext.BaseDirectory, "save");
+        Directory.CreateDirectory(HostSettings.SaveRoot);
+        Application.persistentDataPath = HostSettings.SaveRoot;
+        SystemInfo.graphicsDeviceType = HostSettings.Server
+            ? UnityEngine.Rendering.GraphicsDeviceType.Null
+            : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+
+        GameBoot.Boot();
+        Directory.CreateDirectory(HostSettings.PluginsDir);
+        Chainloader.Initialize(HostSettings.PluginsDir);
+        SceneManager.LoadScene("start");
+        EngineLoop.Frame();
+
+        string line;
+        while (!EngineLoop.QuitRequested && (line = System.Console.In.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0) continue;
+            HostActions.Handle(line);
+            EngineLoop.Frame();
+        }
+        if (!EngineLoop.QuitRequested) Application.Quit();
+        return 0;
+    }
+}
