@@ -37,7 +37,7 @@ public static partial class HostActions
             }
             return;
         }
-        if (Console.instance != null) Console.instance.TryRunCommand(line);
+        if (global::Console.instance != null) global::Console.instance.TryRunCommand(line);
         else Say("[Console] no console");
     }
 

@@ -1,0 +1,94 @@
+// Stand-in for Valheim (the game): Humanoid, a character with an inventory and equipment slots.
+using UnityEngine;
+
+public partial class Humanoid : Character
+{
+    public GameObject[] m_defaultItems = new GameObject[0];
+
+    protected Inventory m_inventory;
+    protected ItemDrop.ItemData m_rightItem;
+    protected ItemDrop.ItemData m_leftItem;
+    protected ItemDrop.ItemData m_chestItem;
+    protected ItemDrop.ItemData m_legItem;
+    protected ItemDrop.ItemData m_helmetItem;
+    protected ItemDrop.ItemData m_shoulderItem;
+    protected ItemDrop.ItemData m_utilityItem;
+
+    protected override void Awake()
+    {
+        // Made here, not in a field initializer: a clone of the prefab must not share the prefab's inventory.
+        m_inventory = new Inventory("Inventory", null, 8, 4);
+        base.Awake();
+    }
+
+    public Inventory GetInventory() => m_inventory;
+
+    public void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            if (prefab == null) continue;
+            m_inventory.AddItem(prefab, 1);
+        }
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !m_inventory.ContainsItem(item)) return false;
+        switch (item.m_shared.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon:
+            case ItemDrop.ItemData.ItemType.Torch:
+            case ItemDrop.ItemData.ItemType.Tool:
+                UnequipItem(m_rightItem, false);
+                m_rightItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
+            case ItemDrop.ItemData.ItemType.Bow:
+                UnequipItem(m_rightItem, false);
+                UnequipItem(m_leftItem, false);
+                if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) m_leftItem = item;
+                else m_rightItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Shield:
+                UnequipItem(m_leftItem, false);
+                m_leftItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Chest: UnequipItem(m_chestItem, false); m_chestItem = item; break;
+            case ItemDrop.ItemData.ItemType.Legs: UnequipItem(m_legItem, false); m_legItem = item; break;
+            case ItemDrop.ItemData.ItemType.Helmet: UnequipItem(m_helmetItem, false); m_helmetItem = item; break;
+            case ItemDrop.ItemData.ItemType.Shoulder: UnequipItem(m_shoulderItem, false); m_shoulderItem = item; break;
+            case ItemDrop.ItemData.ItemType.Utility: UnequipItem(m_utilityItem, false); m_utilityItem = item; break;
+            default: return false;
+        }
+        item.m_equipped = true;
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_chestItem == item) m_chestItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_helmetItem == item) m_helmetItem = null;
+        if (m_shoulderItem == item) m_shoulderItem = null;
+        if (m_utilityItem == item) m_utilityItem = null;
+        item.m_equipped = false;
+    }
+
+    public void UnequipAllItems()
+    {
+        UnequipItem(m_rightItem, false);
+        UnequipItem(m_leftItem, false);
+        UnequipItem(m_chestItem, false);
+        UnequipItem(m_legItem, false);
+        UnequipItem(m_helmetItem, false);
+        UnequipItem(m_shoulderItem, false);
+        UnequipItem(m_utilityItem, false);
+    }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
+}

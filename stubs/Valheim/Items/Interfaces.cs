@@ -1,0 +1,88 @@
+// Stand-in for Valheim (the game): the interfaces the game's hover, use and damage code goes through.
+using UnityEngine;
+public partial interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}
+
+public partial interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+
+public partial interface IDestructible
+{
+    void Damage(HitData hit);
+}
+
+// Small helpers shared by the item stand-ins (not a game type).
+internal static class ItemHelpers
+{
+    public static string PrefabName(string name)
+    {
+        if (name == null) return "";
+        int clone = name.IndexOf("(Clone)", System.StringComparison.Ordinal);
+        return (clone >= 0 ? name.Substring(0, clone) : name).Trim();
+    }
+
+    // The game's network clock (seconds), or the Unity clock before a world session.
+    public static double Now()
+    {
+        return ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : (double)UnityEngine.Time.time;
+    }
+
+    // Seconds of network time since this key was last stamped in the ZDO (0 the first time); stamps it now.
+    public static float DeltaTime(ZDO zdo, int key)
+    {
+        long now = (long)(Now() * 1000.0);
+        long last = zdo.GetLong(key, 0L);
+        zdo.Set(key, now);
+        if (last == 0L || now < last) return 0f;
+        return (now - last) / 1000f;
+    }
+
+    public static string Localize(string text)
+    {
+        return Localization.instance != null ? Localization.instance.Localize(text) : text;
+    }
+
+    public static string Name(ItemDrop.ItemData item)
+    {
+        return item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+    }
+
+    public static string Describe(Inventory inventory)
+    {
+        if (inventory == null || inventory.NrOfItems() == 0) return "(empty)";
+        var parts = new System.Collections.Generic.List<string>();
+        foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+            parts.Add(Name(item) + " x" + item.m_stack);
+        return string.Join(", ", parts);
+    }
+
+    // Gives a prefab's item to a character's inventory, or drops it at the position when it doesn't fit.
+    public static void Give(Humanoid user, GameObject prefab, int amount, UnityEngine.Vector3 position)
+    {
+        if (prefab == null || amount <= 0) return;
+        Inventory inventory = user != null ? user.GetInventory() : null;
+        if (inventory != null && inventory.AddItem(prefab, amount)) return;
+        ItemDrop drop = prefab.GetComponent<ItemDrop>();
+        if (drop == null) return;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        ItemDrop.DropItem(item, amount, position, UnityEngine.Quaternion.identity);
+    }
+
+    public static void DestroyNetworked(UnityEngine.MonoBehaviour component, ZNetView nview)
+    {
+        if (nview != null && nview.IsValid())
+        {
+            if (!nview.IsOwner()) nview.ClaimOwnership();
+            nview.Destroy();
+        }
+        else
+            UnityEngine.Object.Destroy(component.gameObject);
+    }
+}
