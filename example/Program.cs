@@ -2,7 +2,9 @@
 // Chainloader load every plug-in from its plugins folder, then runs the game's frames and hands
 // each line of standard input to the game, as a player's keyboard and mouse would.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -22,7 +24,7 @@ internal static class Program
                 case "--seed": HostSettings.Seed = value; break;
                 case "--name": HostSettings.PlayerName = value; break;
                 case "--save": HostSettings.SaveRoot = Path.GetFullPath(value); break;
-                case "--port": HostSettings.Port = int.Parse(value); break;
+                case "--port": HostSettings.Port = int.Parse(value); HostSettings.Listen = true; break;
                 case "--connect": HostSettings.Connect = value; break;
                 case "--password": HostSettings.Password = value; break;
                 case "--plugins": HostSettings.PluginsDir = Path.GetFullPath(value); break;
@@ -34,20 +36,35 @@ internal static class Program
         }
         HostSettings.SaveRoot ??= Path.Combine(AppContext.BaseDirectory, "save");
         Directory.CreateDirectory(HostSettings.SaveRoot);
-        Application.persistentDataPath = HostSettings.SaveRoot;
-        SystemInfo.graphicsDeviceType = HostSettings.Server
-            ? UnityEngine.Rendering.GraphicsDeviceType.Null
-            : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
-
         GameBoot.Boot();
         Directory.CreateDirectory(HostSettings.PluginsDir);
         Chainloader.Initialize(HostSettings.PluginsDir);
         SceneManager.LoadScene("start");
         EngineLoop.Frame();
 
-        string line;
-        while (!EngineLoop.QuitRequested && (line = System.Console.In.ReadLine()) != null)
+        // Standard input is read on its own thread, so that a networked session keeps running its
+        // frames in real time while nobody types (peers talk over TCP in real time).
+        var lines = new BlockingCollection<string>();
+        new Thread(() =>
         {
+            string read;
+            while ((read = System.Console.In.ReadLine()) != null) lines.Add(read);
+            lines.CompleteAdding();
+        }) { IsBackground = true }.Start();
+
+        while (!EngineLoop.QuitRequested)
+        {
+            string line;
+            if (ZNet.IsNetworkActive())
+            {
+                if (!lines.TryTake(out line, (int)(EngineLoop.FrameStep * 1000)))
+                {
+                    if (lines.IsCompleted) break;
+                    EngineLoop.Frame();
+                    continue;
+                }
+            }
+            else if (!lines.TryTake(out line, Timeout.Infinite)) break;
             line = line.Trim();
             if (line.Length == 0) continue;
             HostActions.Handle(line);

@@ -12,23 +12,13 @@ namespace UnityEngine
     public static class EngineLoop
     {
         // ---------------- public driver API ----------------
-        /// <summary>Simulated seconds one Frame() advances the clocks by.</summary>
-        public static float FrameStep = 0.05f;
-        /// <summary>Set when Application.Quit() went through (no wantsToQuit handler refused).</summary>
-        public static bool QuitRequested;
-        /// <summary>Scene name -> code that builds the scene's objects; run by SceneManager.LoadScene.</summary>
+        public static float FrameStep = 0.05f;                 // simulated seconds one Frame() advances the clocks by
+        public static bool QuitRequested;                      // set when Application.Quit() went through
         public static Dictionary<string, Action> SceneBuilders = new Dictionary<string, Action>();
-        /// <summary>Texts of GUI.Label/Box/Button (and GUILayout) drawn by OnGUI in the last frame.</summary>
-        public static List<string> ScreenLabels = new List<string>();
-        /// <summary>Names of the textures GUI.DrawTexture drew in the last frame.</summary>
-        public static List<string> ScreenTextures = new List<string>();
-        /// <summary>Everything shown goes through here (one line or block per call).</summary>
+        public static List<string> ScreenLabels = new List<string>();   // GUI labels drawn by OnGUI in the last frame
         public static Action<string> Output = line => Console.Out.WriteLine(line);
-        /// <summary>True while Frame() runs.</summary>
-        public static bool InFrame => s_inFrame;
 
-        /// <summary>Runs one frame: clocks, Start, FixedUpdate, Update, coroutines/Invoke, LateUpdate, OnGUI, end-of-frame
-        /// coroutines, deferred destroys, then a scene load requested during the frame.</summary>
+        // One frame: clocks, Start, Update, coroutines, LateUpdate, OnGUI, deferred destroys, then a scene load requested during the frame.
         public static void Frame()
         {
             if (s_inFrame) throw new InvalidOperationException("EngineLoop.Frame() called from inside a frame.");
@@ -38,13 +28,10 @@ namespace UnityEngine
                 RunPendingSceneLoad();
                 Time.Advance(FrameStep);
                 RunStarts();
-                RunMessage("FixedUpdate");
                 RunMessage("Update");
-                RunCoroutines(false);
-                RunInvokes();
+                RunCoroutines();
                 RunMessage("LateUpdate");
                 RunGUI();
-                RunCoroutines(true);
                 RunDestroys();
                 RunPendingSceneLoad();
                 s_behaviours.RemoveAll(b => b.m_destroyed);
@@ -53,78 +40,51 @@ namespace UnityEngine
             finally { s_inFrame = false; }
         }
 
-        /// <summary>Runs frames until `seconds` of unscaled time have passed (stops early once QuitRequested).</summary>
+        // Runs frames until `seconds` have passed (stops early once QuitRequested).
         public static void RunFor(float seconds)
         {
             int frames = Math.Max(1, (int)Math.Ceiling(seconds / FrameStep - 1E-4));
             for (int i = 0; i < frames && !QuitRequested; i++) Frame();
         }
 
-        /// <summary>True for objects kept as prefabs: under an inactive DontDestroyOnLoad root, or a HideFlags.DontSave root.</summary>
-        public static bool IsPrefab(GameObject go)
-        {
-            if (ReferenceEquals(go, null)) return false;
-            GameObject root = RootOf(go);
-            return (root.m_sceneHandle == DontDestroyHandle && !root.m_activeSelf) || (root.m_hideFlags & HideFlags.DontSave) == HideFlags.DontSave;
-        }
-
-        /// <summary>Destroys every object (OnDestroy runs), clears coroutines, labels and the quit flag; for tests.</summary>
-        public static void Reset()
-        {
-            foreach (GameObject root in s_roots.ToArray()) DestroyNow(root);
-            s_roots.Clear(); s_behaviours.Clear(); s_coroutines.Clear(); s_invokes.Clear(); s_destroyQueue.Clear();
-            ScreenLabels = new List<string>(); ScreenTextures = new List<string>(); s_lastLabels.Clear();
-            QuitRequested = false; s_pendingScene = null;
-            SceneManager.ResetScenes();
-        }
-
         // ---------------- registry ----------------
         internal const int DontDestroyHandle = -1;
-        internal static int ActiveSceneHandle => SceneManager.s_activeHandle;
         internal static readonly List<GameObject> s_roots = new List<GameObject>();
         internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static bool s_inFrame;
 
+        // Prefabs: under an inactive DontDestroyOnLoad root, or a HideFlags.DontSave root.
+        private static bool IsPrefab(GameObject root) => (root.m_sceneHandle == DontDestroyHandle && !root.m_activeSelf) || (root.m_hideFlags & HideFlags.DontSave) == HideFlags.DontSave;
         internal static void AddRoot(GameObject go, int sceneHandle) { go.m_sceneHandle = sceneHandle; s_roots.Add(go); }
         internal static GameObject RootOf(GameObject go)
         {
             Transform t = go.m_transform;
-            if (ReferenceEquals(t, null)) return go;
             while (!ReferenceEquals(t.m_parent, null)) t = t.m_parent;
             return t.m_gameObject;
         }
-        internal static int RootIndex(GameObject go) => s_roots.IndexOf(go);
-
         internal static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.m_gameObject;
-            if (go == null) return;
-            RootOf(go).m_sceneHandle = DontDestroyHandle;
+            if (go != null) RootOf(go).m_sceneHandle = DontDestroyHandle;
         }
 
         // ---------------- messages ----------------
         private static readonly Dictionary<(Type, string), MethodInfo> s_messageCache = new Dictionary<(Type, string), MethodInfo>();
 
-        /// <summary>Finds a parameterless message method (any visibility) on the type or its base types, once per type.</summary>
-        internal static MethodInfo FindMessage(Type type, string name)
+        // A parameterless message method (any visibility) on the type or its base types, looked up once per type.
+        private static MethodInfo FindMessage(Type type, string name)
         {
-            var key = (type, name);
-            if (s_messageCache.TryGetValue(key, out MethodInfo m)) return m;
-            m = null;
-            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
-            {
+            if (s_messageCache.TryGetValue((type, name), out MethodInfo m)) return m;
+            for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
                 m = t.GetMethod(name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                if (m != null) break;
-            }
-            s_messageCache[key] = m;
-            return m;
+            return s_messageCache[(type, name)] = m;
         }
 
-        internal static object Call(object target, MethodInfo m, object[] args)
+        private static object Call(object target, MethodInfo m)
         {
-            try { return m.Invoke(target, args); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, target as Object); }
-            catch (Exception e) { Debug.LogException(e, target as Object); }
+            try { return m.Invoke(target, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            catch (Exception e) { Debug.LogException(e); }
             return null;
         }
 
@@ -132,46 +92,23 @@ namespace UnityEngine
         {
             MethodInfo m = FindMessage(mb.GetType(), message);
             if (m == null) return;
-            object result = Call(mb, m, null);
+            object result = Call(mb, m);
             if (message == "Start" && result is IEnumerator routine && mb.m_gameObject != null && mb.m_gameObject.activeInHierarchy)
-                StartCoroutine(mb, routine, null);
+                StartCoroutine(mb, routine);
         }
 
-        internal static bool SendMessageTo(Object target, string methodName, object value)
+        internal static void SendMessageTo(Object target, string message)
         {
-            for (Type t = target.GetType(); t != null && t != typeof(object); t = t.BaseType)
-            {
-                foreach (MethodInfo m in t.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                {
-                    if (m.Name != methodName) continue;
-                    ParameterInfo[] ps = m.GetParameters();
-                    if (ps.Length == 0) { Call(target, m, null); return true; }
-                    if (ps.Length == 1 && (value == null || ps[0].ParameterType.IsInstanceOfType(value))) { Call(target, m, new[] { value }); return true; }
-                }
-            }
-            return false;
-        }
-
-        internal static IEnumerator CallForRoutine(MonoBehaviour mb, string methodName, object value)
-        {
-            for (Type t = mb.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                foreach (MethodInfo m in t.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (m.Name == methodName && m.GetParameters().Length == (value == null ? 0 : 1))
-                        return Call(mb, m, value == null ? null : new[] { value }) as IEnumerator;
-            Debug.LogError($"Coroutine '{methodName}' couldn't be started!");
-            return null;
+            MethodInfo m = FindMessage(target.GetType(), message);
+            if (m != null) Call(target, m);
         }
 
         // ---------------- activation ----------------
         internal static Component AddComponent(GameObject go, Type type)
         {
-            if (type == null || !typeof(Component).IsAssignableFrom(type)) { Debug.LogError($"AddComponent asking for invalid type {type}"); return null; }
-            if (type.IsAbstract) { Debug.LogError($"Cannot add component of abstract type {type.Name}"); return null; }
+            if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract) { Debug.LogError($"AddComponent asking for invalid type {type}"); return null; }
             if (type == typeof(Transform)) return go.m_transform;
             if (type == typeof(RectTransform)) return ToRectTransform(go);
-            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && go.GetComponent(t) == null) AddComponent(go, t);
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = go;
             go.m_components.Add(c);
@@ -225,16 +162,21 @@ namespace UnityEngine
         private static void Deactivate(GameObject go)
         {
             foreach (Component c in go.m_components.ToArray())
-            {
                 if (c is MonoBehaviour mb && mb.m_enabledCalled)
                 {
                     mb.m_enabledCalled = false;
                     StopAllCoroutines(mb);
                     Send(mb, "OnDisable");
                 }
-            }
             foreach (Transform child in go.m_transform.m_children.ToArray())
                 if (child.m_gameObject.m_activeSelf) Deactivate(child.m_gameObject);
+        }
+
+        private static void ActivationChanged(GameObject go, bool before)
+        {
+            bool after = go.activeInHierarchy;
+            if (!before && after) Activate(go);
+            else if (before && !after) Deactivate(go);
         }
 
         internal static void SetActive(GameObject go, bool value)
@@ -242,9 +184,7 @@ namespace UnityEngine
             if (go.m_activeSelf == value || go.m_destroyed) return;
             bool before = go.activeInHierarchy;
             go.m_activeSelf = value;
-            bool after = go.activeInHierarchy;
-            if (!before && after) Activate(go);
-            else if (before && !after) Deactivate(go);
+            ActivationChanged(go, before);
         }
 
         internal static void EnabledChanged(MonoBehaviour mb)
@@ -260,74 +200,62 @@ namespace UnityEngine
             if (!ReferenceEquals(parent, null) && parent.IsChildOf(t)) { Debug.LogError("Cannot make a GameObject a child of itself."); return; }
             GameObject go = t.m_gameObject;
             bool before = go.activeInHierarchy;
-            Vector3 pos = t.position; Quaternion rot = t.rotation; Vector3 scale = t.lossyScale;
+            Vector3 pos = t.position; Quaternion rot = t.rotation;
             int scene = RootOf(go).m_sceneHandle;
             if (ReferenceEquals(t.m_parent, null)) s_roots.Remove(go); else t.m_parent.m_children.Remove(t);
             t.m_parent = parent;
             if (ReferenceEquals(parent, null)) AddRoot(go, scene); else parent.m_children.Add(t);
-            if (worldPositionStays)
-            {
-                t.position = pos; t.rotation = rot;
-                Vector3 ps = ReferenceEquals(parent, null) ? Vector3.one : parent.lossyScale;
-                t.m_localScale = new Vector3(ps.x == 0 ? scale.x : scale.x / ps.x, ps.y == 0 ? scale.y : scale.y / ps.y, ps.z == 0 ? scale.z : scale.z / ps.z);
-            }
-            bool after = go.activeInHierarchy;
-            if (!before && after) Activate(go);
-            else if (before && !after) Deactivate(go);
+            if (worldPositionStays) { t.position = pos; t.rotation = rot; }
+            ActivationChanged(go, before);
         }
 
-        // ---------------- destroying ----------------
-        private static readonly List<(Object obj, double at)> s_destroyQueue = new List<(Object, double)>();
+        // ---------------- destroying (at the end of the frame) ----------------
+        private static readonly List<Object> s_destroyQueue = new List<Object>();
 
-        internal static void ScheduleDestroy(Object obj, float t)
-        {
-            if (obj.m_destroyed) return;
-            s_destroyQueue.Add((obj, Time.s_time + Math.Max(0f, t)));
-        }
+        internal static void ScheduleDestroy(Object obj) { if (!obj.m_destroyed) s_destroyQueue.Add(obj); }
 
         private static void RunDestroys()
         {
             for (int pass = 0; pass < 10 && s_destroyQueue.Count > 0; pass++)
             {
-                var due = s_destroyQueue.Where(d => d.at <= Time.s_time + 1E-6).ToList();
-                if (due.Count == 0) break;
-                s_destroyQueue.RemoveAll(d => d.at <= Time.s_time + 1E-6);
-                foreach (var d in due) DestroyNow(d.obj);
+                Object[] due = s_destroyQueue.ToArray();
+                s_destroyQueue.Clear();
+                foreach (Object obj in due) DestroyNow(obj);
             }
         }
 
-        internal static void DestroyNow(Object obj)
+        private static void DestroyNow(Object obj)
         {
-            if (ReferenceEquals(obj, null) || obj.m_destroyed) return;
+            if (obj.m_destroyed) return;
             switch (obj)
             {
-                case GameObject go: DestroyGameObject(go); break;
+                case GameObject go:
+                    if (go.activeInHierarchy) Deactivate(go);
+                    SendDestroy(go);
+                    if (ReferenceEquals(go.m_transform.m_parent, null)) s_roots.Remove(go);
+                    else go.m_transform.m_parent.m_children.Remove(go.m_transform);
+                    MarkDestroyed(go);
+                    break;
                 case Transform _: Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead."); break;
-                case Component c: DestroyComponent(c); break;
-                case ScriptableObject so:
-                    SendMessageTo(so, "OnDisable", null); SendMessageTo(so, "OnDestroy", null); so.m_destroyed = true; break;
+                case Component c:
+                    if (c is MonoBehaviour mb)
+                    {
+                        if (mb.m_enabledCalled) { mb.m_enabledCalled = false; Send(mb, "OnDisable"); }
+                        StopAllCoroutines(mb);
+                        if (mb.m_awoken) Send(mb, "OnDestroy");
+                    }
+                    c.m_gameObject?.m_components.Remove(c);
+                    c.m_destroyed = true;
+                    break;
+                case ScriptableObject so: SendMessageTo(so, "OnDisable"); SendMessageTo(so, "OnDestroy"); so.m_destroyed = true; break;
                 default: obj.m_destroyed = true; break;
             }
-        }
-
-        private static void DestroyGameObject(GameObject go)
-        {
-            if (go.activeInHierarchy) Deactivate(go);
-            SendDestroy(go);
-            if (ReferenceEquals(go.m_transform.m_parent, null)) s_roots.Remove(go);
-            else go.m_transform.m_parent.m_children.Remove(go.m_transform);
-            MarkDestroyed(go);
         }
 
         private static void SendDestroy(GameObject go)
         {
             foreach (Component c in go.m_components.ToArray())
-                if (c is MonoBehaviour mb && mb.m_awoken && !mb.m_destroyed)
-                {
-                    StopAllCoroutines(mb);
-                    CancelInvoke(mb, null);
-                    Send(mb, "OnDestroy");
-                }
+                if (c is MonoBehaviour mb && mb.m_awoken && !mb.m_destroyed) { StopAllCoroutines(mb); Send(mb, "OnDestroy"); }
             foreach (Transform child in go.m_transform.m_children.ToArray()) SendDestroy(child.m_gameObject);
         }
 
@@ -338,21 +266,8 @@ namespace UnityEngine
             foreach (Transform child in go.m_transform.m_children) MarkDestroyed(child.m_gameObject);
         }
 
-        private static void DestroyComponent(Component c)
-        {
-            if (c is MonoBehaviour mb)
-            {
-                if (mb.m_enabledCalled) { mb.m_enabledCalled = false; Send(mb, "OnDisable"); }
-                StopAllCoroutines(mb);
-                CancelInvoke(mb, null);
-                if (mb.m_awoken) Send(mb, "OnDestroy");
-            }
-            c.m_gameObject?.m_components.Remove(c);
-            c.m_destroyed = true;
-        }
-
         // ---------------- instantiating ----------------
-        internal static Object Instantiate(Object original, Transform parent, bool worldPositionStays, bool hasPose, Vector3 position, Quaternion rotation)
+        internal static Object Instantiate(Object original, Transform parent, bool hasPose, Vector3 position, Quaternion rotation)
         {
             if (ReferenceEquals(original, null) || original.m_destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?.m_gameObject;
@@ -362,27 +277,24 @@ namespace UnityEngine
                 copy.NewInstanceID();
                 copy.m_name = original.m_name + "(Clone)";
                 FixFields(copy, new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance));
-                if (copy is ScriptableObject) { SendMessageTo(copy, "Awake", null); SendMessageTo(copy, "OnEnable", null); }
+                if (copy is ScriptableObject) { SendMessageTo(copy, "Awake"); SendMessageTo(copy, "OnEnable"); }
                 return copy;
             }
-
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             GameObject clone = CloneTree(src, map);
             foreach (var pair in map.ToArray())
                 if (pair.Value is Component c && !(c is Transform)) FixFields(c, map);
             clone.m_name = src.m_name + "(Clone)";
-
             Transform ct = clone.m_transform, st = src.m_transform;
             if (!ReferenceEquals(parent, null))
             {
                 ct.m_parent = parent;
                 parent.m_children.Add(ct);
                 if (hasPose) { ct.position = position; ct.rotation = rotation; }
-                else if (worldPositionStays) { ct.position = st.position; ct.rotation = st.rotation; }
             }
             else
             {
-                AddRoot(clone, ActiveSceneHandle);
+                AddRoot(clone, SceneManager.s_activeHandle);
                 ct.m_localPosition = hasPose ? position : st.position;
                 ct.m_localRotation = hasPose ? rotation : st.rotation;
             }
@@ -392,10 +304,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(true)
-            {
-                m_name = src.m_name, m_activeSelf = src.m_activeSelf, m_layer = src.m_layer, m_tag = src.m_tag, m_hideFlags = src.m_hideFlags
-            };
+            var go = new GameObject(true) { m_name = src.m_name, m_activeSelf = src.m_activeSelf, m_hideFlags = src.m_hideFlags };
             map[src] = go;
             foreach (Component comp in src.m_components)
             {
@@ -432,11 +341,9 @@ namespace UnityEngine
                 {
                     if (f.FieldType.IsPrimitive || f.FieldType.IsEnum || f.FieldType == typeof(string)) continue;
                     // The engine's own components keep all their state (Unity serializes it natively).
-                    bool serialized = !f.IsNotSerialized && (t.Assembly == typeof(Object).Assembly || !f.IsPrivate || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false));
-                    plan.Add(new FieldPlan { Field = f, Serialized = serialized });
+                    plan.Add(new FieldPlan { Field = f, Serialized = !f.IsNotSerialized && (t.Assembly == typeof(Object).Assembly || !f.IsPrivate) });
                 }
-            s_fieldPlans[type] = plan;
-            return plan;
+            return s_fieldPlans[type] = plan;
         }
 
         // Unity-like copy of a cloned object's fields: references into the cloned hierarchy are remapped; serialized
@@ -445,7 +352,6 @@ namespace UnityEngine
         private static void FixFields(Object clone, Dictionary<Object, Object> map)
         {
             List<FieldPlan> plan = PlanFor(clone.GetType());
-            if (plan.Count == 0) return;
             object fresh = null; bool freshTried = false;
             var visited = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             foreach (FieldPlan p in plan)
@@ -476,18 +382,14 @@ namespace UnityEngine
             if (!t.IsValueType) return true;
             if (s_needsDeep.TryGetValue(t, out bool r)) return r;
             s_needsDeep[t] = false;
-            r = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any(f => NeedsDeepCopy(f.FieldType));
-            s_needsDeep[t] = r;
-            return r;
+            return s_needsDeep[t] = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any(f => NeedsDeepCopy(f.FieldType));
         }
 
         private static bool IsSerializable(Type t)
         {
-            if (t.IsArray) return true;
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return true;
+            if (t.IsArray || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))) return true;
             if (typeof(Delegate).IsAssignableFrom(t)) return false;
-            if (t.IsValueType) return true;
-            return t.IsDefined(typeof(SerializableAttribute), false) && !(t.Namespace ?? "").StartsWith("System");
+            return t.IsValueType || (t.IsDefined(typeof(SerializableAttribute), false) && !(t.Namespace ?? "").StartsWith("System"));
         }
 
         private static bool IsUserClass(Type t) => !t.IsValueType && !typeof(Delegate).IsAssignableFrom(t) && !(t.Namespace ?? "").StartsWith("System");
@@ -529,14 +431,7 @@ namespace UnityEngine
         }
         private static readonly MethodInfo s_memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        // ---------------- finding ----------------
-        private static List<GameObject> SceneObjects(bool includeInactive)
-        {
-            var result = new List<GameObject>();
-            foreach (GameObject root in s_roots.ToArray())
-                if (!root.m_destroyed && !IsPrefab(root)) Walk(root, includeInactive, result);
-            return result;
-        }
+        // ---------------- finding (active objects in the loaded scenes, not prefabs) ----------------
         private static void Walk(GameObject go, bool includeInactive, List<GameObject> result)
         {
             if (!includeInactive && !go.m_activeSelf) return;
@@ -544,66 +439,21 @@ namespace UnityEngine
             foreach (Transform child in go.m_transform.m_children) Walk(child.m_gameObject, includeInactive, result);
         }
 
-        internal static List<Object> FindAll(Type type, bool includeInactive, FindObjectsSortMode sortMode)
+        internal static List<T> FindAll<T>(bool includeInactive, FindObjectsSortMode sortMode) where T : Object
         {
-            var result = new List<Object>();
-            foreach (GameObject go in SceneObjects(includeInactive))
+            var objects = new List<GameObject>();
+            foreach (GameObject root in s_roots.ToArray())
+                if (!root.m_destroyed && !IsPrefab(root)) Walk(root, includeInactive, objects);
+            var result = new List<T>();
+            foreach (GameObject go in objects)
             {
-                if (type.IsInstanceOfType(go)) result.Add(go);
-                foreach (Component c in go.m_components) if (type.IsInstanceOfType(c)) result.Add(c);
+                if (go is T g) result.Add(g);
+                foreach (Component c in go.m_components) if (c is T t) result.Add(t);
             }
             if (sortMode == FindObjectsSortMode.InstanceID) result.Sort((a, b) => a.m_instanceID.CompareTo(b.m_instanceID));
             return result;
         }
-        internal static List<T> FindAll<T>(bool includeInactive, FindObjectsSortMode sortMode) where T : Object => FindAll(typeof(T), includeInactive, sortMode).Cast<T>().ToList();
-        internal static T FindFirst<T>(bool includeInactive) where T : Object
-        {
-            foreach (GameObject go in SceneObjects(includeInactive))
-            {
-                if (go is T g) return g;
-                foreach (Component c in go.m_components) if (c is T t) return t;
-            }
-            return null;
-        }
-        internal static GameObject FindGameObject(string name)
-        {
-            if (name.Contains('/'))
-            {
-                string[] parts = name.TrimStart('/').Split(new[] { '/' }, 2);
-                foreach (GameObject root in s_roots.ToArray())
-                    if (!root.m_destroyed && root.m_activeSelf && !IsPrefab(root) && root.m_name == parts[0])
-                    {
-                        Transform t = parts.Length > 1 ? root.m_transform.Find(parts[1]) : root.m_transform;
-                        if (t != null && t.m_gameObject.activeInHierarchy) return t.m_gameObject;
-                    }
-                return null;
-            }
-            foreach (GameObject go in SceneObjects(false)) if (go.m_name == name) return go;
-            return null;
-        }
-        internal static List<Object> AllObjects(Type type)
-        {
-            var result = new List<Object>();
-            var all = new List<GameObject>();
-            foreach (GameObject root in s_roots.ToArray()) Walk(root, true, all);
-            foreach (GameObject go in all)
-                {
-                    if (type.IsInstanceOfType(go)) result.Add(go);
-                    foreach (Component c in go.m_components) if (type.IsInstanceOfType(c)) result.Add(c);
-                }
-            return result;
-        }
 
-        internal static void CollectInChildren<T>(GameObject go, bool includeInactive, List<T> results, bool firstOnly)
-        {
-            if (!includeInactive && !go.m_activeSelf) return;
-            foreach (Component c in go.m_components) if (c is T t) { results.Add(t); if (firstOnly) return; }
-            foreach (Transform child in go.m_transform.m_children)
-            {
-                CollectInChildren(child.m_gameObject, includeInactive, results, firstOnly);
-                if (firstOnly && results.Count > 0) return;
-            }
-        }
         internal static void CollectInChildren(GameObject go, Type type, bool includeInactive, List<Component> results, bool firstOnly)
         {
             if (!includeInactive && !go.m_activeSelf) return;
@@ -637,20 +487,18 @@ namespace UnityEngine
             {
                 if (mb.m_destroyed || !mb.m_started || !mb.isActiveAndEnabled) continue;
                 MethodInfo m = FindMessage(mb.GetType(), message);
-                if (m != null) Call(mb, m, null);
+                if (m != null) Call(mb, m);
             }
         }
 
-        // GUI recording
+        // GUI recording: OnGUI runs unless there is no graphics device; labels new since the last frame are printed.
         internal static readonly List<string> s_guiLabels = new List<string>();
-        internal static readonly List<string> s_guiTextures = new List<string>();
         private static readonly HashSet<string> s_lastLabels = new HashSet<string>();
         internal static bool s_inGUI;
 
         private static void RunGUI()
         {
             s_guiLabels.Clear();
-            s_guiTextures.Clear();
             if (SystemInfo.graphicsDeviceType != Rendering.GraphicsDeviceType.Null)
             {
                 s_inGUI = true;
@@ -661,25 +509,23 @@ namespace UnityEngine
                         if (mb.m_destroyed || !mb.m_started || !mb.isActiveAndEnabled) continue;
                         MethodInfo m = FindMessage(mb.GetType(), "OnGUI");
                         if (m == null) continue;
-                        GUI.ResetState();
-                        Call(mb, m, null);
+                        GUI.color = Color.white;
+                        Call(mb, m);
                     }
                 }
                 finally { s_inGUI = false; }
             }
             ScreenLabels = new List<string>(s_guiLabels);
-            ScreenTextures = new List<string>(s_guiTextures);
-            var now = new HashSet<string>(s_guiLabels);
             foreach (string label in s_guiLabels.Distinct())
                 if (!s_lastLabels.Contains(label)) Output("[GUI] " + label);
             s_lastLabels.Clear();
-            s_lastLabels.UnionWith(now);
+            s_lastLabels.UnionWith(s_guiLabels);
         }
 
         // ---------------- coroutines ----------------
-        internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
+        private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
 
-        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
             if (routine == null) { Debug.LogError("Coroutine couldn't be started because the routine is null."); return null; }
             if (owner.m_destroyed || owner.m_gameObject == null || !owner.m_gameObject.activeInHierarchy)
@@ -687,13 +533,14 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!");
                 return null;
             }
-            var co = new Coroutine { m_owner = owner, m_routine = routine, m_methodName = methodName };
+            var co = new Coroutine { m_owner = owner };
             co.m_stack.Push(routine);
             s_coroutines.Add(co);
             Step(co);
             return co;
         }
 
+        // Runs the coroutine to its next yield; a yielded IEnumerator runs nested.
         private static void Step(Coroutine co)
         {
             while (!co.m_done)
@@ -701,7 +548,7 @@ namespace UnityEngine
                 IEnumerator top = co.m_stack.Peek();
                 bool moved;
                 try { moved = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e, co.m_owner); Finish(co, false); return; }
+                catch (Exception e) { Debug.LogException(e); Finish(co, false); return; }
                 if (!moved)
                 {
                     co.m_stack.Pop();
@@ -711,52 +558,34 @@ namespace UnityEngine
                 object y = top.Current;
                 if (y is IEnumerator nested) { co.m_stack.Push(nested); continue; }
                 co.m_wait = y;
-                co.m_yieldFrame = Time.frameCount;
-                co.m_until = y is WaitForSeconds ws ? Time.s_time + ws.m_Seconds
-                           : y is WaitForSecondsRealtime wr ? Time.s_realtime + wr.waitTime : 0;
+                co.m_yieldFrame = Time.s_frameCount;
+                co.m_until = y is WaitForSeconds ws ? Time.s_time + ws.m_Seconds : y is WaitForSecondsRealtime wr ? Time.s_realtime + wr.waitTime : 0;
                 return;
             }
         }
 
-        private static bool Ready(Coroutine co, bool endOfFrame)
+        private static bool Ready(Coroutine co)
         {
-            object y = co.m_wait;
-            if (y is WaitForEndOfFrame) return endOfFrame;
-            if (endOfFrame) return false;
-            if (Time.frameCount <= co.m_yieldFrame) return false;
-            switch (y)
+            if (Time.s_frameCount <= co.m_yieldFrame) return false;
+            switch (co.m_wait)
             {
-                case null: return true;
                 case WaitForSeconds _: return Time.s_time >= co.m_until - 1E-6;
                 case WaitForSecondsRealtime _: return Time.s_realtime >= co.m_until - 1E-6;
-                case Coroutine c: return c.m_done;
-                case CustomYieldInstruction cy: return !cy.keepWaiting;
-                case AsyncOperation ao: return ao.isDone;
                 default: return true;
             }
         }
 
-        private static void RunCoroutines(bool endOfFrame)
+        private static void RunCoroutines()
         {
             foreach (Coroutine co in s_coroutines.ToArray())
             {
                 if (co.m_done) continue;
-                if (co.m_owner.m_destroyed || !co.m_owner.m_gameObject.activeInHierarchy) { Finish(co, true); continue; }
-                bool ready;
-                try { ready = Ready(co, endOfFrame); }
-                catch (Exception e) { Debug.LogException(e, co.m_owner); Finish(co, true); continue; }
-                if (ready) Step(co);
-            }
-            // A coroutine waiting on one that just finished resumes in the same frame, as in Unity.
-            for (int pass = 0; pass < 8 && !endOfFrame; pass++)
-            {
-                var waiting = s_coroutines.Where(c => !c.m_done && c.m_wait is Coroutine w && w.m_done && Time.frameCount > c.m_yieldFrame && !c.m_owner.m_destroyed).ToList();
-                if (waiting.Count == 0) break;
-                foreach (Coroutine c in waiting) if (!c.m_done && c.m_wait is Coroutine w && w.m_done) Step(c);
+                if (co.m_owner.m_destroyed || !co.m_owner.m_gameObject.activeInHierarchy) Finish(co, true);
+                else if (Ready(co)) Step(co);
             }
         }
 
-        private static void Finish(Coroutine co, bool dispose)
+        internal static void Finish(Coroutine co, bool dispose)
         {
             co.m_done = true;
             if (dispose)
@@ -765,73 +594,29 @@ namespace UnityEngine
             co.m_stack.Clear();
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine routine)
-        {
-            if (routine != null && ReferenceEquals(routine.m_owner, owner)) Finish(routine, true);
-        }
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_coroutines.ToArray())
-                if (!co.m_done && ReferenceEquals(co.m_owner, owner) && ReferenceEquals(co.m_routine, routine)) Finish(co, true);
-        }
-        internal static void StopCoroutine(MonoBehaviour owner, string methodName)
-        {
-            foreach (Coroutine co in s_coroutines.ToArray())
-                if (!co.m_done && ReferenceEquals(co.m_owner, owner) && co.m_methodName == methodName) Finish(co, true);
-        }
-        internal static void StopAllCoroutines(MonoBehaviour owner)
+        private static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in s_coroutines.ToArray())
                 if (!co.m_done && ReferenceEquals(co.m_owner, owner)) Finish(co, true);
         }
 
-        // ---------------- Invoke ----------------
-        private sealed class Invocation { public MonoBehaviour Owner; public string Method; public double At; public float Rate; public bool Dead; }
-        private static readonly List<Invocation> s_invokes = new List<Invocation>();
-
-        internal static void AddInvoke(MonoBehaviour owner, string methodName, float time, float repeatRate)
-        {
-            if (repeatRate == 0f && time >= 0f && repeatRate != -1f) repeatRate = FrameStep;
-            s_invokes.Add(new Invocation { Owner = owner, Method = methodName, At = Time.s_time + Math.Max(0f, time), Rate = repeatRate });
-        }
-        internal static void CancelInvoke(MonoBehaviour owner, string methodName)
-        {
-            foreach (Invocation inv in s_invokes) if (ReferenceEquals(inv.Owner, owner) && (methodName == null || inv.Method == methodName)) inv.Dead = true;
-        }
-        internal static bool IsInvoking(MonoBehaviour owner, string methodName) => s_invokes.Any(i => !i.Dead && ReferenceEquals(i.Owner, owner) && (methodName == null || i.Method == methodName));
-
-        private static void RunInvokes()
-        {
-            foreach (Invocation inv in s_invokes.ToArray())
-            {
-                if (inv.Dead || inv.Owner.m_destroyed) { inv.Dead = true; continue; }
-                if (Time.s_time + 1E-6 < inv.At) continue;
-                if (inv.Rate > 0f) inv.At += inv.Rate; else inv.Dead = true;
-                MethodInfo m = FindMessage(inv.Owner.GetType(), inv.Method);
-                if (m == null) { Debug.LogError($"Trying to Invoke method: {inv.Owner.GetType().Name}.{inv.Method} couldn't be called."); inv.Dead = true; continue; }
-                Call(inv.Owner, m, null);
-            }
-            s_invokes.RemoveAll(i => i.Dead);
-        }
-
         // ---------------- scenes ----------------
-        private static (string name, LoadSceneMode mode, AsyncOperation op)? s_pendingScene;
+        private static string s_pendingScene;
 
-        internal static void RequestSceneLoad(string name, LoadSceneMode mode, AsyncOperation op, bool allowImmediate)
+        internal static void RequestSceneLoad(string name)
         {
-            if (allowImmediate && !s_inFrame) { SceneManager.LoadNow(name, mode); if (op != null) op.Complete(); return; }
-            s_pendingScene = (name, mode, op);
+            if (!s_inFrame) SceneManager.LoadNow(name);
+            else s_pendingScene = name;
         }
 
         private static void RunPendingSceneLoad()
         {
-            for (int i = 0; i < 5 && s_pendingScene.HasValue; i++)
+            for (int i = 0; i < 5 && s_pendingScene != null; i++)
             {
-                var p = s_pendingScene.Value;
+                string name = s_pendingScene;
                 s_pendingScene = null;
                 RunDestroys();
-                SceneManager.LoadNow(p.name, p.mode);
-                p.op?.Complete();
+                SceneManager.LoadNow(name);
             }
         }
 
@@ -839,7 +624,7 @@ namespace UnityEngine
         {
             foreach (GameObject root in s_roots.ToArray())
                 if (!root.m_destroyed && root.m_sceneHandle == handle) DestroyNow(root);
-            s_destroyQueue.RemoveAll(d => d.obj.m_destroyed);
+            s_destroyQueue.RemoveAll(o => o.m_destroyed);
         }
     }
 }

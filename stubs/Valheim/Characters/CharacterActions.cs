@@ -66,8 +66,9 @@ public static partial class HostActions
                 Say("Usage: /attack [DAMAGE]");
                 return;
             }
+            // 5 m to the object's position, plus half a metre for the object's own size.
             MonoBehaviour target = null;
-            float best = 5f;
+            float best = 5.5f;
             foreach (MonoBehaviour behaviour in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
             {
                 if (!(behaviour is IDestructible) || behaviour.gameObject == player.gameObject) continue;

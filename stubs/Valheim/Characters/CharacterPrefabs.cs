@@ -54,11 +54,12 @@ public static partial class GamePrefabs
         GameObject tombstone = Create("Player_tombstone");
         ZNetView graveView = tombstone.AddComponent<ZNetView>();
         graveView.m_persistent = true;
+        // TombStone before Container: hovering and using the grave go to the TombStone (taking everything).
+        TombStone stone = tombstone.AddComponent<TombStone>();
         Container container = tombstone.AddComponent<Container>();
         container.m_name = "$piece_tombstone";
         container.m_width = 8;
         container.m_height = 10;
-        TombStone stone = tombstone.AddComponent<TombStone>();
         GameObject floater = new GameObject("floater");
         floater.transform.SetParent(tombstone.transform, false);
         GameObject worldText = new GameObject("WorldText");

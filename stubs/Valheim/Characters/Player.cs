@@ -173,6 +173,9 @@ public partial class Player : Humanoid
         if (m_foods.RemoveAll(food => (food.m_time -= dt) <= 0f) > 0) UpdateMaxHealth();
     }
 
+    // A player's health comes from base health and food, not from a level.
+    protected override void SetupMaxHealth() => UpdateMaxHealth();
+
     private void UpdateMaxHealth()
     {
         if (m_nview == null || !m_nview.IsValid()) return;

@@ -104,8 +104,9 @@ public partial class TombStone : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText()
     {
         string name = m_container != null ? m_container.m_name : GetOwnerName();
-        if (m_container == null || m_container.GetInventory().NrOfItems() == 0) return name;
-        return name + "\n[E] $piece_container_open";
+        if (m_container != null && m_container.GetInventory() != null && m_container.GetInventory().NrOfItems() > 0)
+            name += "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open";
+        return Localization.instance != null ? Localization.instance.Localize(name) : name;
     }
 
     public string GetHoverName() => m_text;

@@ -11,6 +11,8 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     private Inventory m_inventory;
     private string m_loadedData = "";
     private bool m_loading;
+    // How many times this chest was opened (the host's /interact shows the contents only when it opened).
+    internal int m_openCount;
 
     private void Awake()
     {
@@ -82,6 +84,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (hold) return false;
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) m_nview.ClaimOwnership();
+        m_openCount++;
         if (alt && character != null && character.GetInventory() != null)
             character.GetInventory().MoveAll(m_inventory);
         if (InventoryGui.instance != null) InventoryGui.instance.Show(this);

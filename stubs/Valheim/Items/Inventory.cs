@@ -53,8 +53,6 @@ public partial class Inventory
         return m_width * m_height - used;
     }
 
-    public bool HaveEmptySlot() => FindEmptySlot(out _);
-
     private bool FindEmptySlot(out Vector2i slot)
     {
         for (int y = 0; y < m_height; y++)
@@ -146,16 +144,6 @@ public partial class Inventory
             if ((name == null || item.m_shared.m_name == name) && (quality < 0 || item.m_quality == quality))
                 count += item.m_stack;
         return count;
-    }
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            string itemName = isPrefabName ? ItemHelpers.Name(item) : item.m_shared.m_name;
-            if (itemName == name && (quality < 0 || item.m_quality == quality)) return item;
-        }
-        return null;
     }
 
     // Removes up to amount items with this shared name, smallest stacks first.

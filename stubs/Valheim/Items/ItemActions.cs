@@ -92,10 +92,11 @@ public static partial class HostActions
             return;
         }
         string name = ItemHelpers.PrefabName(best.name);
+        Container container = best.GetComponent<Container>();
+        int opened = container != null ? container.m_openCount : 0;
         bool result = target.Interact(player, false, false);
         Say("Interact " + name + " at " + ItemDist(bestDistance) + " m: " + (result ? "True" : "False"));
-        Container container = best != null ? best.GetComponent<Container>() : null;
-        if (container != null && container.GetInventory() != null)
+        if (container != null && container && (container.m_openCount != opened || !(target is Container)) && container.GetInventory() != null)
             Say(name + " contains: " + ItemHelpers.Describe(container.GetInventory()));
     }
 

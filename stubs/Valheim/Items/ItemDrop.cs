@@ -105,12 +105,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public float GetWeight() => m_shared.m_weight * m_stack;
 
-        public bool IsEquipable()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t != ItemType.Material && t != ItemType.Consumable && t != ItemType.Trophy && t != ItemType.Misc && t != ItemType.None;
-        }
-
 
         [Serializable]
         public partial class SharedData
@@ -121,9 +115,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
             public bool m_teleportable = true;
-            public float m_maxDurability = 100f;
             public Skills.SkillType m_skillType = Skills.SkillType.None;
             public PieceTable m_buildPieces;
         }

@@ -15,7 +15,7 @@ public static partial class GamePrefabs
         s_recipes.Clear();
 
         // Materials
-        Item("Coins", "$item_coins", ItemType.Material, 999, 0.1f, value: 1);
+        Item("Coins", "$item_coins", ItemType.Material, 999, 0.1f);
         Item("Wood", "$item_wood", ItemType.Material, 50, 2f);
         Item("Stone", "$item_stone", ItemType.Material, 50, 2f);
         Item("Resin", "$item_resin", ItemType.Material, 50, 0.3f);
@@ -30,8 +30,8 @@ public static partial class GamePrefabs
         Item("SilverOre", "$item_silverore", ItemType.Material, 30, 10f);
         Item("Silver", "$item_silver", ItemType.Material, 30, 8f);
         Item("Coal", "$item_coal", ItemType.Material, 50, 2f);
-        Item("Amber", "$item_amber", ItemType.Material, 20, 0.1f, value: 5);
-        Item("Ruby", "$item_ruby", ItemType.Material, 20, 0.1f, value: 20);
+        Item("Amber", "$item_amber", ItemType.Material, 20, 0.1f);
+        Item("Ruby", "$item_ruby", ItemType.Material, 20, 0.1f);
         Item("Honey", "$item_honey", ItemType.Consumable, 50, 0.2f);
         Item("Sap", "$item_sap", ItemType.Material, 50, 0.5f);
         Item("RawMeat", "$item_meat_raw", ItemType.Material, 20, 1f);
@@ -185,7 +185,7 @@ public static partial class GamePrefabs
     }
 
     static ItemDrop Item(string name, string token, ItemType type, int stack, float weight, int maxQuality = 1,
-        int value = 0, Skills.SkillType skill = Skills.SkillType.None)
+        Skills.SkillType skill = Skills.SkillType.None)
     {
         GameObject go = Networked(name);
         ItemDrop drop = go.AddComponent<ItemDrop>();
@@ -196,7 +196,6 @@ public static partial class GamePrefabs
         shared.m_maxStackSize = stack;
         shared.m_weight = weight;
         shared.m_maxQuality = maxQuality;
-        shared.m_value = value;
         shared.m_skillType = skill;
         // Ores and metals can't go through portals, as in the game.
         shared.m_teleportable = !(name.EndsWith("Ore") || name is "IronScrap" or "Copper" or "Tin" or "Bronze" or "Iron" or "Silver");

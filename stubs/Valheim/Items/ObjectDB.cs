@@ -26,8 +26,6 @@ public partial class ObjectDB : MonoBehaviour
         if (m_instance == this) m_instance = null;
     }
 
-    public bool IsValid() => m_items.Count != 0;
-
     // Takes over another database's contents (the game copies the menu's ObjectDB into the world's).
     public void CopyOtherDB(ObjectDB other)
     {
@@ -68,17 +66,6 @@ public partial class ObjectDB : MonoBehaviour
         foreach (StatusEffect effect in m_StatusEffects)
             if (effect != null && effect.name.GetStableHashCode() == nameHash) return effect;
         return null;
-    }
-
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        var result = new List<ItemDrop>();
-        foreach (GameObject item in m_items)
-        {
-            ItemDrop drop = item != null ? item.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_itemType == type && item.name.StartsWith(startWith)) result.Add(drop);
-        }
-        return result;
     }
 }
 

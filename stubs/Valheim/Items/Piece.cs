@@ -12,7 +12,6 @@ public partial class Piece : MonoBehaviour
     public PieceCategory m_category = PieceCategory.Misc;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public int m_comfort;
 
     public enum PieceCategory
     {
@@ -29,8 +28,6 @@ public partial class Piece : MonoBehaviour
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
         public bool m_upgraderResource;
-
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
 
         public override string ToString() => (m_resItem != null ? m_resItem.name : "null") + " x" + m_amount;
     }
@@ -57,11 +54,6 @@ public partial class PieceTable : MonoBehaviour
 public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 20f;
-    public bool m_craftRequireRoof;
-    public bool m_craftRequireFire;
-    public float m_useDistance = 2f;
 
     public int GetLevel() => 1;
 

@@ -149,7 +149,7 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     private ZNetView m_nview;
 
-    public enum Status { Empty, Fermenting, Exposed, Ready }
+    public enum Status { Empty, Fermenting, Ready }
 
     [Serializable]
     public partial class ItemConversion

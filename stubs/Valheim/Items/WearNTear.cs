@@ -18,12 +18,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         m_nview.Register<bool>("RPC_WNTRemove", RPC_Remove);
     }
 
-    public float GetHealthPercentage()
-    {
-        if (m_nview == null || !m_nview.IsValid()) return 1f;
-        return Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
-    }
-
     public void Damage(HitData hit)
     {
         if (m_nview == null || !m_nview.IsValid()) return;

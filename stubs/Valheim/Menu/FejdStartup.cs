@@ -195,7 +195,7 @@ public partial class FejdStartup : MonoBehaviour
         m_startingWorld = true;
         World.s_newWorldSeed = null;
         ZLog.Log("Starting world " + m_world.m_name);
-        ZNet.SetServer(true, true, false, m_world.m_name, HostSettings.Password ?? "", m_world);
+        ZNet.SetServer(true, HostSettings.Server || HostSettings.Listen, false, m_world.m_name, HostSettings.Password ?? "", m_world);
         TransitionToMainScene();
     }
 

@@ -12,16 +12,12 @@ public partial class ZNet
     // Per peer: the data/owner revision of each ZDO that peer is known to have.
     Dictionary<ZNetPeer, Dictionary<ZDOID, ulong>> m_peerRevisions = new Dictionary<ZNetPeer, Dictionary<ZDOID, ulong>>();
 
-    // For the host loop: true while network messages can arrive (a dedicated server process, a client process, or any
-    // session with a connected peer). Then frames should keep running in real time even while no input comes.
-    // A process that has joined a server stays in real time (e.g. waiting at the menu to rejoin a restarted world).
+    // For the host loop: true while network messages can arrive (a dedicated server process, a process that has joined
+    // a server — also at the menu waiting to rejoin —, or any session with a peer): frames then run in real time.
     public static bool IsNetworkActive() =>
         HostSettings.Server || s_wasClient || (m_instance != null && !m_instance.m_shutDown && m_instance.m_peers.Count > 0);
 
     static bool s_wasClient;
-
-    // True while this session is connected to at least one peer (a client to its server, a server to a client).
-    public static bool HasPeers() => m_instance != null && !m_instance.m_shutDown && m_instance.m_peers.Count > 0;
 
     float m_listenRetryTimer;
     bool m_listenWarned;

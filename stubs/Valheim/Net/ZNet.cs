@@ -45,7 +45,9 @@ public partial class ZNet : MonoBehaviour
     static ConnectionStatus m_externalError = ConnectionStatus.None;
 
     public static World World => m_world;
-    public static bool IsSinglePlayer { get; private set; }
+    // As the game (a server not open to others); a listen host counts as single player while no client is connected.
+    public static bool IsSinglePlayer =>
+        m_isServer && !HostSettings.Server && (!m_openServer || m_instance == null || m_instance.m_peers.Count == 0);
 
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
@@ -74,7 +76,6 @@ public partial class ZNet : MonoBehaviour
         m_serverName = serverName ?? "";
         m_serverPassword = password ?? "";
         m_world = world;
-        IsSinglePlayer = server && !openServer;
     }
 
     public static void SetServerHost(string host, int port)
