@@ -4,6 +4,7 @@ using UnityEngine;
 public partial class BaseAI : MonoBehaviour
 {
     public float m_viewRange = 50f;
+    public bool m_avoidLand;
 
     protected ZNetView m_nview;
     protected Character m_character;
@@ -59,7 +60,11 @@ public partial class MonsterAI : BaseAI
         if (distance <= m_attackRange) return;
         Vector3 position = transform.position + to / distance * Mathf.Min(m_character.m_runSpeed * Time.deltaTime, distance - m_attackRange);
         if (!m_character.InInterior() && ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(position, out float ground))
+        {
+            // A sea creature stops at the shore.
+            if (m_avoidLand && ground > ZoneSystem.instance.m_waterLevel) return;
             position.y = m_character.m_canSwim ? Mathf.Max(ground, ZoneSystem.instance.m_waterLevel) : ground;
+        }
         transform.position = position;
         transform.rotation = Quaternion.LookRotation(to);
     }

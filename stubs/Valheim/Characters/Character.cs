@@ -13,13 +13,10 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
-    public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public float m_health = 10f;
-    public float m_walkSpeed = 1.6f;
     public float m_runSpeed = 4f;
     public bool m_canSwim = true;
     public System.Action m_onDeath;
@@ -138,14 +135,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
     }
 
-    public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
-
-    public void Heal(float hp)
-    {
-        if (hp <= 0f || IsDead()) return;
-        SetHealth(Mathf.Min(GetHealth() + hp, GetMaxHealth()));
-    }
-
     // ---- damage and death ----
 
     // The hit goes to the character's owner (here at once when this peer owns it).
@@ -175,8 +164,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
         SetHealth(GetHealth() - damage);
         if (GetHealth() <= 0f && !IsDead()) OnDeath();
     }
-
-    public HitData GetLastHit() => m_lastHit;
 
     // A creature dies: a boss sets its defeat key, then the object (and its ZDO) is removed.
     public virtual void OnDeath()

@@ -23,14 +23,17 @@ public static partial class HostActions
             Say(CharacterText($"{player.GetPlayerName()} took {damage:0.#} damage: health {player.GetHealth():0.#}/{player.GetMaxHealth():0.#}{dead}"));
         };
 
-        // /skills: every skill with its level and factor.
+        // /skills: every skill with its level, factor and random roll range (as the weapon tooltip uses it), and one roll.
         Actions["/skills"] = args =>
         {
             Player player = Player.m_localPlayer;
             Skills skills = player != null ? player.GetSkills() : null;
             if (skills == null) { Say("/skills: no local player."); return; }
             foreach (Skills.SkillDef def in skills.m_skills)
-                Say(CharacterText($"{def.m_skill}: level {skills.GetSkillLevel(def.m_skill):0.##}, factor {skills.GetSkillFactor(def.m_skill):0.###}"));
+            {
+                skills.GetRandomSkillRange(out float min, out float max, def.m_skill);
+                Say(CharacterText($"{def.m_skill}: level {skills.GetSkillLevel(def.m_skill):0.##}, factor {skills.GetSkillFactor(def.m_skill):0.###}, rolls {min:0.###}..{max:0.###} (rolled {skills.GetRandomSkillFactor(def.m_skill):0.###})"));
+            }
         };
 
         // /power NAME: take the forsaken power at its boss stone, then use it with the power key.

@@ -24,7 +24,7 @@ public static partial class GamePrefabs
         Creature("Seeker", "$enemy_seeker", 180f, Character.Faction.MistlandsMonsters, false, false);
         Creature("Charred_Melee", "$enemy_charred_melee", 900f, Character.Faction.Undead, true, false);
         Creature("Neck", "$enemy_neck", 5f, Character.Faction.ForestMonsters, false, true);
-        Creature("Serpent", "$enemy_serpent", 1200f, Character.Faction.SeaMonsters, false, true);
+        Creature("Serpent", "$enemy_serpent", 1200f, Character.Faction.SeaMonsters, false, true).GetComponent<BaseAI>().m_avoidLand = true;
         Creature("Boar", "$enemy_boar", 10f, Character.Faction.AnimalsVeg, false, false);
         Creature("Deer", "$enemy_deer", 10f, Character.Faction.AnimalsVeg, false, false, monster: false);
 
@@ -102,7 +102,6 @@ public static partial class GamePrefabs
         GameObject go = Creature(prefabName, displayName, health, Character.Faction.Boss, humanoid, false);
         Character character = go.GetComponent<Character>();
         character.m_boss = true;
-        character.m_bossEvent = "boss_" + prefabName.ToLowerInvariant();
         character.m_defeatSetGlobalKey = defeatKey;
     }
 

@@ -89,6 +89,4 @@ public partial class Humanoid : Character
         UnequipItem(m_shoulderItem, false);
         UnequipItem(m_utilityItem, false);
     }
-
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 }

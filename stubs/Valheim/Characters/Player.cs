@@ -7,11 +7,9 @@ public partial class Player : Humanoid
 {
     public partial class Food
     {
-        public string m_name = "";
         public ItemDrop.ItemData m_item;
         public float m_time;
         public float m_health;
-        public float m_stamina;
     }
 
     public static Player m_localPlayer;
@@ -145,8 +143,6 @@ public partial class Player : Humanoid
         return limit;
     }
 
-    public bool IsEncumbered() => m_inventory.GetTotalWeight() > GetMaxCarryWeight();
-
     // ---- unique keys and custom data (saved in the profile) ----
 
     public void AddUniqueKeyValue(string key, string value)
@@ -156,8 +152,6 @@ public partial class Player : Humanoid
 
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
 
-    public bool RemoveUniqueKeyValue(string key) => m_uniqueKeyValues.Remove(key);
-
     // ---- food and health ----
 
     public void ClearFood()
@@ -165,8 +159,6 @@ public partial class Player : Humanoid
         m_foods.Clear();
         UpdateMaxHealth();
     }
-
-    public List<Food> GetFoods() => m_foods;
 
     private void UpdateFood(float dt)
     {
@@ -225,8 +217,6 @@ public partial class Player : Humanoid
         m_guardianPowerHash = string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
         m_guardianSE = m_guardianPowerHash != 0 && ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(m_guardianPowerHash) : null;
     }
-
-    public string GetGuardianPowerName() => m_guardianPower;
 
     public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
     {

@@ -119,8 +119,6 @@ public partial class Skills : MonoBehaviour
         return skill;
     }
 
-    public List<Skill> GetSkillList() => new List<Skill>(Data.Values);
-
     public float GetSkillLevel(SkillType skillType)
     {
         if (skillType == SkillType.None) return 0f;
@@ -136,8 +134,8 @@ public partial class Skills : MonoBehaviour
     // A roll around the skill factor: level 0 rolls 0.25..0.55, level 100 rolls 0.85..1.
     public float GetRandomSkillFactor(SkillType skillType)
     {
-        GetRandomSkillRange(out float min, out float max, skillType);
-        return Mathf.Lerp(min, max, UnityEngine.Random.value);
+        float center = Mathf.Lerp(0.4f, 1f, GetSkillFactor(skillType));
+        return Mathf.Lerp(Mathf.Clamp01(center - 0.15f), Mathf.Clamp01(center + 0.15f), UnityEngine.Random.value);
     }
 
     public void GetRandomSkillRange(out float min, out float max, SkillType skillType)
@@ -175,12 +173,6 @@ public partial class Skills : MonoBehaviour
             return;
         }
         if (global::Console.instance != null) global::Console.instance.AddString("Skill not found " + name);
-    }
-
-    public void CheatResetSkill(string name)
-    {
-        foreach (SkillType type in Enum.GetValues(typeof(SkillType)))
-            if (string.Equals(type.ToString(), name, StringComparison.OrdinalIgnoreCase)) Data.Remove(type);
     }
 
     // Dying costs a share of every skill level.

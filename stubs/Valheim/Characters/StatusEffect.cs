@@ -53,11 +53,7 @@ public partial class StatusEffect : ScriptableObject
 
     public float GetRemaningTime() => m_ttl - m_time;
 
-    public float GetDuration() => m_time;
-
     public void ResetTime() => m_time = 0f;
-
-    public Character GetCharacter() => m_character;
 }
 
 public partial class SEMan

@@ -52,8 +52,6 @@ public partial class TombStone : MonoBehaviour, Hoverable, Interactable
 
     public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "") : "";
 
-    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
-
     private void UpdateDespawn()
     {
         if (m_nview == null || !m_nview.IsValid()) return;

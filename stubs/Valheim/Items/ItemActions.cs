@@ -16,7 +16,7 @@ public static partial class HostActions
 
     static partial void RegisterItemActions()
     {
-        Actions["/look"] = args => ItemLook();
+        Actions["/look"] = args => ItemLook(args.Length > 0 && float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float r) ? r : c_itemReach);
         Actions["/interact"] = args => ItemInteract(args.Length > 0 ? args[0] : null);
         Actions["/inventory"] = args => ItemShowInventory();
         Actions["/inspect"] = args => ItemInspect(args.Length > 0 ? args[0] : null);
@@ -46,7 +46,7 @@ public static partial class HostActions
         return null;
     }
 
-    static void ItemLook()
+    static void ItemLook(float reach)
     {
         Player player = Player.m_localPlayer;
         if (player == null) { Say("No local player."); return; }
@@ -57,13 +57,16 @@ public static partial class HostActions
             Hoverable hoverable = ItemFirst<Hoverable>(go);
             if (hoverable == null) continue;
             float d = Vector3.Distance(player.transform.position, go.transform.position);
-            if (d > c_itemReach) continue;
+            if (d > reach) continue;
             string text = hoverable.GetHoverText();
             if (string.IsNullOrEmpty(text)) continue;
+            // World texts floating over the object (a grave's name, a chest's label), when shown.
+            foreach (TMPro.TMP_Text label in go.GetComponentsInChildren<TMPro.TMP_Text>())
+                if (!string.IsNullOrEmpty(label.text)) text += "\n(floating text: " + label.text + ")";
             found.Add(new KeyValuePair<float, string>(d, ItemHelpers.PrefabName(go.name) + " at " + ItemDist(d) + " m: " + ItemOneLine(text)));
         }
         found.Sort((a, b) => a.Key.CompareTo(b.Key));
-        if (found.Count == 0) Say("Nothing to look at within 10 m.");
+        if (found.Count == 0) Say("Nothing to look at within " + reach.ToString("0.#", CultureInfo.InvariantCulture) + " m.");
         foreach (var line in found) Say(line.Value);
     }
 

@@ -52,8 +52,8 @@ public partial class ZNet : MonoBehaviour
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
 
-    double m_netTime;
-    bool m_netTimeReady;
+    // The game starts a new world's clock here: day 1, shortly before morning.
+    double m_netTime = 2040.0;
     int m_loadedVersion;
     byte[] m_loadedZDOs;
     byte[] m_zoneData;
@@ -113,7 +113,7 @@ public partial class ZNet : MonoBehaviour
         m_peers = new List<ZNetPeer>();
         m_peerRevisions = new Dictionary<ZNetPeer, Dictionary<ZDOID, ulong>>();
         m_characterID = ZDOID.None;
-        EnsureNetTime();
+        LoadWorldDB();
         m_zdoMan = new ZDOMan(32);
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_playerName = HostSettings.PlayerName ?? "";
@@ -205,17 +205,9 @@ public partial class ZNet : MonoBehaviour
 
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
 
-    public double GetTimeSeconds()
-    {
-        EnsureNetTime();
-        return m_netTime;
-    }
+    public double GetTimeSeconds() => m_netTime;
 
-    public void SetNetTime(double time)
-    {
-        EnsureNetTime();
-        m_netTime = time;
-    }
+    public void SetNetTime(double time) => m_netTime = time;
 
     public List<ZNetPeer> GetPeers() => m_peers;
 
@@ -329,12 +321,9 @@ public partial class ZNet : MonoBehaviour
         }
     }
 
-    // Reads the world's .db once (the net time is needed before Awake's body runs: Muckheim rescales it in a prefix).
-    void EnsureNetTime()
+    // Reads the world's .db once, in Awake's body as the game does; a new world keeps its starting time.
+    void LoadWorldDB()
     {
-        if (m_netTimeReady) return;
-        m_netTimeReady = true;
-        m_netTime = 0.0;
         m_loadedZDOs = null;
         m_zoneData = null;
         if (!m_isServer || m_world == null || m_world.m_menu) return;
