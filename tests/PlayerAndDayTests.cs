@@ -11,7 +11,9 @@ using Xunit;
 
 namespace Muckheim.Tests
 {
-    /// <summary>Day/night, forsaken powers, skill cap, player capacity, achievements and logos (J6-J8, J15, J16, J27, J28).</summary>
+    /// <summary>Day/night, forsaken powers, skill cap, player capacity, achievements and logos (J6-J8, J15, J16, J27, J28).
+    /// In the "BuffChestTable" collection: the skill cap tests parse the shipped table into its static state.</summary>
+    [Collection("BuffChestTable")]
     public class PlayerAndDayTests
     {
         private static string[] Screens(string output) => output.Split("Screen:").Skip(1).ToArray();
@@ -49,16 +51,29 @@ namespace Muckheim.Tests
             Assert.Contains("World: day 2, day", screens[3]);
         }
 
+        [Fact] // J6
+        public void AServerRescalesTheSavedNetTimeBy480Over1800()
+        {
+            string save = HostProcess.NewSaveRoot();
+            double saved = Number(HostProcess.Run("--save " + save, "/start", "/wait 200", "/quit"), @"World saved \(.*net time ([\d.]+) \)");
+            string output = HostProcess.Run("--save " + save, "/start", "/quit");
+            Assert.Contains($"(net time {saved.ToString("0.0", CultureInfo.InvariantCulture)})", output);
+            Assert.InRange(Number(output, @"World saved \(.*net time ([\d.]+) \)"), saved * 480 / 1800, saved * 480 / 1800 + 1);
+        }
+
         [Fact] // J7, J8
         public void AForsakenPowerLasts120SecondsAndItsCooldownIsCutTo420()
         {
             string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(),
-                "/start", "/power GP_Eikthyr", "/wait 1", "/inspect Player", "/quit");
+                "/start", "/power GP_Eikthyr", "/wait 1", "/inspect Player", "/wait 118", "/screen", "/wait 2", "/screen", "/quit");
 
             Assert.Contains("Forsaken power buffs last 120 seconds (7 powers)", output);
             Assert.Contains("Forsaken power GP_Eikthyr active for 120 s, cooldown 1200 s", output);
             float cooldown = Number(output, @"Player\.m_guardianPowerCooldown = ([\d.]+)");
             Assert.InRange(cooldown, 410f, 420f);
+            string[] screens = Screens(output);
+            Assert.Contains("Effect: Eikthyr", screens[0]);
+            Assert.DoesNotContain("Effect: Eikthyr", screens[1]);
         }
 
         [Fact] // J15

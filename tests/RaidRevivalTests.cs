@@ -88,6 +88,7 @@ namespace Muckheim.Tests
             Assert.Contains("Player_tombstone contains: (empty)", output);
             Assert.Matches(@"(?m)^Coins at [\d.]+ m: Coins x50", output);
             Assert.Contains("Status: Waiting for revival / 29 seconds remaining", output);
+            Assert.Contains("[Info   :Muckheim] Waiting for revival at the grave.", output);
             Assert.Contains("Viking was revived.", output);
             Assert.Contains("Viking respawned at their grave.", output);
             Match p = Regex.Match(output, @"Player position \(X,Y,Z\): \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
@@ -95,7 +96,11 @@ namespace Muckheim.Tests
             Assert.InRange(float.Parse(p.Groups[2].Value, CultureInfo.InvariantCulture), z - 2f, z);
             Assert.Contains("Viking died. Revival countdown: 60 seconds.", output);
             Assert.Contains("[Console] Respawn authorized. Loading your grave location.", output);
-            Assert.Contains("Viking died. Revival countdown: 80 seconds.", output);
+            // The third death adds 30 to the 60, less 10 for each sunrise since the second (skiptime makes one at least).
+            string between = output.Split("Revival countdown: 60 seconds.")[1];
+            int sunrises = Regex.Matches(between.Split("Viking died.")[0], @"Applied (\d+) sunrise").Sum(s => int.Parse(s.Groups[1].Value));
+            Assert.True(sunrises >= 1);
+            Assert.Contains($"Viking died. Revival countdown: {90 - 10 * sunrises} seconds.", between);
             Assert.Contains("Game over: no living participants remain online.", output);
         }
 

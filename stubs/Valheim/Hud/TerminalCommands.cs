@@ -59,6 +59,15 @@ public abstract partial class Terminal
             }
             args.Context.AddString("Spawning object " + prefab.name + (count > 1 ? " x" + count : "") + (level > 1 ? " level " + level : ""));
         }, isCheat: true);
+        new ConsoleCommand("tame", "Tames all nearby creatures.", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null) { args.Context.AddString("No local player."); return; }
+            int tamed = 0;
+            foreach (Character c in UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None))
+                if (!c.IsPlayer() && Vector3.Distance(c.transform.position, player.transform.position) < 20f) { c.SetTamed(true); tamed++; }
+            args.Context.AddString("Tamed " + tamed + " creatures");
+        }, isCheat: true);
         new ConsoleCommand("setkey", "[name] Sets a global key.", args =>
         {
             if (args.Length < 2) { args.Context.AddString("Usage: setkey KEY"); return; }
