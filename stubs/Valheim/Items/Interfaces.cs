@@ -43,6 +43,46 @@ internal static class ItemHelpers
         return (now - last) / 1000f;
     }
 
+    private static readonly int s_product = "product".GetStableHashCode();
+
+    // A beehive or sap collector: one unit each secPerUnit seconds of network time, up to max (owner only).
+    public static void Produce(ZNetView nview, float secPerUnit, int max)
+    {
+        if (nview == null || !nview.IsValid() || !nview.IsOwner()) return;
+        ZDO zdo = nview.GetZDO();
+        float dt = DeltaTime(zdo, ZDOVars.s_lastTime);
+        int level = zdo.GetInt(ZDOVars.s_level, 0);
+        float product = level >= max ? 0f : zdo.GetFloat(s_product, 0f) + dt;
+        while (product >= secPerUnit && level < max)
+        {
+            product -= secPerUnit;
+            level++;
+        }
+        zdo.Set(s_product, level >= max ? 0f : product);
+        zdo.Set(ZDOVars.s_level, level);
+    }
+
+    public static int ProducedLevel(ZNetView nview) => nview != null && nview.IsValid() ? nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;
+
+    public static string ProducerHoverText(ZNetView nview, string name, string item, float secPerUnit, int max)
+    {
+        if (nview == null || !nview.IsValid()) return "";
+        int level = ProducedLevel(nview);
+        string next = level < max ? ", next in " + UnityEngine.Mathf.CeilToInt(secPerUnit - nview.GetZDO().GetFloat(s_product, 0f)) + "s" : "";
+        return Localize(name + " ( " + item + " " + level + "/" + max + next + " )\n[<color=yellow><b>$KEY_Use</b></color>] Extract");
+    }
+
+    // Empties the producer into the user's hands.
+    public static bool Extract(ZNetView nview, Humanoid user, ItemDrop product, UnityEngine.Vector3 position)
+    {
+        int level = ProducedLevel(nview);
+        if (level <= 0 || product == null) return false;
+        if (!nview.IsOwner()) nview.ClaimOwnership();
+        nview.GetZDO().Set(ZDOVars.s_level, 0);
+        Give(user, product.gameObject, level, position + UnityEngine.Vector3.up);
+        return true;
+    }
+
     public static string Localize(string text)
     {
         return Localization.instance != null ? Localization.instance.Localize(text) : text;

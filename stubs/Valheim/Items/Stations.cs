@@ -378,8 +378,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
 
 public partial class Beehive : MonoBehaviour, Hoverable, Interactable
 {
-    private static readonly int s_product = "product".GetStableHashCode();
-
     public string m_name = "$piece_beehive";
     public float m_secPerUnit = 1200f;
     public int m_maxHoney = 4;
@@ -391,53 +389,21 @@ public partial class Beehive : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
     }
 
-    private void Update()
-    {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        ZDO zdo = m_nview.GetZDO();
-        float dt = ItemHelpers.DeltaTime(zdo, ZDOVars.s_lastTime);
-        int level = zdo.GetInt(ZDOVars.s_level, 0);
-        if (level >= m_maxHoney) { zdo.Set(s_product, 0f); return; }
-        float product = zdo.GetFloat(s_product, 0f) + dt;
-        while (product >= m_secPerUnit && level < m_maxHoney)
-        {
-            product -= m_secPerUnit;
-            level++;
-        }
-        zdo.Set(s_product, level >= m_maxHoney ? 0f : product);
-        zdo.Set(ZDOVars.s_level, level);
-    }
+    private void Update() => ItemHelpers.Produce(m_nview, m_secPerUnit, m_maxHoney);
 
-    public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;
+    public int GetHoneyLevel() => ItemHelpers.ProducedLevel(m_nview);
 
-    public string GetHoverText()
-    {
-        if (m_nview == null || !m_nview.IsValid()) return "";
-        int level = GetHoneyLevel();
-        string next = level < m_maxHoney ? ", next in " + Mathf.CeilToInt(m_secPerUnit - m_nview.GetZDO().GetFloat(s_product, 0f)) + "s" : "";
-        return ItemHelpers.Localize(m_name + " ( $item_honey " + level + "/" + m_maxHoney + next + " )\n[<color=yellow><b>$KEY_Use</b></color>] Extract");
-    }
+    public string GetHoverText() => ItemHelpers.ProducerHoverText(m_nview, m_name, "$item_honey", m_secPerUnit, m_maxHoney);
 
     public string GetHoverName() => ItemHelpers.Localize(m_name);
 
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || m_nview == null || !m_nview.IsValid()) return false;
-        int level = GetHoneyLevel();
-        if (level <= 0 || m_honeyItem == null) return false;
-        if (!m_nview.IsOwner()) m_nview.ClaimOwnership();
-        m_nview.GetZDO().Set(ZDOVars.s_level, 0);
-        ItemHelpers.Give(user, m_honeyItem.gameObject, level, transform.position + Vector3.up);
-        return true;
-    }
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && ItemHelpers.Extract(m_nview, user, m_honeyItem, transform.position);
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public partial class SapCollector : MonoBehaviour, Hoverable, Interactable
 {
-    private static readonly int s_product = "product".GetStableHashCode();
-
     public string m_name = "$piece_sapcollector";
     public float m_secPerUnit = 60f;
     public int m_maxLevel = 10;
@@ -449,45 +415,15 @@ public partial class SapCollector : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
     }
 
-    private void Update()
-    {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        ZDO zdo = m_nview.GetZDO();
-        float dt = ItemHelpers.DeltaTime(zdo, ZDOVars.s_lastTime);
-        int level = zdo.GetInt(ZDOVars.s_level, 0);
-        if (level >= m_maxLevel) { zdo.Set(s_product, 0f); return; }
-        float product = zdo.GetFloat(s_product, 0f) + dt;
-        while (product >= m_secPerUnit && level < m_maxLevel)
-        {
-            product -= m_secPerUnit;
-            level++;
-        }
-        zdo.Set(s_product, level >= m_maxLevel ? 0f : product);
-        zdo.Set(ZDOVars.s_level, level);
-    }
+    private void Update() => ItemHelpers.Produce(m_nview, m_secPerUnit, m_maxLevel);
 
-    public int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;
+    public int GetLevel() => ItemHelpers.ProducedLevel(m_nview);
 
-    public string GetHoverText()
-    {
-        if (m_nview == null || !m_nview.IsValid()) return "";
-        int level = GetLevel();
-        string next = level < m_maxLevel ? ", next in " + Mathf.CeilToInt(m_secPerUnit - m_nview.GetZDO().GetFloat(s_product, 0f)) + "s" : "";
-        return ItemHelpers.Localize(m_name + " ( $item_sap " + level + "/" + m_maxLevel + next + " )\n[<color=yellow><b>$KEY_Use</b></color>] Extract");
-    }
+    public string GetHoverText() => ItemHelpers.ProducerHoverText(m_nview, m_name, "$item_sap", m_secPerUnit, m_maxLevel);
 
     public string GetHoverName() => ItemHelpers.Localize(m_name);
 
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || m_nview == null || !m_nview.IsValid()) return false;
-        int level = GetLevel();
-        if (level <= 0 || m_spawnItem == null) return false;
-        if (!m_nview.IsOwner()) m_nview.ClaimOwnership();
-        m_nview.GetZDO().Set(ZDOVars.s_level, 0);
-        ItemHelpers.Give(user, m_spawnItem.gameObject, level, transform.position + Vector3.up);
-        return true;
-    }
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && ItemHelpers.Extract(m_nview, user, m_spawnItem, transform.position);
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
