@@ -28,6 +28,7 @@ internal static class Program
                 case "--connect": HostSettings.Connect = value; break;
                 case "--password": HostSettings.Password = value; break;
                 case "--plugins": HostSettings.PluginsDir = Path.GetFullPath(value); break;
+                case "--savedir": Utils.SetSaveDataPath(value); break; // the game's -savedir option
                 default:
                     System.Console.Error.WriteLine("Unknown argument " + args[i]);
                     return 2;
@@ -40,7 +41,8 @@ internal static class Program
         Directory.CreateDirectory(HostSettings.PluginsDir);
         Chainloader.Initialize(HostSettings.PluginsDir);
         SceneManager.LoadScene("start");
-        EngineLoop.Frame();
+        // A plug-in that quit the game while the menu woke (a failed check) gets no frame.
+        if (!EngineLoop.QuitRequested) EngineLoop.Frame();
 
         // Standard input is read on its own thread, so that a networked session keeps running its
         // frames in real time while nobody types (peers talk over TCP in real time).

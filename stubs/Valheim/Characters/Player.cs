@@ -55,6 +55,17 @@ public partial class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateFood(dt);
         UpdateGuardianPower(dt);
+        UpdateGround();
+    }
+
+    // No physics here: outside, a player stands on the ground, or swims at the water's surface.
+    private void UpdateGround()
+    {
+        if (IsTeleporting() || InInterior() || ZoneSystem.instance == null
+            || !ZoneSystem.instance.GetGroundHeight(transform.position, out float ground)) return;
+        Vector3 position = transform.position;
+        position.y = Mathf.Max(ground, ZoneSystem.instance.m_waterLevel);
+        if (Mathf.Abs(position.y - transform.position.y) > 0.01f) transform.position = position;
     }
 
     public override bool IsPlayer() => true;

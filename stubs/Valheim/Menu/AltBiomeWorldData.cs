@@ -5,13 +5,6 @@ public static partial class AltBiomeWorldData
 {
     static readonly Dictionary<string, object> s_cache = new Dictionary<string, object>();
 
-    public static void SetCache(string worldName, object data)
-    {
-        s_cache[worldName] = data;
-    }
-
-    public static bool TryGetCache(string worldName, out object data) => s_cache.TryGetValue(worldName, out data);
-
     public static void RemoveCache(string worldName)
     {
         s_cache.Remove(worldName);

@@ -57,7 +57,6 @@ public partial class FejdStartup : MonoBehaviour
         }
         WorldGenerator.Initialize(World.GetMenuWorld());
         UpdateCharacterList();
-        if (m_profileIndex < 0) OnNewCharacterDone(false);
         ShowCharacterSelection();
         ShowConnectError();
     }
@@ -70,6 +69,8 @@ public partial class FejdStartup : MonoBehaviour
             OnWorldStart();
             return;
         }
+        // The player makes a character on the menu's first frame when there is none yet.
+        if (!HostSettings.Server && m_profileIndex < 0) OnNewCharacterDone(false);
         if (!HostSettings.Server && m_selectCharacterPanel != null && m_selectCharacterPanel.activeSelf
             && (m_connectionFailedPanel == null || !m_connectionFailedPanel.activeSelf))
             OnCharacterStart();
