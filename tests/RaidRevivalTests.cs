@@ -45,6 +45,14 @@ namespace Muckheim.Tests
             Assert.Matches(@"(?m)^Serpent at [\d.]+ m:", parts[3]);
         }
 
+        [Fact] // J9: startraid's refusal while a time skip runs
+        public void StartRaidIsRefusedWhileTheNightIsSkipped()
+        {
+            string output = HostProcess.Run(Args + HostProcess.NewSaveRoot(), "/start", "/wait 1", "/sleep", "startraid", "/wait 13", "startraid", "/quit");
+            Assert.Contains("Cannot start a raid while another time skip is in progress.", output);
+            Assert.Contains("Advanced time to day", output);
+        }
+
         [Fact] // J10
         public void DungeonIsSealedAtNightAndCastsThePlayerOut()
         {

@@ -4,16 +4,9 @@ using UnityEngine;
 
 public partial class Character : MonoBehaviour, Hoverable, IDestructible
 {
-    public enum Faction
-    {
-        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss,
-        MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy
-    }
-
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
-    public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
     public string m_defeatSetGlobalKey = "";
     public float m_health = 10f;
@@ -24,7 +17,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     protected ZNetView m_nview;
     protected SEMan m_seman;
     protected int m_level = 1;
-    protected HitData m_lastHit;
 
     // Teleport state: the game moves the character after a short delay (and, far away, once the area is loaded).
     protected bool m_teleporting;
@@ -61,8 +53,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
         UpdateTeleport(dt);
         if (m_nview != null && m_nview.IsOwner()) m_seman.Update(dt);
     }
-
-    public static List<Character> GetAllCharacters() => s_characters;
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
@@ -154,7 +144,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     protected void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner() || GetHealth() <= 0f || IsDead() || IsTeleporting()) return;
-        m_lastHit = hit;
         ApplyDamage(hit, hit.GetTotalDamage());
     }
 
@@ -217,8 +206,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
         if (this == Player.m_localPlayer && MessageHud.instance != null)
             MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
-
-    public virtual string GetHoverName() => m_name;
 
     public virtual string GetHoverText()
     {

@@ -10,23 +10,23 @@ public static partial class GamePrefabs
 
     static partial void BuildCharacters()
     {
-        // name, display name, health, faction, humanoid, water creature
-        Creature("Greyling", "$enemy_greyling", 40f, Character.Faction.ForestMonsters, false, false);
-        Creature("Greydwarf", "$enemy_greydwarf", 40f, Character.Faction.ForestMonsters, true, false);
-        Creature("Greydwarf_Elite", "$enemy_greydwarfbrute", 150f, Character.Faction.ForestMonsters, true, false);
-        Creature("Troll", "$enemy_troll", 600f, Character.Faction.ForestMonsters, true, false);
-        Creature("Skeleton", "$enemy_skeleton", 40f, Character.Faction.Undead, true, false);
-        Creature("Draugr", "$enemy_draugr", 100f, Character.Faction.Undead, true, false);
-        Creature("Draugr_Elite", "$enemy_draugrelite", 200f, Character.Faction.Undead, true, false);
-        Creature("Wolf", "$enemy_wolf", 80f, Character.Faction.MountainMonsters, false, false);
-        Creature("Goblin", "$enemy_goblin", 175f, Character.Faction.PlainsMonsters, true, false);
-        Creature("Deathsquito", "$enemy_deathsquito", 10f, Character.Faction.PlainsMonsters, false, false);
-        Creature("Seeker", "$enemy_seeker", 180f, Character.Faction.MistlandsMonsters, false, false);
-        Creature("Charred_Melee", "$enemy_charred_melee", 900f, Character.Faction.Undead, true, false);
-        Creature("Neck", "$enemy_neck", 5f, Character.Faction.ForestMonsters, false, true);
-        Creature("Serpent", "$enemy_serpent", 1200f, Character.Faction.SeaMonsters, false, true).GetComponent<BaseAI>().m_avoidLand = true;
-        Creature("Boar", "$enemy_boar", 10f, Character.Faction.AnimalsVeg, false, false);
-        Creature("Deer", "$enemy_deer", 10f, Character.Faction.AnimalsVeg, false, false, monster: false);
+        // name, display name, health, humanoid, water creature
+        Creature("Greyling", "$enemy_greyling", 40f, false, false);
+        Creature("Greydwarf", "$enemy_greydwarf", 40f, true, false);
+        Creature("Greydwarf_Elite", "$enemy_greydwarfbrute", 150f, true, false);
+        Creature("Troll", "$enemy_troll", 600f, true, false);
+        Creature("Skeleton", "$enemy_skeleton", 40f, true, false);
+        Creature("Draugr", "$enemy_draugr", 100f, true, false);
+        Creature("Draugr_Elite", "$enemy_draugrelite", 200f, true, false);
+        Creature("Wolf", "$enemy_wolf", 80f, false, false);
+        Creature("Goblin", "$enemy_goblin", 175f, true, false);
+        Creature("Deathsquito", "$enemy_deathsquito", 10f, false, false);
+        Creature("Seeker", "$enemy_seeker", 180f, false, false);
+        Creature("Charred_Melee", "$enemy_charred_melee", 900f, true, false);
+        Creature("Neck", "$enemy_neck", 5f, false, true);
+        Creature("Serpent", "$enemy_serpent", 1200f, false, true).GetComponent<BaseAI>().m_avoidLand = true;
+        Creature("Boar", "$enemy_boar", 10f, false, false);
+        Creature("Deer", "$enemy_deer", 10f, false, false, monster: false);
 
         Boss("Eikthyr", "$enemy_eikthyr", 500f, "defeated_eikthyr", false);
         Boss("gd_king", "$enemy_gdking", 2500f, "defeated_gdking", false);
@@ -72,16 +72,15 @@ public static partial class GamePrefabs
         playerObject.AddComponent<ZNetView>();
         Player player = playerObject.AddComponent<Player>();
         player.m_name = "Human";
-        player.m_faction = Character.Faction.Players;
         player.m_health = 25f;
         player.m_tombstone = tombstone;
         Skills skills = playerObject.AddComponent<Skills>();
         foreach (Skills.SkillType type in System.Enum.GetValues(typeof(Skills.SkillType)))
             if (type != Skills.SkillType.None && type != Skills.SkillType.All)
-                skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_description = "$skill_" + type.ToString().ToLowerInvariant() });
+                skills.m_skills.Add(new Skills.SkillDef { m_skill = type });
     }
 
-    static GameObject Creature(string prefabName, string displayName, float health, Character.Faction faction, bool humanoid, bool water, bool monster = true)
+    static GameObject Creature(string prefabName, string displayName, float health, bool humanoid, bool water, bool monster = true)
     {
         GameObject go = Create(prefabName);
         ZNetView view = go.AddComponent<ZNetView>();
@@ -89,7 +88,6 @@ public static partial class GamePrefabs
         Character character = humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         character.m_name = displayName;
         character.m_health = health;
-        character.m_faction = faction;
         character.m_canSwim = water || humanoid;
         // A deer only flees in the game; here it stands still.
         if (monster) go.AddComponent<MonsterAI>();
@@ -99,7 +97,7 @@ public static partial class GamePrefabs
 
     static void Boss(string prefabName, string displayName, float health, string defeatKey, bool humanoid)
     {
-        GameObject go = Creature(prefabName, displayName, health, Character.Faction.Boss, humanoid, false);
+        GameObject go = Creature(prefabName, displayName, health, humanoid, false);
         Character character = go.GetComponent<Character>();
         character.m_boss = true;
         character.m_defeatSetGlobalKey = defeatKey;

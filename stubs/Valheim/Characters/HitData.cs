@@ -3,7 +3,7 @@ using UnityEngine;
 
 public partial class HitData
 {
-    public enum HitType { Undefined, PlayerHit, EnemyHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+    public enum HitType { Undefined, PlayerHit, Self }
 
     public partial struct DamageTypes
     {
@@ -55,13 +55,6 @@ public partial class HitData
     public void SetAttacker(Character attacker)
     {
         m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
-    }
-
-    public Character GetAttacker()
-    {
-        if (m_attacker.IsNone() || ZNetScene.instance == null) return null;
-        GameObject go = ZNetScene.instance.FindInstance(m_attacker);
-        return go != null ? go.GetComponent<Character>() : null;
     }
 
     public void Serialize(ZPackage pkg)

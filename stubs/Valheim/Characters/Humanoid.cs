@@ -32,40 +32,6 @@ public partial class Humanoid : Character
         }
     }
 
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null || !m_inventory.ContainsItem(item)) return false;
-        switch (item.m_shared.m_itemType)
-        {
-            case ItemDrop.ItemData.ItemType.OneHandedWeapon:
-            case ItemDrop.ItemData.ItemType.Torch:
-            case ItemDrop.ItemData.ItemType.Tool:
-                UnequipItem(m_rightItem, false);
-                m_rightItem = item;
-                break;
-            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-            case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
-            case ItemDrop.ItemData.ItemType.Bow:
-                UnequipItem(m_rightItem, false);
-                UnequipItem(m_leftItem, false);
-                if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) m_leftItem = item;
-                else m_rightItem = item;
-                break;
-            case ItemDrop.ItemData.ItemType.Shield:
-                UnequipItem(m_leftItem, false);
-                m_leftItem = item;
-                break;
-            case ItemDrop.ItemData.ItemType.Chest: UnequipItem(m_chestItem, false); m_chestItem = item; break;
-            case ItemDrop.ItemData.ItemType.Legs: UnequipItem(m_legItem, false); m_legItem = item; break;
-            case ItemDrop.ItemData.ItemType.Helmet: UnequipItem(m_helmetItem, false); m_helmetItem = item; break;
-            case ItemDrop.ItemData.ItemType.Shoulder: UnequipItem(m_shoulderItem, false); m_shoulderItem = item; break;
-            case ItemDrop.ItemData.ItemType.Utility: UnequipItem(m_utilityItem, false); m_utilityItem = item; break;
-            default: return false;
-        }
-        item.m_equipped = true;
-        return true;
-    }
-
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;

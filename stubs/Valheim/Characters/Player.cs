@@ -56,6 +56,7 @@ public partial class Player : Humanoid
         UpdateFood(dt);
         UpdateGuardianPower(dt);
         UpdateGround();
+        if (m_sleeping && (EnvMan.instance == null || !EnvMan.instance.IsTimeSkipping())) m_sleeping = false;
     }
 
     // No physics here: outside, a player stands on the ground, or swims at the water's surface.
@@ -96,11 +97,11 @@ public partial class Player : Humanoid
 
     public string GetPlayerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_playerName, "...") : "...";
 
-    public override string GetHoverName() => GetPlayerName();
-
     public override string GetHoverText() => GetPlayerName();
 
     public bool IsSleeping() => m_sleeping;
+
+    public void SetSleeping(bool sleep) => m_sleeping = sleep;
 
     public override Skills GetSkills() => m_skills;
 

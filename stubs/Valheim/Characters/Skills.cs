@@ -18,7 +18,6 @@ public partial class Skills : MonoBehaviour
     {
         public SkillType m_skill = SkillType.Swords;
         public Sprite m_icon;
-        public string m_description = "";
         public float m_increseStep = 1f;
     }
 

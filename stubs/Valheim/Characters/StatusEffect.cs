@@ -7,7 +7,6 @@ public partial class StatusEffect : ScriptableObject
     public string m_name = "";
     public string m_category = "";
     public Sprite m_icon;
-    public string m_tooltip = "";
     public string m_startMessage = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public string m_stopMessage = "";
@@ -103,8 +102,6 @@ public partial class SEMan
         }
     }
 
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect effect in m_statusEffects)
@@ -113,15 +110,6 @@ public partial class SEMan
     }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
-    {
-        StatusEffect effect = GetStatusEffect(nameHash);
-        if (effect == null) return false;
-        if (!quiet) effect.Stop();
-        m_statusEffects.Remove(effect);
-        return true;
-    }
 
     public void RemoveAllStatusEffects(bool quiet = false)
     {

@@ -18,11 +18,7 @@ public partial class Teleport : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     public string GetHoverText() => Localize("[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText);
-
-    public string GetHoverName() => Localize(m_hoverText);
 
     static string Localize(string text) => Localization.instance != null ? Localization.instance.Localize(text) : text;
 }

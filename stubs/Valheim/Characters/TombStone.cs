@@ -107,8 +107,6 @@ public partial class TombStone : MonoBehaviour, Hoverable, Interactable
         return Localization.instance != null ? Localization.instance.Localize(name) : name;
     }
 
-    public string GetHoverName() => m_text;
-
     // Taking the grave: everything moves to the character's inventory.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -117,6 +115,4 @@ public partial class TombStone : MonoBehaviour, Hoverable, Interactable
         character.GetInventory().MoveAll(m_container.GetInventory());
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

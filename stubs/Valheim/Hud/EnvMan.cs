@@ -34,7 +34,7 @@ public partial class EnvMan : MonoBehaviour
         m_totalSeconds = ZNet.instance.GetTimeSeconds();
     }
 
-    /// <summary>A morning skip runs the clock forward over about twelve seconds, on the server.</summary>
+    // A morning skip runs the clock forward over about twelve seconds, on the server.
     private void UpdateTimeSkip(float dt)
     {
         if (!m_skipTime || !ZNet.instance.IsServer()) return;
@@ -57,11 +57,6 @@ public partial class EnvMan : MonoBehaviour
         if (s_instance == null) return false;
         float fraction = s_instance.GetDayFraction();
         return fraction < 0.25f || fraction > 0.75f;
-    }
-
-    public static bool IsDay()
-    {
-        return s_instance != null && !IsNight();
     }
 
     public int GetDay()
@@ -98,19 +93,15 @@ public partial class EnvMan : MonoBehaviour
         return m_skipTime;
     }
 
-    public double GetMorningStartSec(int day)
-    {
-        return day * (double)m_dayLengthSec + m_dayLengthSec * 0.15;
-    }
-
+    // When everyone sleeps, the night is skipped to the next morning.
     public void SkipToMorning()
     {
         double now = ZNet.instance.GetTimeSeconds();
         int day = GetDay(now - m_dayLengthSec * 0.15);
-        double morning = GetMorningStartSec(day + 1);
+        double morning = (day + 1) * (double)m_dayLengthSec + m_dayLengthSec * 0.15;
         m_skipTime = true;
         m_skipToTime = morning;
         m_timeSkipSpeed = (morning - now) / 12.0;
-        ZLog.Log("Time " + now + ", day:" + day + "    nextm:" + morning + "  skipspeed:" + m_timeSkipSpeed);
+        ZLog.Log("Skipping time to morning of day " + (day + 1));
     }
 }

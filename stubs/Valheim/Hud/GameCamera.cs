@@ -40,9 +40,4 @@ public partial class GameCamera : MonoBehaviour
         m_camera.transform.position = head - target.forward * m_distance + Vector3.up * 0.5f;
         m_camera.transform.LookAt(head);
     }
-
-    public Camera GetCamera()
-    {
-        return m_camera;
-    }
 }

@@ -7,7 +7,6 @@ public partial class Hud : MonoBehaviour
 
     public static Hud instance => m_instance;
 
-    public GameObject m_rootObject;
     public CanvasGroup m_loadingScreen;
     public float m_fadeDuration = 1f;
 

@@ -20,7 +20,6 @@ public static partial class GamePrefabs
         hud.m_loadingScreen = loading.AddComponent<CanvasGroup>();
         GameObject canvas = new GameObject("HudCanvas", typeof(RectTransform));
         canvas.transform.SetParent(hudRoot.transform);
-        hud.m_rootObject = canvas;
         messages.m_messageCenterText = AddText(canvas, "MessageCenter", 32f);
         messages.m_messageText = AddText(canvas, "MessageTopLeft", 20f);
 
@@ -47,6 +46,19 @@ public static partial class HostActions
     static partial void RegisterHudActions()
     {
         Actions["/screen"] = args => ShowScreen(args.Length > 0 && int.TryParse(args[0], out int n) ? n : 5);
+        // The player lies down in a bed: with everyone asleep, the night is skipped to the morning.
+        Actions["/sleep"] = args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null || EnvMan.instance == null || !ZNet.instance.IsServer()) Say("Nobody here can sleep the night away.");
+            else if (!EnvMan.IsNight()) Say("You can only sleep at night.");
+            else
+            {
+                player.SetSleeping(true);
+                EnvMan.instance.SkipToMorning();
+                Say("Sleeping until morning.");
+            }
+        };
     }
 
     /// <summary>What a person sees now: GUI labels, HUD messages and status texts, the black screen, open panels, the console's last lines.</summary>

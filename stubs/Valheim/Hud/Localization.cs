@@ -42,11 +42,6 @@ public partial class Localization
         return "[" + word + "]";
     }
 
-    public void AddWord(string key, string text)
-    {
-        m_translations[key] = text;
-    }
-
     // The English table: key=text, one a line.
     private const string English = @"
 KEY_Use=E

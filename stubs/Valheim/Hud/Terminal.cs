@@ -14,12 +14,10 @@ public abstract partial class Terminal : MonoBehaviour
     public partial class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
@@ -39,33 +37,15 @@ public abstract partial class Terminal : MonoBehaviour
             return parameterIndex < Args.Length && float.TryParse(Args[parameterIndex], NumberStyles.Float,
                 CultureInfo.InvariantCulture, out float value) ? value : defaultValue;
         }
-
-        public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true)
-        {
-            for (int i = firstIndexToCheck; i < Args.Length; i++)
-            {
-                string arg = toLower ? Args[i].ToLowerInvariant() : Args[i];
-                if (arg == value) return true;
-            }
-            return false;
-        }
     }
 
     public partial class ConsoleCommand
     {
         public string Command;
         public string Description;
-        public bool IsCheat;
-        public bool IsNetwork;
         public bool OnlyServer;
         public bool IsSecret;
-        public bool AllowInMainMenu;
-        public bool AllowInDevBuild;
-        public bool RemoteCommand;
-        public bool OnlyAdmin;
         private ConsoleEvent action;
-        private ConsoleOptionsFetcher m_tabOptionsFetcher;
-        private bool m_alwaysRefreshTabOptions;
 
         /// <summary>As in the game, a new command registers itself under its lower-case name.</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
@@ -76,16 +56,8 @@ public abstract partial class Terminal : MonoBehaviour
             Command = command.ToLowerInvariant();
             Description = description;
             this.action = action;
-            IsCheat = isCheat;
-            IsNetwork = isNetwork;
             OnlyServer = onlyServer;
             IsSecret = isSecret;
-            AllowInMainMenu = allowInMainMenu;
-            AllowInDevBuild = allowInDevBuild;
-            m_tabOptionsFetcher = optionsFetcher;
-            m_alwaysRefreshTabOptions = alwaysRefreshTabOptions;
-            RemoteCommand = remoteCommand;
-            OnlyAdmin = onlyAdmin;
             commands[Command] = this;
         }
 

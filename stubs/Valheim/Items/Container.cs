@@ -77,8 +77,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         return ItemHelpers.Localize(m_name + empty + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
     }
 
-    public string GetHoverName() => ItemHelpers.Localize(m_name);
-
     // Opens the chest (shown by InventoryGui when there is one); alt takes everything into the user's inventory.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -90,8 +88,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     // Drops the contents on the ground (the chest was destroyed).
     public void DropAllItems()

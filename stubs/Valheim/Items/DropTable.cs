@@ -19,7 +19,6 @@ public partial class DropTable
         public int m_stackMin;
         public int m_stackMax;
         public float m_weight;
-        public bool m_dontScale;
 
         public override string ToString() => (m_item != null ? m_item.name : "null") + " " + m_stackMin + "-" + m_stackMax + " (weight " + m_weight + ")";
     }

@@ -8,7 +8,6 @@ public partial class Inventory
     private const int c_version = 106;
 
     public string m_name;
-    public Sprite m_bkg;
     private int m_width;
     private int m_height;
     private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -18,7 +17,6 @@ public partial class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -134,8 +132,6 @@ public partial class Inventory
         item.m_stack = amount;
         return AddItem(item);
     }
-
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {

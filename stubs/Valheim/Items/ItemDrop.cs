@@ -65,8 +65,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return ItemHelpers.Localize(text + "\n[<color=yellow><b>$KEY_Use</b></color>] Pick up");
     }
 
-    public string GetHoverName() => ItemHelpers.Localize(m_itemData.m_shared.m_name);
-
     // Picks the item up into the user's inventory.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -79,8 +77,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         ItemHelpers.DestroyNetworked(this, m_nview);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemData item) => false;
 
     [Serializable]
     public partial class ItemData
@@ -110,22 +106,10 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public partial class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
-            public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public bool m_teleportable = true;
-            public Skills.SkillType m_skillType = Skills.SkillType.None;
             public PieceTable m_buildPieces;
-        }
-
-        public enum ItemType
-        {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
-            Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22,
-            AmmoNonEquipable = 23, Trinket = 24
         }
     }
 }

@@ -2,7 +2,6 @@
 // some recipes and the "_ObjectDB" prefab, built in code (the game ships them in its asset bundles).
 using System.Collections.Generic;
 using UnityEngine;
-using ItemType = ItemDrop.ItemData.ItemType;
 
 public static partial class GamePrefabs
 {
@@ -15,51 +14,51 @@ public static partial class GamePrefabs
         s_recipes.Clear();
 
         // Materials
-        Item("Coins", "$item_coins", ItemType.Material, 999, 0.1f);
-        Item("Wood", "$item_wood", ItemType.Material, 50, 2f);
-        Item("Stone", "$item_stone", ItemType.Material, 50, 2f);
-        Item("Resin", "$item_resin", ItemType.Material, 50, 0.3f);
-        Item("Flint", "$item_flint", ItemType.Material, 50, 1f);
-        Item("CopperOre", "$item_copperore", ItemType.Material, 30, 10f);
-        Item("Copper", "$item_copper", ItemType.Material, 30, 8f);
-        Item("TinOre", "$item_tinore", ItemType.Material, 30, 10f);
-        Item("Tin", "$item_tin", ItemType.Material, 30, 8f);
-        Item("Bronze", "$item_bronze", ItemType.Material, 30, 8f);
-        Item("IronScrap", "$item_ironscrap", ItemType.Material, 30, 10f);
-        Item("Iron", "$item_iron", ItemType.Material, 30, 8f);
-        Item("SilverOre", "$item_silverore", ItemType.Material, 30, 10f);
-        Item("Silver", "$item_silver", ItemType.Material, 30, 8f);
-        Item("Coal", "$item_coal", ItemType.Material, 50, 2f);
-        Item("Amber", "$item_amber", ItemType.Material, 20, 0.1f);
-        Item("Ruby", "$item_ruby", ItemType.Material, 20, 0.1f);
-        Item("Honey", "$item_honey", ItemType.Consumable, 50, 0.2f);
-        Item("Sap", "$item_sap", ItemType.Material, 50, 0.5f);
-        Item("RawMeat", "$item_meat_raw", ItemType.Material, 20, 1f);
-        Item("CookedMeat", "$item_meat_cooked", ItemType.Consumable, 20, 1f);
-        Item("Raspberry", "$item_raspberries", ItemType.Consumable, 50, 0.1f);
-        Item("Blueberries", "$item_blueberries", ItemType.Consumable, 50, 0.1f);
-        Item("Carrot", "$item_carrot", ItemType.Consumable, 50, 0.3f);
-        Item("CarrotSeeds", "$item_carrotseeds", ItemType.Material, 100, 0.1f);
-        Item("LeatherScraps", "$item_leatherscraps", ItemType.Material, 50, 0.5f);
-        Item("DeerHide", "$item_deerhide", ItemType.Material, 50, 1f);
-        Item("TrophyDeer", "$item_trophy_deer", ItemType.Trophy, 20, 2f);
-        Item("MeadBaseTasty", "$item_meadbasetasty", ItemType.Material, 50, 1f);
-        Item("MeadTasty", "$item_mead_tasty", ItemType.Consumable, 10, 1f);
+        Item("Coins", "$item_coins", 999, 0.1f);
+        Item("Wood", "$item_wood", 50, 2f);
+        Item("Stone", "$item_stone", 50, 2f);
+        Item("Resin", "$item_resin", 50, 0.3f);
+        Item("Flint", "$item_flint", 50, 1f);
+        Item("CopperOre", "$item_copperore", 30, 10f);
+        Item("Copper", "$item_copper", 30, 8f);
+        Item("TinOre", "$item_tinore", 30, 10f);
+        Item("Tin", "$item_tin", 30, 8f);
+        Item("Bronze", "$item_bronze", 30, 8f);
+        Item("IronScrap", "$item_ironscrap", 30, 10f);
+        Item("Iron", "$item_iron", 30, 8f);
+        Item("SilverOre", "$item_silverore", 30, 10f);
+        Item("Silver", "$item_silver", 30, 8f);
+        Item("Coal", "$item_coal", 50, 2f);
+        Item("Amber", "$item_amber", 20, 0.1f);
+        Item("Ruby", "$item_ruby", 20, 0.1f);
+        Item("Honey", "$item_honey", 50, 0.2f);
+        Item("Sap", "$item_sap", 50, 0.5f);
+        Item("RawMeat", "$item_meat_raw", 20, 1f);
+        Item("CookedMeat", "$item_meat_cooked", 20, 1f);
+        Item("Raspberry", "$item_raspberries", 50, 0.1f);
+        Item("Blueberries", "$item_blueberries", 50, 0.1f);
+        Item("Carrot", "$item_carrot", 50, 0.3f);
+        Item("CarrotSeeds", "$item_carrotseeds", 100, 0.1f);
+        Item("LeatherScraps", "$item_leatherscraps", 50, 0.5f);
+        Item("DeerHide", "$item_deerhide", 50, 1f);
+        Item("TrophyDeer", "$item_trophy_deer", 20, 2f);
+        Item("MeadBaseTasty", "$item_meadbasetasty", 50, 1f);
+        Item("MeadTasty", "$item_mead_tasty", 10, 1f);
         // Weapons, armour and tools
-        Item("Club", "$item_club", ItemType.OneHandedWeapon, 1, 2f, 4, skill: Skills.SkillType.Clubs);
-        Item("AxeStone", "$item_axe_stone", ItemType.OneHandedWeapon, 1, 2f, 4, skill: Skills.SkillType.Axes);
-        Item("SwordBronze", "$item_sword_bronze", ItemType.OneHandedWeapon, 1, 0.8f, 4, skill: Skills.SkillType.Swords);
-        Item("KnifeFlint", "$item_knife_flint", ItemType.OneHandedWeapon, 1, 0.3f, 4, skill: Skills.SkillType.Knives);
-        Item("SpearFlint", "$item_spear_flint", ItemType.OneHandedWeapon, 1, 1.5f, 4, skill: Skills.SkillType.Spears);
-        Item("Bow", "$item_bow", ItemType.Bow, 1, 1f, 4, skill: Skills.SkillType.Bows);
-        Item("ArrowWood", "$item_arrow_wood", ItemType.Ammo, 100, 0.1f);
-        Item("ShieldWood", "$item_shield_wood", ItemType.Shield, 1, 4f, 3, skill: Skills.SkillType.Blocking);
-        Item("Torch", "$item_torch", ItemType.Torch, 1, 1f);
-        Item("ArmorLeatherChest", "$item_chest_leather", ItemType.Chest, 1, 5f, 4);
-        Item("HelmetLeather", "$item_helmet_leather", ItemType.Helmet, 1, 1f, 4);
-        ItemDrop hammer = Item("Hammer", "$item_hammer", ItemType.Tool, 1, 2f, 1);
-        ItemDrop hoe = Item("Hoe", "$item_hoe", ItemType.Tool, 1, 2f, 1);
-        ItemDrop cultivator = Item("Cultivator", "$item_cultivator", ItemType.Tool, 1, 2f, 1);
+        Item("Club", "$item_club", 1, 2f, 4);
+        Item("AxeStone", "$item_axe_stone", 1, 2f, 4);
+        Item("SwordBronze", "$item_sword_bronze", 1, 0.8f, 4);
+        Item("KnifeFlint", "$item_knife_flint", 1, 0.3f, 4);
+        Item("SpearFlint", "$item_spear_flint", 1, 1.5f, 4);
+        Item("Bow", "$item_bow", 1, 1f, 4);
+        Item("ArrowWood", "$item_arrow_wood", 100, 0.1f);
+        Item("ShieldWood", "$item_shield_wood", 1, 4f, 3);
+        Item("Torch", "$item_torch", 1, 1f);
+        Item("ArmorLeatherChest", "$item_chest_leather", 1, 5f, 4);
+        Item("HelmetLeather", "$item_helmet_leather", 1, 1f, 4);
+        ItemDrop hammer = Item("Hammer", "$item_hammer", 1, 2f, 1);
+        ItemDrop hoe = Item("Hoe", "$item_hoe", 1, 2f, 1);
+        ItemDrop cultivator = Item("Cultivator", "$item_cultivator", 1, 2f, 1);
 
         // Crafting stations
         GameObject workbench = PiecePrefab("piece_workbench", "$piece_workbench", Piece.PieceCategory.Crafting, null, Req("Wood", 10));
@@ -129,7 +128,6 @@ public static partial class GamePrefabs
         plant.m_growTime = 4000f;
         plant.m_growTimeMax = 5000f;
         plant.m_grownPrefabs = new[] { pickableCarrot };
-        plant.m_needCultivatedGround = true;
 
         // The build tools' piece tables
         PieceTable hammerTable = Create("_HammerPieceTable").AddComponent<PieceTable>();
@@ -184,21 +182,15 @@ public static partial class GamePrefabs
         return go;
     }
 
-    static ItemDrop Item(string name, string token, ItemType type, int stack, float weight, int maxQuality = 1,
-        Skills.SkillType skill = Skills.SkillType.None)
+    static ItemDrop Item(string name, string token, int stack, float weight, int maxQuality = 1)
     {
         GameObject go = Networked(name);
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         shared.m_name = token;
-        shared.m_description = token + "_description";
-        shared.m_itemType = type;
         shared.m_maxStackSize = stack;
         shared.m_weight = weight;
         shared.m_maxQuality = maxQuality;
-        shared.m_skillType = skill;
-        // Ores and metals can't go through portals, as in the game.
-        shared.m_teleportable = !(name.EndsWith("Ore") || name is "IronScrap" or "Copper" or "Tin" or "Bronze" or "Iron" or "Silver");
         drop.m_itemData.m_dropPrefab = go;
         s_itemPrefabs.Add(go);
         return drop;
@@ -220,7 +212,6 @@ public static partial class GamePrefabs
         GameObject go = Networked(name);
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = token;
-        piece.m_description = token + "_description";
         piece.m_category = category;
         piece.m_craftingStation = station;
         piece.m_resources = resources;

@@ -52,15 +52,6 @@ public partial class ObjectDB : MonoBehaviour
         return m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
     }
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        if (item == null) return null;
-        foreach (Recipe recipe in m_recipes)
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-                return recipe;
-        return null;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect effect in m_StatusEffects)
@@ -85,8 +76,4 @@ public partial class InventoryGui : MonoBehaviour
     public void SetInventorySize(int height) => m_playerGridHeight = height;
 
     public void Show(Container container) => m_currentContainer = container;
-
-    public void Hide() => m_currentContainer = null;
-
-    public bool IsContainerOpen() => m_currentContainer != null;
 }

@@ -7,7 +7,6 @@ using UnityEngine;
 public partial class Piece : MonoBehaviour
 {
     public string m_name = "";
-    public string m_description = "";
     public bool m_enabled = true;
     public PieceCategory m_category = PieceCategory.Misc;
     public CraftingStation m_craftingStation;
@@ -15,7 +14,7 @@ public partial class Piece : MonoBehaviour
 
     public enum PieceCategory
     {
-        Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7,
+        Misc = 0, Crafting = 1, BuildingWorkbench = 2, Furniture = 4, Food = 6,
         Max = 8, All = 100
     }
 
@@ -59,8 +58,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText() => ItemHelpers.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Use");
 
-    public string GetHoverName() => ItemHelpers.Localize(m_name);
-
     // Using a station lists what can be crafted at it (the crafting panel's recipe list).
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -75,8 +72,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         ZLog.Log(ItemHelpers.Localize(m_name) + " recipes: " + (names.Count > 0 ? string.Join(", ", names) : "none"));
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public partial class Recipe : ScriptableObject
@@ -84,7 +79,6 @@ public partial class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;

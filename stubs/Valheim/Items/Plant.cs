@@ -7,9 +7,6 @@ public partial class Plant : MonoBehaviour, Hoverable
     public float m_growTime = 10f;
     public float m_growTimeMax = 2000f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
-    public float m_minScale = 1f;
-    public float m_maxScale = 1f;
-    public bool m_needCultivatedGround;
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     private ZNetView m_nview;
 
@@ -63,8 +60,6 @@ public partial class Plant : MonoBehaviour, Hoverable
         double left = System.Math.Max(0.0, GetGrowTime() - TimeSincePlanted());
         return ItemHelpers.Localize(m_name + " ( grows in " + System.Math.Ceiling(left) + "s )");
     }
-
-    public string GetHoverName() => ItemHelpers.Localize(m_name);
 }
 
 public partial class Pickable : MonoBehaviour, Hoverable, Interactable
@@ -103,8 +98,6 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         return ItemHelpers.Localize(DisplayName() + "\n[<color=yellow><b>$KEY_Use</b></color>] Pick");
     }
 
-    public string GetHoverName() => ItemHelpers.Localize(DisplayName());
-
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_nview == null || !m_nview.IsValid() || IsPicked()) return false;
@@ -119,6 +112,4 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
             ItemHelpers.DestroyNetworked(this, m_nview);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

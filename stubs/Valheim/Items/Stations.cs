@@ -101,8 +101,6 @@ public partial class Smelter : MonoBehaviour, Hoverable, Interactable
             + next + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add");
     }
 
-    public string GetHoverName() => ItemHelpers.Localize(m_name);
-
     // Puts the user's fuel and ore in, as much as fits.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -138,8 +136,6 @@ public partial class Smelter : MonoBehaviour, Hoverable, Interactable
         ZLog.Log("Smelter: added " + addedOre + " ore and " + addedFuel + " fuel");
         return addedOre + addedFuel > 0;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
@@ -200,8 +196,6 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
         return ItemHelpers.Localize(m_name + " ( " + content + ", $piece_fermenter_fermenting " + Mathf.FloorToInt(done) + "/" + Mathf.CeilToInt(m_fermentationDuration) + "s )");
     }
 
-    public string GetHoverName() => ItemHelpers.Localize(m_name);
-
     // Empty: puts one fermentable item of the user's in. Ready: taps the product.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -232,8 +226,6 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
         }
         return false;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
@@ -339,8 +331,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         return ItemHelpers.Localize(m_name + " ( " + string.Join(", ", slots) + " )\n[<color=yellow><b>$KEY_Use</b></color>] Cook / take");
     }
 
-    public string GetHoverName() => ItemHelpers.Localize(m_name);
-
     // Takes a finished (or burnt) item out; otherwise puts one raw item of the user's on a free slot.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -372,8 +362,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         }
         return false;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public partial class Beehive : MonoBehaviour, Hoverable, Interactable
@@ -391,15 +379,9 @@ public partial class Beehive : MonoBehaviour, Hoverable, Interactable
 
     private void Update() => ItemHelpers.Produce(m_nview, m_secPerUnit, m_maxHoney);
 
-    public int GetHoneyLevel() => ItemHelpers.ProducedLevel(m_nview);
-
     public string GetHoverText() => ItemHelpers.ProducerHoverText(m_nview, m_name, "$item_honey", m_secPerUnit, m_maxHoney);
 
-    public string GetHoverName() => ItemHelpers.Localize(m_name);
-
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && ItemHelpers.Extract(m_nview, user, m_honeyItem, transform.position);
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public partial class SapCollector : MonoBehaviour, Hoverable, Interactable
@@ -421,9 +403,5 @@ public partial class SapCollector : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText() => ItemHelpers.ProducerHoverText(m_nview, m_name, "$item_sap", m_secPerUnit, m_maxLevel);
 
-    public string GetHoverName() => ItemHelpers.Localize(m_name);
-
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && ItemHelpers.Extract(m_nview, user, m_spawnItem, transform.position);
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

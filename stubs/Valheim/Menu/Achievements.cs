@@ -26,6 +26,4 @@ public partial class Achievements
     public static bool IsUnlocked(string id) => s_unlocked.Contains(id);
 
     public static float GetStat(string stat) => s_stats.TryGetValue(stat, out float value) ? value : 0f;
-
-    public static int UnlockedCount => s_unlocked.Count;
 }

@@ -101,32 +101,9 @@ public partial class PlayerProfile
         GetWorldData(CurrentWorld()).m_haveLogoutPoint = false;
     }
 
-    public bool HaveDeathPoint() => GetWorldData(CurrentWorld()).m_haveDeathPoint;
-
-    public Vector3 GetDeathPoint() => GetWorldData(CurrentWorld()).m_deathPoint;
-
-    public void SetDeathPoint(Vector3 point)
-    {
-        WorldPlayerData data = GetWorldData(CurrentWorld());
-        data.m_haveDeathPoint = true;
-        data.m_deathPoint = point;
-    }
-
     public bool HaveCustomSpawnPoint() => GetWorldData(CurrentWorld()).m_haveCustomSpawnPoint;
 
     public Vector3 GetCustomSpawnPoint() => GetWorldData(CurrentWorld()).m_spawnPoint;
-
-    public void SetCustomSpawnPoint(Vector3 point)
-    {
-        WorldPlayerData data = GetWorldData(CurrentWorld());
-        data.m_haveCustomSpawnPoint = true;
-        data.m_spawnPoint = point;
-    }
-
-    public void ClearCustomSpawnPoint()
-    {
-        GetWorldData(CurrentWorld()).m_haveCustomSpawnPoint = false;
-    }
 
     // Writes FOLDER/NAME.fch through NAME.fch.new, keeping the previous file as NAME.fch.old.
     public bool Save()

@@ -30,8 +30,6 @@ public static partial class SaveSystem
         return GetCharacterFolderPath(fileSource).Replace('\\', '/').TrimEnd('/') + "/" + characterName + ".fch";
     }
 
-    public static uint GetSaveNumber() => s_saveNumber;
-
     public static void SetSaveNumber(uint saveNumber)
     {
         s_saveNumber = saveNumber;

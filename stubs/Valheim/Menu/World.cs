@@ -19,7 +19,6 @@ public partial class World
     public bool m_needsDB;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     public uint m_saveNumber;
-    public DateTime m_savedTime;
 
     // The seed the menu's "new world" field holds for the next world GetCreateWorld makes (null: random).
     internal static string s_newWorldSeed;
@@ -94,7 +93,7 @@ public partial class World
                 int keys = reader.ReadInt32();
                 for (int i = 0; i < keys; i++) world.m_startingGlobalKeys.Add(reader.ReadString());
                 world.m_saveNumber = reader.ReadUInt32();
-                world.m_savedTime = new DateTime(reader.ReadInt64());
+                reader.ReadInt64();
                 world.m_fileName = saveFile.FileName;
                 world.m_fileSource = saveFile.m_source;
                 world.m_needsDB = FileHelpers.Exists(world.GetDBPath(), world.m_fileSource);
@@ -106,14 +105,6 @@ public partial class World
             ZLog.LogWarning("Failed to load world " + saveFile.PathPrimary + ": " + e.Message);
             return null;
         }
-    }
-
-    public static void RemoveWorld(string name, FileHelpers.FileSource fileSource)
-    {
-        if (SaveSystem.TryGetSaveByName(name, SaveDataType.World, out SaveWithBackups save))
-            foreach (SaveFile file in save.AllFiles)
-                if (file.m_source == fileSource) SaveSystem.Delete(file);
-        SaveSystem.InvalidateCache(SaveDataType.World);
     }
 
     public static string GetWorldSavePath(FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)
@@ -138,7 +129,6 @@ public partial class World
     public void SaveWorldMetaData(DateTime now)
     {
         if (m_menu) return;
-        m_savedTime = now;
         m_saveNumber = SaveSystem.NextSaveNumber();
         string metaPath = GetMetaPath();
         string newPath = metaPath + ".new";

@@ -7,7 +7,5 @@ public partial interface ISocket
     bool GotNewData();
     void Close();
     void Dispose();
-    string GetEndPointString();
     string GetHostName();
-    bool IsHost();
 }

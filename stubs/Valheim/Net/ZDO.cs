@@ -7,8 +7,6 @@ public partial class ZDO
     public enum ObjectType : byte
     {
         Default,
-        Prioritized,
-        Solid,
         Terrain
     }
 
@@ -24,12 +22,9 @@ public partial class ZDO
 
     public uint DataRevision;
     public uint OwnerRevision;
-    // Changes since this process last sent the ZDO to its peers (multiplayer).
-    internal uint m_sentRevision;
 
     public bool Persistent;
     public bool Distant;
-    public bool Created;
     public ObjectType Type;
 
     readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
@@ -149,12 +144,10 @@ public partial class ZDO
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
 
     public bool GetVec3(int hash, out Vector3 value) => m_vec3.TryGetValue(hash, out value);
 
@@ -167,12 +160,10 @@ public partial class ZDO
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(GetHashZDOID(name));
 
     internal IEnumerable<KeyValuePair<ZDOExtraData.Type, int>> ValueKeys()

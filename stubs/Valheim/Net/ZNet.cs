@@ -21,8 +21,6 @@ public partial class ZNet : MonoBehaviour
         ErrorAlreadyConnected,
         ErrorBanned,
         ErrorFull,
-        ErrorPlatformExcluded,
-        ErrorCrossplayPrivilege,
         ErrorKicked
     }
 
@@ -35,7 +33,6 @@ public partial class ZNet : MonoBehaviour
     // Set by the menu before the main scene loads (SetServer / SetServerHost).
     static bool m_isServer = true;
     static bool m_openServer;
-    static bool m_publicServer;
     static string m_serverName = "";
     static string m_serverPassword = "";
     static World m_world;
@@ -73,7 +70,6 @@ public partial class ZNet : MonoBehaviour
     {
         m_isServer = server;
         m_openServer = openServer;
-        m_publicServer = publicServer;
         m_serverName = serverName ?? "";
         m_serverPassword = password ?? "";
         m_world = world;

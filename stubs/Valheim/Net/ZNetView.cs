@@ -49,7 +49,6 @@ public partial class ZNetView : MonoBehaviour
         {
             m_zdo = m_initZDO;
             m_initZDO = null;
-            m_zdo.Created = true;
             if (m_zdo.Type != m_type && m_zdo.IsOwner()) m_zdo.SetType(m_type);
         }
         else
@@ -58,7 +57,6 @@ public partial class ZNetView : MonoBehaviour
             m_zdo.Persistent = m_persistent;
             m_zdo.Type = m_type;
             m_zdo.Distant = m_distant;
-            m_zdo.Created = true;
             m_zdo.SetRotation(transform.rotation);
             if (m_syncInitialScale) m_zdo.Set(ZNetScene.s_scaleHash, transform.localScale);
             if (m_ghostInit)

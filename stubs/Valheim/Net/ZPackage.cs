@@ -137,7 +137,6 @@ public partial class ZPackage
     }
 
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
     public int Size()
     {
         m_writer.Flush();

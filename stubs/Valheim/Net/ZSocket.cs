@@ -14,7 +14,6 @@ public partial class ZSocket : ISocket
     volatile bool m_connected;
     volatile string m_hostName;
     readonly bool m_isHost;
-    string m_endPoint = "";
 
     // isHost: this end is the client that connected to a host (the other end is the host).
     ZSocket(TcpClient client, string hostName, bool isHost)
@@ -24,7 +23,6 @@ public partial class ZSocket : ISocket
         m_stream = client.GetStream();
         m_hostName = hostName;
         m_isHost = isHost;
-        try { m_endPoint = client.Client.RemoteEndPoint.ToString(); } catch (Exception) { }
         m_connected = true;
         var reader = new Thread(ReadLoop) { IsBackground = true, Name = "ZSocket" };
         reader.Start();
@@ -116,10 +114,6 @@ public partial class ZSocket : ISocket
 
     public void Dispose() => Close();
 
-    public string GetEndPointString() => m_endPoint;
-
     // The other end's user id (a client's --name, as the server sees it).
     public string GetHostName() => m_hostName ?? "";
-
-    public bool IsHost() => m_isHost;
 }

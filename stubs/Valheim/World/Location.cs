@@ -5,8 +5,6 @@ using UnityEngine;
 
 public partial class Location : MonoBehaviour
 {
-    public bool m_noBuild = true;
-    public bool m_clearArea = true;
     public float m_exteriorRadius = 20f;
     public bool m_hasInterior;
     public float m_interiorRadius = 20f;

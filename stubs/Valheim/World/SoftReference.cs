@@ -10,7 +10,6 @@ public partial struct SoftReference<T> where T : Object
 
     public bool IsValid => !string.IsNullOrEmpty(m_name);
     public string Name => m_name;
-    public bool IsLoaded => m_asset != null;
 
     // The loaded asset; null until Load() found it.
     public T Asset => m_asset;

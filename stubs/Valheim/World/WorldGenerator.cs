@@ -46,8 +46,6 @@ public partial class WorldGenerator
 
     public int GetSeed() => m_seed;
 
-    public World GetWorld() => m_world;
-
     public static float GetHeightMultiplier() => 200f;
 
     // ---------------------------------------------------------------- biomes

@@ -30,8 +30,6 @@ public partial class ZoneSystem : MonoBehaviour
         public bool m_iconAlways;
         public bool m_iconPlaced;
         public bool m_randomRotation = true;
-        public bool m_slopeRotation;
-        public bool m_snapToWater;
         public float m_interiorRadius;
         public float m_exteriorRadius = 10f;
         public float m_minTerrainDelta;
@@ -47,8 +45,6 @@ public partial class ZoneSystem : MonoBehaviour
         public float m_maxDistanceFromCenter;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
-
-        public string m_prefabName => m_prefab.Name;
 
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
     }
@@ -168,8 +164,6 @@ public partial class ZoneSystem : MonoBehaviour
     public bool IsZoneGenerated(Vector2s zoneID) => m_generatedZones.Contains(zoneID);
 
     public void SetZoneGenerated(Vector2s zoneID) => m_generatedZones.Add(zoneID);
-
-    public bool IsZoneLoaded(Vector2s zoneID) => m_zones.ContainsKey(zoneID);
 
 
     void CreateLocalZones(Vector3 reference)
