@@ -65,7 +65,7 @@ namespace Muckheim.Tests
             Assert.True(File.Exists(Path.Combine(save, "Muckheim", "characters_local", "viking.fch")));
             Assert.True(File.Exists(Path.Combine(save, "Muckheim", "worlds_local", "Muckheim.fwl")));
             Assert.True(File.Exists(Path.Combine(save, "Muckheim", "worlds_local", "Muckheim.db")));
-            Assert.Empty(Directory.GetDirectories(save).Where(d => Path.GetFileName(d) != "Muckheim"));
+            Assert.DoesNotContain(Directory.GetDirectories(save), d => Path.GetFileName(d) != "Muckheim");
 
             // The game's -savedir as a relative path: the paths can't be confirmed, so the game quits before any input.
             string relative = Path.GetRelativePath(Environment.CurrentDirectory, HostProcess.NewSaveRoot());

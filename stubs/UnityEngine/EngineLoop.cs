@@ -341,7 +341,7 @@ namespace UnityEngine
                 {
                     if (f.FieldType.IsPrimitive || f.FieldType.IsEnum || f.FieldType == typeof(string)) continue;
                     // The engine's own components keep all their state (Unity serializes it natively).
-                    plan.Add(new FieldPlan { Field = f, Serialized = !f.IsNotSerialized && (t.Assembly == typeof(Object).Assembly || !f.IsPrivate) });
+                    plan.Add(new FieldPlan { Field = f, Serialized = !f.IsDefined(typeof(NonSerializedAttribute)) && (t.Assembly == typeof(Object).Assembly || !f.IsPrivate) });
                 }
             return s_fieldPlans[type] = plan;
         }
