@@ -141,6 +141,8 @@ public partial class ZoneSystem : MonoBehaviour
     {
         if (ZNet.instance == null || WorldGenerator.instance == null) return;
         RegisterRpcs();
+        // A client knows the world's terrain only once it has joined.
+        if (!ZNet.instance.IsServer() && ZNet.GetConnectionStatus() != ZNet.ConnectionStatus.Connected) return;
         if (ZNet.instance.IsServer() && !m_locationsGenerated) GenerateLocationsIfNeeded();
         if (ZNet.instance.IsServer()) SyncNewPeers();
         Vector3 reference = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : ZNet.instance.GetReferencePosition();
