@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -57,22 +56,14 @@ namespace Muckheim.Tests
         public void RecipeOverridesShowDumpAndAreUndoneAtTheNextMenu()
         {
             string plugins = HostProcess.CopyPlugins();
-            var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{HostProcess.HostDll}\" --save {HostProcess.NewSaveRoot()} --plugins {plugins}")
-            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
-            foreach (string line in new[] { "/start", "/wait 1", "recipes show Torch", "recipes show Club", "recipes dump" })
-                process.StandardInput.WriteLine(line);
-            var output = new StringBuilder();
-            for (string line; (line = process.StandardOutput.ReadLine()) != null && !line.Contains("recipes: wrote");)
-                output.AppendLine(line);
+            using var host = new HostProcess.Live($"--save {HostProcess.NewSaveRoot()} --plugins {plugins}");
+            host.Send("/start", "/wait 1", "recipes show Torch", "recipes show Club", "recipes dump");
+            string before = host.WaitFor("recipes: wrote");
             // The host waits for its next input line, so the file changes between the two sessions.
             File.WriteAllText(Path.Combine(plugins, "RECIPES.yaml"), "recipes: {}\n");
-            foreach (string line in new[] { "/logout", "/wait 1", "recipes show Torch", "recipes show piece_chest_wood", "/quit" })
-                process.StandardInput.WriteLine(line);
-            process.StandardInput.Close();
-            string after = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(300_000));
+            host.Send("/logout", "/wait 1", "recipes show Torch", "recipes show piece_chest_wood", "/quit");
+            string after = host.Finish().Substring(before.Length);
 
-            string before = output.ToString();
             Assert.Contains("[Console] recipes: Recipe_Torch -> 2x Torch at none level 1: 1 Wood (+0/level) 1 Resin (+0/level)", before);
             Assert.Contains("[Console] recipes: Recipe_Club -> 1x Club at none level 1: 6 Wood (+3/level)", before);
             string dump = File.ReadAllText(Path.Combine(plugins, "RECIPES-VANILLA.yaml"));

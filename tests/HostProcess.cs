@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Text;
+using System.Threading;
+using Xunit;
 
 namespace Muckheim.Tests
 {
@@ -39,55 +41,69 @@ namespace Muckheim.Tests
             return path;
         }
 
-        internal static string Run(string arguments, params string[] input) => Start(arguments, input).Wait();
-
-        internal static Running Start(string arguments, params string[] input)
+        /// <summary>Types every input line, ends the input and returns everything the host printed.</summary>
+        internal static string Run(string arguments, params string[] input)
         {
-            var info = new ProcessStartInfo("dotnet", "\"" + HostDll + "\" " + arguments)
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            info.Environment.Remove("SteamAppId");
-            var process = Process.Start(info);
-            var output = process.StandardOutput.ReadToEndAsync();
-            var error = process.StandardError.ReadToEndAsync();
-            return new Running(process, output, error, input);
+            using var host = new Live(arguments);
+            host.Send(input);
+            return host.Finish();
         }
 
-        internal sealed class Running
-        {
-            private readonly Process _process;
-            private readonly Task<string> _output;
-            private readonly Task<string> _error;
-
-            internal Running(Process process, Task<string> output, Task<string> error, string[] input)
-            {
-                _process = process;
-                _output = output;
-                _error = error;
-                foreach (string line in input) Send(line);
-            }
-
-            internal void Send(string line) => _process.StandardInput.WriteLine(line);
-
-            internal string Wait()
-            {
-                _process.StandardInput.Close();
-                if (!_process.WaitForExit(300_000))
-                {
-                    _process.Kill(true);
-                    throw new TimeoutException("The host did not end.");
-                }
-                string text = _output.Result;
-                string err = _error.Result;
-                return err.Length == 0 ? text : text + "\n[stderr]\n" + err;
-            }
-        }
+        /// <summary>What each /screen printed, in order.</summary>
+        internal static string[] Screens(string output) => output.Split("Screen:").Skip(1).ToArray();
 
         internal static int Count(string text, string part) =>
             text.Split('\n').Count(l => l.Contains(part));
+
+        /// <summary>A running host whose output can be awaited line by line (multiplayer needs both sides live).</summary>
+        internal sealed class Live : IDisposable
+        {
+            private readonly Process _p = new Process();
+            private readonly StringBuilder _out = new StringBuilder();
+
+            internal Live(string arguments, string captureFile = null)
+            {
+                _p.StartInfo = new ProcessStartInfo("dotnet", "\"" + HostDll + "\" " + arguments)
+                { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                _p.StartInfo.Environment.Remove("SteamAppId");
+                if (captureFile != null) _p.StartInfo.Environment["MUCKHEIM_TERRAIN_CAPTURE"] = captureFile;
+                _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
+                _p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
+                _p.Start();
+                _p.BeginOutputReadLine();
+                _p.BeginErrorReadLine();
+            }
+
+            internal string Output { get { lock (_out) return _out.ToString(); } }
+
+            internal void Send(params string[] lines) { foreach (string line in lines) _p.StandardInput.WriteLine(line); }
+
+            internal string WaitFor(string text, int count = 1, Action poll = null)
+            {
+                var clock = Stopwatch.StartNew();
+                while (Count(Output, text) < count)
+                {
+                    if (clock.Elapsed.TotalSeconds > 150 || _p.HasExited) Assert.Fail($"No '{text}' (x{count}):\n{Output}");
+                    poll?.Invoke();
+                    Thread.Sleep(poll == null ? 100 : 500);
+                }
+                return Output;
+            }
+
+            /// <summary>Ends the input, as a person closing the terminal, and waits for the host to end.</summary>
+            internal string Finish()
+            {
+                _p.StandardInput.Close();
+                Assert.True(_p.WaitForExit(300_000), "The host did not end.");
+                _p.WaitForExit();
+                return Output;
+            }
+
+            public void Dispose()
+            {
+                if (!_p.HasExited) _p.Kill(true);
+                _p.Dispose();
+            }
+        }
     }
 }

@@ -16,8 +16,6 @@ namespace Muckheim.Tests
     [Collection("BuffChestTable")]
     public class PlayerAndDayTests
     {
-        private static string[] Screens(string output) => output.Split("Screen:").Skip(1).ToArray();
-
         private static float Number(string output, string pattern) =>
             float.Parse(Regex.Match(output, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
 
@@ -43,7 +41,7 @@ namespace Muckheim.Tests
                 "/start", "/inspect _EnvMan", "/screen", "/wait 10", "/screen", "/wait 400", "/screen", "/wait 80", "/screen", "/quit");
 
             Assert.Contains("EnvMan.m_dayLengthSec = 480", output);
-            string[] screens = Screens(output);
+            string[] screens = HostProcess.Screens(output);
             // The game's start time (2040 s at 1800 s a day) rescaled to 480 s a day: day 1, just before morning.
             Assert.Contains("World: day 1, night", screens[0]);
             Assert.Contains("World: day 1, day", screens[1]);
@@ -71,7 +69,7 @@ namespace Muckheim.Tests
             Assert.Contains("Forsaken power GP_Eikthyr active for 120 s, cooldown 1200 s", output);
             float cooldown = Number(output, @"Player\.m_guardianPowerCooldown = ([\d.]+)");
             Assert.InRange(cooldown, 410f, 420f);
-            string[] screens = Screens(output);
+            string[] screens = HostProcess.Screens(output);
             Assert.Contains("Effect: Eikthyr", screens[0]);
             Assert.DoesNotContain("Effect: Eikthyr", screens[1]);
         }

@@ -6,8 +6,6 @@ namespace Muckheim.Tests
 {
     public class PluginStartTests
     {
-        private static string[] Screens(string output) => output.Split("Screen:").Skip(1).ToArray();
-
         [Fact] // J1
         public void StartAppliesEveryPatchAndShowsTheSaveReminderOnlyAtTheMenu()
         {
@@ -20,7 +18,7 @@ namespace Muckheim.Tests
             {
                 Assert.DoesNotContain(bad, output);
             }
-            string[] screens = Screens(output);
+            string[] screens = HostProcess.Screens(output);
             Assert.Contains("These are your Muckheim characters and worlds", screens[0]);
             Assert.DoesNotContain("These are your Muckheim characters and worlds", screens[1]);
         }
@@ -41,7 +39,7 @@ namespace Muckheim.Tests
             plugins = HostProcess.CopyPlugins();
             File.AppendAllText(Path.Combine(plugins, "BUFF-CHESTS.yaml"), "\nskill_cap: [oops\n");
             output = HostProcess.Run($"--save {HostProcess.NewSaveRoot()} --plugins {plugins}", "/screen", "/wait 9", "/screen", "/quit");
-            string[] screens = Screens(output);
+            string[] screens = HostProcess.Screens(output);
             Assert.Contains("are invalid", screens[0]);
             Assert.DoesNotContain("are invalid", screens[1]);
         }

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using HarmonyLib;
 using Xunit;
 
@@ -13,47 +11,6 @@ namespace Muckheim.Tests
     // Save folders, dedicated-server start, server data to clients, multiplayer commands, world restart.
     public class ServerAndSaveTests
     {
-        // A host process whose output can be awaited line by line (multiplayer needs both sides live).
-        private sealed class Live : IDisposable
-        {
-            private readonly Process _p = new Process();
-            private readonly StringBuilder _out = new StringBuilder();
-
-            internal Live(string arguments)
-            {
-                _p.StartInfo = new ProcessStartInfo("dotnet", "\"" + HostProcess.HostDll + "\" " + arguments)
-                { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-                _p.StartInfo.Environment.Remove("SteamAppId");
-                _p.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-                _p.ErrorDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-                _p.Start();
-                _p.BeginOutputReadLine();
-                _p.BeginErrorReadLine();
-            }
-
-            internal string Output { get { lock (_out) return _out.ToString(); } }
-
-            internal void Send(params string[] lines) { foreach (string line in lines) _p.StandardInput.WriteLine(line); }
-
-            internal string WaitFor(string text, int count = 1, Action poll = null)
-            {
-                var clock = Stopwatch.StartNew();
-                while (HostProcess.Count(Output, text) < count)
-                {
-                    if (clock.Elapsed.TotalSeconds > 150 || _p.HasExited) Assert.Fail($"No '{text}' (x{count}):\n{Output}");
-                    poll?.Invoke();
-                    Thread.Sleep(poll == null ? 100 : 500);
-                }
-                return Output;
-            }
-
-            public void Dispose()
-            {
-                if (!_p.HasExited) _p.Kill(true);
-                _p.Dispose();
-            }
-        }
-
         private static string Seed(string output, int index) =>
             Regex.Matches(output, @"Dedicated server: world Muckheim \(seed (\S+)\)")[index].Groups[1].Value;
 
@@ -169,9 +126,9 @@ namespace Muckheim.Tests
         [Fact] // J4 refusal
         public void AClientIsRefusedByAServerWithoutMuckheim()
         {
-            using var server = new Live($"--server --port 24612 --plugins {HostProcess.NewSaveRoot()} --save {HostProcess.NewSaveRoot()}");
+            using var server = new HostProcess.Live($"--server --port 24612 --plugins {HostProcess.NewSaveRoot()} --save {HostProcess.NewSaveRoot()}");
             server.WaitFor("ZNet: listening on port 24612");
-            using var client = new Live($"--connect 127.0.0.1:24612 --name Alice --save {HostProcess.NewSaveRoot()}");
+            using var client = new HostProcess.Live($"--connect 127.0.0.1:24612 --name Alice --save {HostProcess.NewSaveRoot()}");
             client.WaitFor("Connection failed: ErrorVersion");
             client.Send("/screen");
             string output = client.WaitFor("Panel: m_connectionFailedPanel");
@@ -184,9 +141,9 @@ namespace Muckheim.Tests
         {
             string save = HostProcess.NewSaveRoot();
             File.WriteAllText(Path.Combine(save, "adminlist.txt"), "Alice\n");
-            using var server = new Live($"--server --port 24610 --seed mp1 --save {save}");
+            using var server = new HostProcess.Live($"--server --port 24610 --seed mp1 --save {save}");
             server.WaitFor("ZNet: listening on port 24610");
-            using var client = new Live($"--connect 127.0.0.1:24610 --name Alice --save {HostProcess.NewSaveRoot()}");
+            using var client = new HostProcess.Live($"--connect 127.0.0.1:24610 --name Alice --save {HostProcess.NewSaveRoot()}");
             client.WaitFor("Spawning player");
             Assert.Contains("[Info   :Muckheim] Received Muckheim data from the server (skill cap 150).", client.Output);
             client.Send("/wait 2", "startraid"); // the server sees the new player's object
@@ -210,10 +167,10 @@ namespace Muckheim.Tests
         [Fact] // J9 from a non-admin client, J12: a dead client is blocked until revived; `respawn` asks the server
         public void NonAdminClientIsRefusedARaidAndADeadClientWaitsForTheServer()
         {
-            using var host = new Live($"--port 24611 --seed mp2 --save {HostProcess.NewSaveRoot()}");
+            using var host = new HostProcess.Live($"--port 24611 --seed mp2 --save {HostProcess.NewSaveRoot()}");
             host.Send("/start");
             host.WaitFor("Spawning player", 1, () => host.Send("/wait 0.2"));
-            using var client = new Live($"--connect 127.0.0.1:24611 --name Bob --save {HostProcess.NewSaveRoot()}");
+            using var client = new HostProcess.Live($"--connect 127.0.0.1:24611 --name Bob --save {HostProcess.NewSaveRoot()}");
             host.WaitFor("ZNet: player Bob (Bob) connected", 1, () => host.Send("/wait 0.2"));
             client.WaitFor("Spawning player");
             client.Send("startraid");

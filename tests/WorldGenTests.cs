@@ -30,14 +30,9 @@ namespace Muckheim.Tests
         // HostProcess.Run with MUCKHEIM_TERRAIN_CAPTURE set for the host.
         static string RunCapturing(string arguments, string file, params string[] input)
         {
-            var info = new ProcessStartInfo("dotnet", "\"" + HostProcess.HostDll + "\" " + arguments) { RedirectStandardInput = true, RedirectStandardOutput = true };
-            info.Environment["MUCKHEIM_TERRAIN_CAPTURE"] = file;
-            using var process = Process.Start(info);
-            var output = process.StandardOutput.ReadToEndAsync();
-            foreach (string line in input) process.StandardInput.WriteLine(line);
-            process.StandardInput.Close();
-            Assert.True(process.WaitForExit(300_000), "The host did not end.");
-            return output.Result;
+            using var host = new HostProcess.Live(arguments, file);
+            host.Send(input);
+            return host.Finish();
         }
 
         static readonly (int X, int Z)[] Points = { (300, 0), (-400, 300), (0, -600), (500, 500), (0, 1500) };
