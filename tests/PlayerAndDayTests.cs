@@ -88,10 +88,11 @@ namespace Muckheim.Tests
         [Fact] // J16
         public void ANewCharacterCarriesTwiceTheWeightInFiveRows()
         {
-            string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), "/start", "/inspect Player", "/inventory", "/quit");
+            string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), "/start", "/inspect Player", "/inventory", "/inspect _Hud", "/quit");
 
             Assert.Contains("Player.m_maxCarryWeight = 300", output);
             Assert.Contains("Inventory size: 8x5, 0 stacks, weight 0.0/600.0", output);
+            Assert.Contains("InventoryGui.m_playerGridHeight = 5", output);
         }
 
         [Fact] // J28

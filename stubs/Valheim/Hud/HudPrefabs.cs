@@ -15,6 +15,7 @@ public static partial class GamePrefabs
         GameObject hudRoot = Create("_Hud");
         Hud hud = hudRoot.AddComponent<Hud>();
         MessageHud messages = hudRoot.AddComponent<MessageHud>();
+        hudRoot.AddComponent<InventoryGui>();
         GameObject loading = new GameObject("LoadingScreen", typeof(RectTransform));
         loading.transform.SetParent(hudRoot.transform);
         hud.m_loadingScreen = loading.AddComponent<CanvasGroup>();
