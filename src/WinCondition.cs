@@ -68,21 +68,26 @@ namespace Muckheim
 
             KeepInStartArea(boss, radius);
             Character character = boss.GetComponent<Character>();
+            string health = ".";
             if (character != null)
-                character.SetHealth(character.GetMaxHealth() * RaidTable.FinalFight.BossHealthMultiplier);
+            {
+                float max = character.GetMaxHealth(), weakened = max * RaidTable.FinalFight.BossHealthMultiplier;
+                character.SetHealth(weakened);
+                health = $" with {weakened:0} of {max:0} health.";
+            }
             ZNetView view = boss.GetComponent<ZNetView>();
             if (view != null && view.IsValid())
             {
-                view.GetZDO().Set(FinalBossHash, true);
-                view.GetZDO().Persistent = true;
+                ZDO zdo = view.GetZDO();
+                zdo.Set(FinalBossHash, true);
+                zdo.Persistent = true;
             }
 
             ZoneSystem.instance.SetGlobalKey(StartedKey);
             string name = character != null && Localization.instance != null
                 ? Localization.instance.Localize(character.m_name) : tier.Boss;
             NightRaids.BroadcastRaidWarning(string.Format(FightWarning, name));
-            Plugin.Log.LogInfo($"Final fight started by player {starter.m_uid}: {tier.Boss} (level {tier.BossLevel}) at "
-                + $"{boss.transform.position}" + (character != null ? $" with {character.GetMaxHealth() * RaidTable.FinalFight.BossHealthMultiplier:0} of {character.GetMaxHealth():0} health." : "."));
+            Plugin.Log.LogInfo($"Final fight started by player {starter.m_uid}: {tier.Boss} (level {tier.BossLevel}) at {boss.transform.position}{health}");
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
@@ -10,7 +9,7 @@ namespace Muckheim.Tests
     // The rules under J17 and J20: the buff chest table, the recipe table and the recipe override/undo pass.
     public class ChestsAndCraftingRuleTests
     {
-        static readonly string Chests = File.ReadAllText(Path.Combine(HostProcess.PluginsDir, "BUFF-CHESTS.yaml"));
+        static readonly string Chests = HostProcess.PluginFile("BUFF-CHESTS.yaml");
         static void ParseChests(string text) => BuffChestTable.Parse(new StringReader(text));
 
         [Theory] // every check fails the whole table and keeps the table loaded before
@@ -30,10 +29,7 @@ namespace Muckheim.Tests
         [InlineData("gold_drop_max: 5", "gold_drop_max: 5\ngold_drop_max: 6")]
         public void BuffChestTableRejectsBadValuesAndKeepsTheLoadedOne(string find, string replace)
         {
-            ParseChests(Chests);
-            Assert.Contains(find, Chests);
-            Exception error = Record.Exception(() => ParseChests(Chests.Replace(find, replace)));
-            Assert.True(error is InvalidDataException || error is YamlDotNet.Core.YamlException, error?.ToString() ?? "no error");
+            InProcess.AssertEditRejected(ParseChests, Chests, find, replace);
             Assert.Equal(150f, BuffChestTable.SkillCap);
             Assert.Equal(5, BuffChestTable.GoldDropMax);
             Assert.Equal(3, BuffChestTable.Tiers.Length);
@@ -66,8 +62,7 @@ namespace Muckheim.Tests
         [InlineData("pieces: {P: {resources: [{item: Wood, amount: 1}, {item: Wood, amount: 1}]}}", "Wood is listed twice")]
         public void RecipeTableRejectsBadEntries(string yaml, string message)
         {
-            var error = Assert.Throws<InvalidDataException>(() => RecipeTable.Parse(new StringReader(yaml)));
-            Assert.Contains(message, error.Message);
+            InProcess.AssertInvalid(() => RecipeTable.Parse(new StringReader(yaml)), message);
         }
 
         [Fact]
@@ -82,31 +77,23 @@ namespace Muckheim.Tests
             Assert.Empty(config.Pieces);
         }
 
-        static ItemDrop Item(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            return go.AddComponent<ItemDrop>();
-        }
+        static ItemDrop Item(string name) => InProcess.Inactive(name).AddComponent<ItemDrop>();
 
         static void Bind(string yaml) => RecipeTable.Bind(RecipeTable.Parse(new StringReader(yaml)));
 
         [Fact] // J20: overrides take the game's per-level cost and recover flag, bad names leave values, removal restores
         public void RecipeOverridesMergeWithTheGameRecipeAndAreUndone()
         {
-            Plugin.Log ??= new ManualLogSource("Muckheim");
+            InProcess.EnsureLog();
             ItemDrop wood = Item("Wood"), resin = Item("Resin"), torch = Item("T4Torch");
-            var benchObject = new GameObject("piece_workbench");
-            benchObject.SetActive(false);
-            var bench = benchObject.AddComponent<CraftingStation>();
+            var bench = InProcess.Inactive("piece_workbench").AddComponent<CraftingStation>();
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = "Recipe_T4Torch";
             recipe.m_item = torch;
             recipe.m_craftingStation = bench;
             var vanilla = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 3, m_amountPerLevel = 2, m_recover = false } };
             recipe.m_resources = vanilla;
-            var dbObject = new GameObject("T4ObjectDB");
-            dbObject.SetActive(false);
+            var dbObject = InProcess.Inactive("T4ObjectDB");
             var db = dbObject.AddComponent<ObjectDB>();
             db.m_items = new List<GameObject> { wood.gameObject, resin.gameObject, torch.gameObject };
             db.m_recipes = new List<Recipe> { recipe };

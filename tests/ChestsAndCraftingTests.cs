@@ -34,7 +34,7 @@ namespace Muckheim.Tests
         [Fact] // J19
         public void OnlyAWildCreatureDropsCoins()
         {
-            string table = File.ReadAllText(Path.Combine(HostProcess.PluginsDir, "BUFF-CHESTS.yaml"));
+            string table = HostProcess.PluginFile("BUFF-CHESTS.yaml");
             int max = int.Parse(Regex.Match(table, @"gold_drop_max: (\d+)").Groups[1].Value);
             string output = Play("/start", "/wait 1", "spawn Greydwarf", "/wait 0.2", "/attack 1000", "/wait 0.5", "/look",
                 "spawn Boar", "/wait 0.2", "tame", "/attack 1000", "dummy", "/wait 0.2", "/attack 1000", "/hurt 1000", "/wait 1", "/quit");

@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -22,6 +24,14 @@ namespace Muckheim.Tests
         }
 
         internal static string PluginsDir => Path.Combine(Path.GetDirectoryName(HostDll), "plugins");
+
+        /// <summary>A shipped data file's text.</summary>
+        internal static string PluginFile(string name) => File.ReadAllText(Path.Combine(PluginsDir, name));
+
+        internal static float Float(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        /// <summary>The first group of the pattern's first match, as a number.</summary>
+        internal static float Number(string output, string pattern) => Float(Regex.Match(output, pattern).Groups[1].Value);
 
         internal static string NewSaveRoot()
         {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -16,19 +15,14 @@ namespace Muckheim.Tests
     [Collection("BuffChestTable")]
     public class PlayerAndDayTests
     {
-        private static float Number(string output, string pattern) =>
-            float.Parse(Regex.Match(output, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
-
         private static object Rule(Type type, string method, params object[] args) =>
             type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
         private static void WithPlayer(Action<Player> test)
         {
-            Plugin.Log ??= new ManualLogSource("Muckheim");
+            InProcess.EnsureLog();
             // Inactive, so no Awake registers it with the game; the inventory Awake would make is set here.
-            var go = new GameObject("T2Player");
-            go.SetActive(false);
-            var player = go.AddComponent<Player>();
+            var player = InProcess.Inactive("T2Player").AddComponent<Player>();
             typeof(Humanoid).GetField("m_inventory", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(player, new Inventory("Inventory", null, 8, 4));
             test(player);
@@ -53,10 +47,10 @@ namespace Muckheim.Tests
         public void AServerRescalesTheSavedNetTimeBy480Over1800()
         {
             string save = HostProcess.NewSaveRoot();
-            double saved = Number(HostProcess.Run("--save " + save, "/start", "/wait 200", "/quit"), @"World saved \(.*net time ([\d.]+) \)");
+            double saved = HostProcess.Number(HostProcess.Run("--save " + save, "/start", "/wait 200", "/quit"), @"World saved \(.*net time ([\d.]+) \)");
             string output = HostProcess.Run("--save " + save, "/start", "/quit");
             Assert.Contains($"(net time {saved.ToString("0.0", CultureInfo.InvariantCulture)})", output);
-            Assert.InRange(Number(output, @"World saved \(.*net time ([\d.]+) \)"), saved * 480 / 1800, saved * 480 / 1800 + 1);
+            Assert.InRange(HostProcess.Number(output, @"World saved \(.*net time ([\d.]+) \)"), saved * 480 / 1800, saved * 480 / 1800 + 1);
         }
 
         [Fact] // J7, J8
@@ -67,7 +61,7 @@ namespace Muckheim.Tests
 
             Assert.Contains("Forsaken power buffs last 120 seconds (7 powers)", output);
             Assert.Contains("Forsaken power GP_Eikthyr active for 120 s, cooldown 1200 s", output);
-            float cooldown = Number(output, @"Player\.m_guardianPowerCooldown = ([\d.]+)");
+            float cooldown = HostProcess.Number(output, @"Player\.m_guardianPowerCooldown = ([\d.]+)");
             Assert.InRange(cooldown, 410f, 420f);
             string[] screens = HostProcess.Screens(output);
             Assert.Contains("Effect: Eikthyr", screens[0]);
@@ -81,7 +75,7 @@ namespace Muckheim.Tests
 
             Assert.Contains("Skill Swords = 150", output);
             Assert.Contains("Swords: level 150, factor 1.5, rolls 1.275..1.5", output);
-            Assert.InRange(Number(output, @"Swords: level 150.*\(rolled ([\d.]+)\)"), 1.275f, 1.5f);
+            Assert.InRange(HostProcess.Number(output, @"Swords: level 150.*\(rolled ([\d.]+)\)"), 1.275f, 1.5f);
             Assert.Contains("Knives: level 0, factor 0, rolls 0.25..0.55", output);
         }
 
@@ -111,7 +105,7 @@ namespace Muckheim.Tests
         [Fact] // J27
         public void AchievementEventsDoNothingAndTheGameIsMarkedModded()
         {
-            Plugin.Log ??= new ManualLogSource("Muckheim");
+            InProcess.EnsureLog();
             var harmony = new Harmony("muckheim.tests.noachievements");
             try
             {
@@ -130,8 +124,7 @@ namespace Muckheim.Tests
         /// <summary>The shipped BUFF-CHESTS.yaml's cap (150), read as the plug-in reads it.</summary>
         private static float LoadShippedCap()
         {
-            using (var reader = new System.IO.StreamReader(System.IO.Path.Combine(HostProcess.PluginsDir, "BUFF-CHESTS.yaml")))
-                BuffChestTable.Parse(reader);
+            BuffChestTable.Parse(new System.IO.StringReader(HostProcess.PluginFile("BUFF-CHESTS.yaml")));
             return SkillCap.Cap();
         }
 
@@ -144,7 +137,7 @@ namespace Muckheim.Tests
         [Fact] // J15: the transpiler swaps exactly the float constant 100 for the current cap
         public void SkillCapReplacesOnlyTheFloatConstant100()
         {
-            Plugin.Log ??= new ManualLogSource("Muckheim");
+            InProcess.EnsureLog();
             var harmony = new Harmony("muckheim.tests.skillcap");
             var transpiler = new HarmonyMethod(typeof(SkillCap).GetMethod("ReplaceLevelCap", BindingFlags.NonPublic | BindingFlags.Static));
             try
@@ -211,10 +204,8 @@ namespace Muckheim.Tests
         [Fact] // J8: only GP_ effects get 120 s; null entries and other effects are left alone
         public void OnlyForsakenPowersGetTheNewDuration()
         {
-            Plugin.Log ??= new ManualLogSource("Muckheim");
-            var go = new GameObject("T2ObjectDB");
-            go.SetActive(false);
-            var db = go.AddComponent<ObjectDB>();
+            InProcess.EnsureLog();
+            var db = InProcess.Inactive("T2ObjectDB").AddComponent<ObjectDB>();
             var power = ScriptableObject.CreateInstance<StatusEffect>();
             power.name = "GP_Test";
             power.m_ttl = 300f;

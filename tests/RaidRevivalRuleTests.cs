@@ -7,7 +7,7 @@ namespace Muckheim.Tests
     // The rules under J9, J11, J12 and J14: the raid table's parser and schedule, raid timing, revival rules.
     public class RaidRevivalRuleTests
     {
-        static readonly string Shipped = File.ReadAllText(Path.Combine(HostProcess.PluginsDir, "RAID-TABLE.yaml"));
+        static readonly string Shipped = HostProcess.PluginFile("RAID-TABLE.yaml");
         static void Parse(string text) => RaidTable.Parse(new StringReader(text));
 
         const string Lists = "raid: [{prefab: A, weight: 1}], water_raid: [{prefab: W, weight: 1}]";
@@ -32,10 +32,7 @@ namespace Muckheim.Tests
         [InlineData("tiers:", "stop_before_sunrise_seconds: 20\ntiers:")]
         public void ParseRejectsAnInvalidTableAndKeepsThePreviousOne(string find, string replace)
         {
-            Parse(Shipped);
-            Assert.Contains(find, Shipped);
-            Exception error = Record.Exception(() => Parse(Shipped.Replace(find, replace)));
-            Assert.True(error is InvalidDataException || error is YamlDotNet.Core.YamlException, error?.ToString() ?? "no error");
+            InProcess.AssertEditRejected(Parse, Shipped, find, replace);
             Assert.Equal(30f, RaidTable.StopBeforeSunriseSeconds);
             Assert.Equal(2, RaidTable.Tiers.Length);
             Assert.Equal(0.5f, RaidTable.FinalFight.BossHealthMultiplier);

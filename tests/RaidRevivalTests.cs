@@ -11,7 +11,7 @@ namespace Muckheim.Tests
         private const string Args = "--seed a1 --save ";
 
         private static float[] RaidMobs(string part) => Regex.Matches(part, @"^(Greyling|Greydwarf) at ([\d.]+) m:", RegexOptions.Multiline)
-            .Select(m => float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).Where(d => d > 10f).ToArray();
+            .Select(m => HostProcess.Float(m.Groups[2].Value)).Where(d => d > 10f).ToArray();
 
         private static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
@@ -22,7 +22,7 @@ namespace Muckheim.Tests
             string output = HostProcess.Run(Args + save, "/start", "/wait 3", "dummy", "/quit");
             Match m = Regex.Match(output, @"Spawned a test dummy at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
             Assert.True(m.Success, output);
-            return (save, float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture));
+            return (save, HostProcess.Float(m.Groups[1].Value), HostProcess.Float(m.Groups[2].Value));
         }
 
         [Fact] // J9
@@ -65,7 +65,7 @@ namespace Muckheim.Tests
             Assert.Contains("[HUD] The dungeon is sealed at night.", output);
             Assert.Matches(@"Interact Entrance at [\d.]+ m: False[\s\S]*Interact Entrance at [\d.]+ m: True", output);
             Assert.Contains("[HUD] Night falls. The dungeon casts you out!", output);
-            float[] ys = Regex.Matches(output, @"Player position \(X,Y,Z\): \([-\d.]+, ([-\d.]+),").Select(p => float.Parse(p.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+            float[] ys = Regex.Matches(output, @"Player position \(X,Y,Z\): \([-\d.]+, ([-\d.]+),").Select(p => HostProcess.Float(p.Groups[1].Value)).ToArray();
             Assert.True(ys[^2] > 3000f && ys[^1] < 3000f, string.Join(", ", ys));
         }
 
@@ -100,8 +100,8 @@ namespace Muckheim.Tests
             Assert.Contains("Viking was revived.", output);
             Assert.Contains("Viking respawned at their grave.", output);
             Match p = Regex.Match(output, @"Player position \(X,Y,Z\): \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
-            Assert.InRange(float.Parse(p.Groups[1].Value, CultureInfo.InvariantCulture), x - 1f, x + 1f);
-            Assert.InRange(float.Parse(p.Groups[2].Value, CultureInfo.InvariantCulture), z - 2f, z);
+            Assert.InRange(HostProcess.Float(p.Groups[1].Value), x - 1f, x + 1f);
+            Assert.InRange(HostProcess.Float(p.Groups[2].Value), z - 2f, z);
             Assert.Contains("Viking died. Revival countdown: 60 seconds.", output);
             Assert.Contains("[Console] Respawn authorized. Loading your grave location.", output);
             // The third death adds 30 to the 60, less 10 for each sunrise since the second (skiptime makes one at least).

@@ -42,7 +42,7 @@ namespace Muckheim.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(ours));
             File.WriteAllText(world, "normal");
             File.WriteAllText(ours, "muckheim");
-            Plugin.Log ??= new BepInEx.Logging.ManualLogSource("Muckheim");
+            InProcess.EnsureLog();
             var harmony = new Harmony("muckheim.tests.savefolders");
             UnityEngine.Application.persistentDataPath = root;
             try
@@ -112,14 +112,14 @@ namespace Muckheim.Tests
         {
             string output = HostProcess.Run("--seed j13 --save " + HostProcess.NewSaveRoot(), "/start", "/wait 2", "raiseskill Swords 20",
                 "/hurt 1000", "/wait 3", "/screen", "/wait 40", "/screen", "/start", "/wait 2", "/skills", "/quit");
-            string[] screens = output.Split("Screen:");
-            Assert.Contains("HUD: Game Over / Deleting world in 28 seconds.", screens[1]);
-            Assert.Contains("Panel: m_startGamePanel (StartGamePanel): World: Muckheim", screens[2]);
+            string[] screens = HostProcess.Screens(output);
+            Assert.Contains("HUD: Game Over / Deleting world in 28 seconds.", screens[0]);
+            Assert.Contains("Panel: m_startGamePanel (StartGamePanel): World: Muckheim", screens[1]);
             Assert.Contains("World restart: deleted the finished world 'Muckheim'.", output);
             Match seed = Regex.Match(output, @"World restart: 'Muckheim' is a new world \(seed (\S+)\)");
             Assert.True(seed.Success && seed.Groups[1].Value != "j13", output);
-            Assert.Contains("New world: this character starts fresh.", screens[2]);
-            Assert.Contains("Swords: level 0,", screens[2]);
+            Assert.Contains("New world: this character starts fresh.", screens[1]);
+            Assert.Contains("Swords: level 0,", screens[1]);
         }
 
         [Fact] // J4 refusal

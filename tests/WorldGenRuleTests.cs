@@ -8,7 +8,7 @@ namespace Muckheim.Tests
     // The rules under J23-J26: the data file parsers, the layout, the mandatory pass and the capture format.
     public class WorldGenRuleTests
     {
-        static readonly string Terrain = File.ReadAllText(Path.Combine(HostProcess.PluginsDir, "TERRAIN-GEN.yaml"));
+        static readonly string Terrain = HostProcess.PluginFile("TERRAIN-GEN.yaml");
         static LocationCatalog Catalog(string text) => LocationCatalog.Parse(new StringReader(text));
 
         [Theory]
@@ -52,8 +52,7 @@ namespace Muckheim.Tests
         [InlineData("loot_tables:\n  Meadows: {items: [{item: Coins, weight: 0}]}\n", "weight > 0")]
         public void LocationCatalogRejectsInvalidEntries(string extra, string message)
         {
-            var error = Assert.Throws<InvalidDataException>(() => Catalog("locations:\n  A: {minimum: 1, variants: [V1], biome: Meadows}\n" + extra));
-            Assert.Contains(message, error.Message);
+            InProcess.AssertInvalid(() => Catalog("locations:\n  A: {minimum: 1, variants: [V1], biome: Meadows}\n" + extra), message);
         }
 
         [Theory]

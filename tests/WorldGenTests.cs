@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -10,16 +9,13 @@ namespace Muckheim.Tests
 {
     public class WorldGenTests
     {
-        static readonly string Plugins = HostProcess.PluginsDir;
-        static string Yaml(string file) => File.ReadAllText(Path.Combine(Plugins, file));
         static TerrainSettings Settings(string text) => TerrainSettings.Parse(new StringReader(text));
         static LocationCatalog Catalog(string text) => LocationCatalog.Parse(new StringReader(text));
-        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         // "pos" lines: (x, z, biome, ground height).
         static List<(float X, float Z, string Biome, float H)> Positions(string output) =>
             Regex.Matches(output, @"Player position \(X,Y,Z\): \((\S+), \S+, (\S+)\), biome: (\w+), ground height: (\S+)")
-                .Select(m => (F(m.Groups[1].Value.TrimEnd(',')), F(m.Groups[2].Value), m.Groups[3].Value, F(m.Groups[4].Value))).ToList();
+                .Select(m => (HostProcess.Float(m.Groups[1].Value.TrimEnd(',')), HostProcess.Float(m.Groups[2].Value), m.Groups[3].Value, HostProcess.Float(m.Groups[4].Value))).ToList();
 
         static int BakedSeed(string output) => int.Parse(Regex.Match(output, @"layout baked: radius 1000 m, seed (-?\d+)").Groups[1].Value);
 
@@ -40,7 +36,7 @@ namespace Muckheim.Tests
         public void NewWorldsUseTheConfiguredContinentAndOthersKeepTheGameTerrain()
         {
             string plugins = HostProcess.CopyPlugins();
-            string terrain = Yaml("TERRAIN-GEN.yaml").Replace("seed: ~", "seed: MuckTest");
+            string terrain = HostProcess.PluginFile("TERRAIN-GEN.yaml").Replace("seed: ~", "seed: MuckTest");
             File.WriteAllText(Path.Combine(plugins, "TERRAIN-GEN.yaml"), terrain);
             string save = HostProcess.NewSaveRoot();
             string output = HostProcess.Run($"--save {save} --seed Other --plugins {plugins}", Visit(Points));
@@ -112,8 +108,8 @@ namespace Muckheim.Tests
 
             // Buff chests: the plan is logged, chests spawn only in generated zones that the plan gave chests.
             Assert.Matches(@"Buff chests planned \(biome \| placed/wanted \| relaxed\):(\n  \w+ \| \d+/\d+ \| \d+){8}\n  total \| \d+/\d+", output);
-            var visited = new[] { (F(spawn.Groups[1].Value.TrimEnd(',')), F(spawn.Groups[2].Value.TrimEnd(','))),
-                (F(dolmen.Groups[1].Value), F(dolmen.Groups[2].Value)), (300f, -300f), (-300f, 300f) }
+            var visited = new[] { (HostProcess.Float(spawn.Groups[1].Value.TrimEnd(',')), HostProcess.Float(spawn.Groups[2].Value.TrimEnd(','))),
+                (HostProcess.Float(dolmen.Groups[1].Value), HostProcess.Float(dolmen.Groups[2].Value)), (300f, -300f), (-300f, 300f) }
                 .Select(p => (X: (int)Math.Floor((p.Item1 + 32) / 64), Z: (int)Math.Floor((p.Item2 + 32) / 64))).ToList();
             var zones = Regex.Matches(output, @"Buff chests: spawned (\d+) in zone (-?\d+),(-?\d+)\.");
             Assert.NotEmpty(zones);
@@ -149,10 +145,10 @@ namespace Muckheim.Tests
         [Fact] // J26
         public void PreviewPlacesEveryMinimumOrNamesTheTypeThatFails()
         {
-            TerrainSettings settings = Settings(Yaml("TERRAIN-GEN.yaml"));
+            TerrainSettings settings = Settings(HostProcess.PluginFile("TERRAIN-GEN.yaml"));
             var layout = new TerrainGenerator(settings.WorldRadius, 12345, settings);
             layout.Bake(settings.GridCellSize);
-            LocationCatalog catalog = Catalog(Yaml("WORLD-LOCATIONS.yaml"));
+            LocationCatalog catalog = Catalog(HostProcess.PluginFile("WORLD-LOCATIONS.yaml"));
             var placed = TerrainLocations.Preview(layout, settings, catalog);
             foreach (var type in catalog.Locations)
                 Assert.True(placed.Count(p => p.Type == type.Key) >= type.Value.Minimum, type.Key);

@@ -38,9 +38,8 @@ namespace BepInEx.Logging
     // Prints `[Info   :Muckheim] text`: the level padded to 7 characters, then the source.
     public class ManualLogSource
     {
-        public string SourceName { get; }
         internal string DisplayName { get; set; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; DisplayName = sourceName; }
+        public ManualLogSource(string sourceName) { DisplayName = sourceName; }
         public void Log(LogLevel level, object data) => EngineLoop.Output($"[{level,-7}:{DisplayName}] {data}");
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);

@@ -196,45 +196,6 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float MoveTowards(float current, float target, float maxDelta) => Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-
-        // Improved Perlin noise (Ken Perlin's permutation), mapped to about 0..1 as Unity does.
-        private static readonly int[] Perm = BuildPerm();
-        private static int[] BuildPerm()
-        {
-            int[] p = {
-                151,160,137,91,90,15,131,13,201,95,96,53,194,233,7,225,140,36,103,30,69,142,8,99,37,240,21,10,23,190,6,148,
-                247,120,234,75,0,26,197,62,94,252,219,203,117,35,11,32,57,177,33,88,237,149,56,87,174,20,125,136,171,168,68,175,
-                74,165,71,134,139,48,27,166,77,146,158,231,83,111,229,122,60,211,133,230,220,105,92,41,55,46,245,40,244,102,143,54,
-                65,25,63,161,1,216,80,73,209,76,132,187,208,89,18,169,200,196,135,130,116,188,159,86,164,100,109,198,173,186,3,64,
-                52,217,226,250,124,123,5,202,38,147,118,126,255,82,85,212,207,206,59,227,47,16,58,17,182,189,28,42,223,183,170,213,
-                119,248,152,2,44,154,163,70,221,153,101,155,167,43,172,9,129,22,39,253,19,98,108,110,79,113,224,232,178,185,112,104,
-                218,246,97,228,251,34,242,193,238,210,144,12,191,179,162,241,81,51,145,235,249,14,239,107,49,192,214,31,181,199,106,157,
-                184,84,204,176,115,121,50,45,127,4,150,254,138,236,205,93,222,114,67,29,24,72,243,141,128,195,78,66,215,61,156,180 };
-            int[] perm = new int[512];
-            for (int i = 0; i < 512; i++) perm[i] = p[i & 255];
-            return perm;
-        }
-        private static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);
-        private static float Grad(int hash, float x, float y)
-        {
-            switch (hash & 7)
-            {
-                case 0: return x + y; case 1: return -x + y; case 2: return x - y; case 3: return -x - y;
-                case 4: return x; case 5: return -x; case 6: return y; default: return -y;
-            }
-        }
-        private static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float PerlinNoise(float x, float y)
-        {
-            float fx = (float)Math.Floor(x), fy = (float)Math.Floor(y);
-            int xi = (int)((long)fx & 255), yi = (int)((long)fy & 255);
-            x -= fx; y -= fy;
-            float u = Fade(x), v = Fade(y);
-            int aa = Perm[Perm[xi] + yi], ab = Perm[Perm[xi] + yi + 1], ba = Perm[Perm[xi + 1] + yi], bb = Perm[Perm[xi + 1] + yi + 1];
-            float n = LerpUnclamped(LerpUnclamped(Grad(aa, x, y), Grad(ba, x - 1f, y), u),
-                                    LerpUnclamped(Grad(ab, x, y - 1f), Grad(bb, x - 1f, y - 1f), u), v);
-            return n * 0.5f + 0.5f;
-        }
     }
 
     // Unity's generator: xorshift128 seeded as Unity seeds it.

@@ -1,18 +1,14 @@
 // Stand-in for Valheim (the game): Character, the base of every creature and player (health, level, death, teleport).
-using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Character : MonoBehaviour, Hoverable, IDestructible
 {
-    private static readonly List<Character> s_characters = new List<Character>();
-
     public string m_name = "";
     public bool m_boss;
     public string m_defeatSetGlobalKey = "";
     public float m_health = 10f;
     public float m_runSpeed = 4f;
     public bool m_canSwim = true;
-    public System.Action m_onDeath;
 
     protected ZNetView m_nview;
     protected SEMan m_seman;
@@ -27,7 +23,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
 
     protected virtual void Awake()
     {
-        s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_seman = new SEMan(this, m_nview);
         if (m_nview == null || m_nview.GetZDO() == null) return;
@@ -40,11 +35,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
         });
         if (!IsPlayer() && m_nview.IsOwner() && m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, -1f) < 0f)
             SetupMaxHealth();
-    }
-
-    protected virtual void OnDestroy()
-    {
-        s_characters.Remove(this);
     }
 
     protected virtual void Update()
@@ -161,7 +151,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
         m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
             ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
-        m_onDeath?.Invoke();
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
@@ -207,8 +196,5 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
             MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
-    public virtual string GetHoverText()
-    {
-        return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
-    }
+    public virtual string GetHoverText() => ItemHelpers.Localize(m_name);
 }

@@ -108,7 +108,6 @@ public static partial class GamePrefabs
         StatusEffect effect = ScriptableObject.CreateInstance<StatusEffect>();
         effect.name = name;
         effect.m_name = displayName;
-        effect.m_category = "GuardianPower";
         effect.m_ttl = 300f;
         effect.m_cooldown = 1200f;
         effect.m_startMessage = displayName;

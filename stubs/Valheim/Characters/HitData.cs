@@ -42,10 +42,8 @@ public partial class HitData
 
     public DamageTypes m_damage;
     public short m_toolTier;
-    public float m_pushForce;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
-    public string m_statusEffect = "";
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
     public HitType m_hitType;
@@ -61,10 +59,8 @@ public partial class HitData
     {
         m_damage.Serialize(pkg);
         pkg.Write(m_toolTier);
-        pkg.Write(m_pushForce);
         pkg.Write(m_point);
         pkg.Write(m_dir);
-        pkg.Write(m_statusEffect ?? "");
         pkg.Write(m_attacker);
         pkg.Write((int)m_skill);
         pkg.Write((int)m_hitType);
@@ -74,10 +70,8 @@ public partial class HitData
     {
         m_damage.Deserialize(pkg);
         m_toolTier = pkg.ReadShort();
-        m_pushForce = pkg.ReadSingle();
         m_point = pkg.ReadVector3();
         m_dir = pkg.ReadVector3();
-        m_statusEffect = pkg.ReadString();
         m_attacker = pkg.ReadZDOID();
         m_skill = (Skills.SkillType)pkg.ReadInt();
         m_hitType = (HitType)pkg.ReadInt();

@@ -26,7 +26,6 @@ public partial class Player : Humanoid
     protected List<Food> m_foods = new List<Food>();
     private Dictionary<string, string> m_uniqueKeyValues = new Dictionary<string, string>();
     private string m_guardianPower = "";
-    private int m_guardianPowerHash;
     private StatusEffect m_guardianSE;
 
     protected override void Awake()
@@ -41,9 +40,8 @@ public partial class Player : Humanoid
         if (m_nview != null && m_nview.IsOwner()) UpdateMaxHealth();
     }
 
-    protected override void OnDestroy()
+    private void OnDestroy()
     {
-        base.OnDestroy();
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
@@ -148,12 +146,8 @@ public partial class Player : Humanoid
         }
     }
 
-    public float GetMaxCarryWeight()
-    {
-        float limit = m_maxCarryWeight;
-        if (m_seman != null) m_seman.ModifyMaxCarryWeight(m_maxCarryWeight, ref limit);
-        return limit;
-    }
+    // No status effect here adds carry weight.
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
 
     // ---- unique keys and custom data (saved in the profile) ----
 
@@ -226,8 +220,7 @@ public partial class Player : Humanoid
     public void SetGuardianPower(string name)
     {
         m_guardianPower = name ?? "";
-        m_guardianPowerHash = string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
-        m_guardianSE = m_guardianPowerHash != 0 && ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(m_guardianPowerHash) : null;
+        m_guardianSE = !string.IsNullOrEmpty(name) && ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(name.GetStableHashCode()) : null;
     }
 
     public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)

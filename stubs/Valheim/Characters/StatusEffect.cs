@@ -5,14 +5,10 @@ using UnityEngine;
 public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
-    public Sprite m_icon;
     public string m_startMessage = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
-    public string m_stopMessage = "";
     public float m_ttl;
     public float m_cooldown;
-    public float m_addMaxCarryWeight;
 
     protected Character m_character;
     protected float m_time;
@@ -41,11 +37,6 @@ public partial class StatusEffect : ScriptableObject
     public virtual void UpdateStatusEffect(float dt)
     {
         m_time += dt;
-    }
-
-    public virtual void Stop()
-    {
-        if (m_character != null && !string.IsNullOrEmpty(m_stopMessage)) m_character.Message(m_startMessageType, m_stopMessage);
     }
 
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
@@ -96,9 +87,7 @@ public partial class SEMan
         {
             StatusEffect effect = m_statusEffects[i];
             effect.UpdateStatusEffect(dt);
-            if (!effect.IsDone()) continue;
-            effect.Stop();
-            m_statusEffects.RemoveAt(i);
+            if (effect.IsDone()) m_statusEffects.RemoveAt(i);
         }
     }
 
@@ -111,15 +100,5 @@ public partial class SEMan
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        foreach (StatusEffect effect in m_statusEffects)
-            if (!quiet) effect.Stop();
-        m_statusEffects.Clear();
-    }
-
-    public void ModifyMaxCarryWeight(float baseLimit, ref float limit)
-    {
-        foreach (StatusEffect effect in m_statusEffects) limit += effect.m_addMaxCarryWeight;
-    }
+    public void RemoveAllStatusEffects(bool quiet = false) => m_statusEffects.Clear();
 }

@@ -104,7 +104,7 @@ public partial class TombStone : MonoBehaviour, Hoverable, Interactable
         string name = m_container != null ? m_container.m_name : GetOwnerName();
         if (m_container != null && m_container.GetInventory() != null && m_container.GetInventory().NrOfItems() > 0)
             name += "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open";
-        return Localization.instance != null ? Localization.instance.Localize(name) : name;
+        return ItemHelpers.Localize(name);
     }
 
     // Taking the grave: everything moves to the character's inventory.

@@ -9,7 +9,6 @@ public partial class GameCamera : MonoBehaviour
 
     public float m_distance = 4f;
     public float m_height = 1.6f;
-    public float m_fadeDuration = 1f;
 
     private Camera m_camera;
 

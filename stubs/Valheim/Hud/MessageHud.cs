@@ -48,8 +48,7 @@ public partial class MessageHud : MonoBehaviour
     {
         if (string.IsNullOrEmpty(text)) return;
         if (Localization.instance != null) text = Localization.instance.Localize(text);
-        string shown = amount > 0 ? text + " x" + amount : text;
-        EngineLoop.Output("[HUD] " + shown.Replace("\n", " / "));
+        EngineLoop.Output("[HUD] " + WithAmount(text, amount).Replace("\n", " / "));
         if (type == MessageType.Center)
         {
             if (m_messageCenterText != null)
@@ -80,9 +79,7 @@ public partial class MessageHud : MonoBehaviour
     private void UpdateTopLeftText()
     {
         if (m_messageText == null) return;
-        List<string> lines = new List<string>();
-        foreach (MsgData msg in m_msgs) lines.Add(msg.m_amount > 0 ? msg.m_text + " x" + msg.m_amount : msg.m_text);
-        m_messageText.text = string.Join("\n", lines);
+        m_messageText.text = string.Join("\n", GetTopLeftLines());
     }
 
     /// <summary>The messages on screen now: the center one (if any), then the top-left ones.</summary>
@@ -91,7 +88,11 @@ public partial class MessageHud : MonoBehaviour
         List<string> shown = new List<string>();
         if (m_centerTimer > 0f && m_messageCenterText != null && !string.IsNullOrEmpty(m_messageCenterText.text))
             shown.Add(m_messageCenterText.text);
-        foreach (MsgData msg in m_msgs) shown.Add(msg.m_amount > 0 ? msg.m_text + " x" + msg.m_amount : msg.m_text);
+        shown.AddRange(GetTopLeftLines());
         return shown;
     }
+
+    private List<string> GetTopLeftLines() => m_msgs.ConvertAll(msg => WithAmount(msg.m_text, msg.m_amount));
+
+    private static string WithAmount(string text, int amount) => amount > 0 ? text + " x" + amount : text;
 }

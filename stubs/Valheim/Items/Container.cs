@@ -77,7 +77,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         return ItemHelpers.Localize(m_name + empty + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
     }
 
-    // Opens the chest (shown by InventoryGui when there is one); alt takes everything into the user's inventory.
+    // Opens the chest (the host's /interact then lists it); alt takes everything into the user's inventory.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
@@ -85,7 +85,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         m_openCount++;
         if (alt && character != null && character.GetInventory() != null)
             character.GetInventory().MoveAll(m_inventory);
-        if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
         return true;
     }
 

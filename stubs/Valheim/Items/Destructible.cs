@@ -1,13 +1,10 @@
 // Stand-in for Valheim (the game): Destructible, an object with health that breaks (and may leave something) when hit enough.
-using System;
 using UnityEngine;
 
 public partial class Destructible : MonoBehaviour, IDestructible
 {
     public float m_health = 10f;
     public int m_minToolTier;
-    public GameObject m_spawnWhenDestroyed;
-    public Action m_onDestroyed;
     private ZNetView m_nview;
     private bool m_destroyed;
 
@@ -20,20 +17,14 @@ public partial class Destructible : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        if (m_destroyed || m_nview == null || !m_nview.IsValid()) return;
-        if (m_nview.IsOwner()) RPC_Damage(ZDOMan.GetSessionID(), hit);
-        else m_nview.InvokeRPC("RPC_Damage", hit);
+        if (!m_destroyed) ItemHelpers.SendDamage(m_nview, "RPC_Damage", hit, RPC_Damage);
     }
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (m_destroyed || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || hit == null) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health);
-        if (health <= 0f) return;
-        if (hit.m_toolTier < m_minToolTier) return;
-        float damage = hit.GetTotalDamage();
+        float damage = m_destroyed ? 0f : ItemHelpers.HitDamage(m_nview, m_health, m_minToolTier, hit);
         if (damage <= 0f) return;
-        health -= damage;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - damage;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health <= 0f) Destroy(hit);
     }
@@ -44,9 +35,6 @@ public partial class Destructible : MonoBehaviour, IDestructible
         m_destroyed = true;
         Container container = GetComponent<Container>();
         if (container != null) container.DropAllItems();
-        if (m_spawnWhenDestroyed != null)
-            UnityEngine.Object.Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
-        m_onDestroyed?.Invoke();
         ZLog.Log("Destructible: " + ItemHelpers.PrefabName(gameObject.name) + " destroyed");
         ItemHelpers.DestroyNetworked(this, m_nview);
     }

@@ -113,6 +113,22 @@ internal static class ItemHelpers
         ItemDrop.DropItem(item, amount, position, UnityEngine.Quaternion.identity);
     }
 
+    // A hit on a networked object goes to its owner (here at once when this peer owns it).
+    public static void SendDamage(ZNetView nview, string rpc, HitData hit, System.Action<long, HitData> rpcDamage)
+    {
+        if (nview == null || !nview.IsValid()) return;
+        if (nview.IsOwner()) rpcDamage(ZDOMan.GetSessionID(), hit);
+        else nview.InvokeRPC(rpc, hit);
+    }
+
+    // The damage a hit does to an object whose health is in its ZDO, on its owner: none once broken or when the tool is too weak.
+    public static float HitDamage(ZNetView nview, float health, int minToolTier, HitData hit)
+    {
+        if (nview == null || !nview.IsValid() || !nview.IsOwner() || hit == null) return 0f;
+        if (nview.GetZDO().GetFloat(ZDOVars.s_health, health) <= 0f || hit.m_toolTier < minToolTier) return 0f;
+        return hit.GetTotalDamage();
+    }
+
     public static void DestroyNetworked(UnityEngine.MonoBehaviour component, ZNetView nview)
     {
         if (nview != null && nview.IsValid())

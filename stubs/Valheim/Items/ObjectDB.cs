@@ -64,7 +64,6 @@ public partial class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     public int m_playerGridHeight = 4;
-    private Container m_currentContainer;
 
     private void Awake() => instance = this;
 
@@ -74,6 +73,4 @@ public partial class InventoryGui : MonoBehaviour
     }
 
     public void SetInventorySize(int height) => m_playerGridHeight = height;
-
-    public void Show(Container container) => m_currentContainer = container;
 }

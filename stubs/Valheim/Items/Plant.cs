@@ -67,7 +67,6 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public float m_respawnTimeMinutes;
-    public string m_overrideName = "";
     private ZNetView m_nview;
 
     private void Awake()
@@ -87,7 +86,6 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 
     private string DisplayName()
     {
-        if (!string.IsNullOrEmpty(m_overrideName)) return m_overrideName;
         ItemDrop drop = m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>() : null;
         return drop != null ? drop.m_itemData.m_shared.m_name : ItemHelpers.PrefabName(gameObject.name);
     }

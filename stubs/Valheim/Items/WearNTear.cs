@@ -1,13 +1,10 @@
 // Stand-in for Valheim (the game): WearNTear, the health of a built piece; it breaks when its health runs out.
-using System;
 using UnityEngine;
 
 public partial class WearNTear : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
     public int m_minToolTier;
-    public Action m_onDestroyed;
-    public Action m_onDamaged;
     private ZNetView m_nview;
 
     private void Awake()
@@ -18,21 +15,12 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         m_nview.Register<bool>("RPC_WNTRemove", RPC_Remove);
     }
 
-    public void Damage(HitData hit)
-    {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        if (m_nview.IsOwner()) RPC_Damage(ZDOMan.GetSessionID(), hit);
-        else m_nview.InvokeRPC("RPC_WNTDamage", hit);
-    }
+    public void Damage(HitData hit) => ItemHelpers.SendDamage(m_nview, "RPC_WNTDamage", hit, RPC_Damage);
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || hit == null) return;
-        if (m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) <= 0f) return;
-        if (hit.m_toolTier < m_minToolTier) return;
-        float damage = hit.GetTotalDamage();
-        if (damage <= 0f) return;
-        ApplyDamage(damage, hit);
+        float damage = ItemHelpers.HitDamage(m_nview, m_health, m_minToolTier, hit);
+        if (damage > 0f) ApplyDamage(damage, hit);
     }
 
     // Lowers the piece's health; at zero it is destroyed. False when no damage was applied.
@@ -43,7 +31,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         if (health <= 0f) return false;
         health -= damage;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_onDamaged?.Invoke();
         if (health <= 0f) Destroy(hitData);
         return true;
     }
@@ -73,7 +60,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
             Piece piece = GetComponent<Piece>();
             if (piece != null) piece.DropResources();
         }
-        m_onDestroyed?.Invoke();
         ZLog.Log("WearNTear: " + ItemHelpers.PrefabName(gameObject.name) + " destroyed");
         ItemHelpers.DestroyNetworked(this, m_nview);
     }

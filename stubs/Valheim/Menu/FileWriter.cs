@@ -15,19 +15,24 @@ public partial class FileWriter
     public WriterStatus Status = WriterStatus.Writing;
     readonly MemoryStream m_stream = new MemoryStream();
     readonly string m_path;
-    readonly FileHelpers.FileSource m_fileSource;
-
-    public FileWriter(string path, FileHelpers.FileHelperType fileType = FileHelpers.FileHelperType.Binary, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)
-        : this(path, Splatform.CloudStorageFileGrouping.Other, fileType, fileSource)
-    {
-    }
 
     public FileWriter(string path, Splatform.CloudStorageFileGrouping grouping, FileHelpers.FileHelperType fileType, FileHelpers.FileSource fileSource)
     {
         m_path = path;
-        m_fileSource = fileSource;
         if (fileType == FileHelpers.FileHelperType.Json) m_json = new StreamWriter(m_stream);
         else m_binary = new BinaryWriter(m_stream);
+    }
+
+    // Writes PATH through PATH.new, keeping the previous file as PATH.old; false if PATH.new could not be written.
+    internal static bool WriteReplacing(string path, Splatform.CloudStorageFileGrouping grouping, FileHelpers.FileSource fileSource, System.Action<BinaryWriter> write)
+    {
+        string newPath = path + ".new";
+        var writer = new FileWriter(newPath, grouping, FileHelpers.FileHelperType.Binary, fileSource);
+        write(writer.m_binary);
+        writer.Finish();
+        if (writer.Status != WriterStatus.Done) return false;
+        FileHelpers.ReplaceOldFile(path, newPath, path + ".old", grouping, fileSource);
+        return true;
     }
 
     public void Finish()

@@ -109,27 +109,24 @@ public partial class PlayerProfile
     public bool Save()
     {
         if (string.IsNullOrEmpty(m_filename)) return false;
-        string path = GetPath();
-        string newPath = path + ".new";
-        FileWriter writer = new FileWriter(newPath, Splatform.CloudStorageFileGrouping.Characters, FileHelpers.FileHelperType.Binary, m_fileSource);
-        BinaryWriter w = writer.m_binary;
-        w.Write(c_version);
-        w.Write(m_playerName);
-        w.Write(m_playerID);
-        w.Write(m_worldData.Count);
-        foreach (KeyValuePair<long, WorldPlayerData> entry in m_worldData)
+        bool written = FileWriter.WriteReplacing(GetPath(), Splatform.CloudStorageFileGrouping.Characters, m_fileSource, w =>
         {
-            w.Write(entry.Key);
-            WritePoint(w, entry.Value.m_haveLogoutPoint, entry.Value.m_logoutPoint);
-            WritePoint(w, entry.Value.m_haveDeathPoint, entry.Value.m_deathPoint);
-            WritePoint(w, entry.Value.m_haveCustomSpawnPoint, entry.Value.m_spawnPoint);
-        }
-        byte[] data = m_playerData ?? Array.Empty<byte>();
-        w.Write(data.Length);
-        w.Write(data);
-        writer.Finish();
-        if (writer.Status != FileWriter.WriterStatus.Done) return false;
-        FileHelpers.ReplaceOldFile(path, newPath, path + ".old", Splatform.CloudStorageFileGrouping.Characters, m_fileSource);
+            w.Write(c_version);
+            w.Write(m_playerName);
+            w.Write(m_playerID);
+            w.Write(m_worldData.Count);
+            foreach (KeyValuePair<long, WorldPlayerData> entry in m_worldData)
+            {
+                w.Write(entry.Key);
+                WritePoint(w, entry.Value.m_haveLogoutPoint, entry.Value.m_logoutPoint);
+                WritePoint(w, entry.Value.m_haveDeathPoint, entry.Value.m_deathPoint);
+                WritePoint(w, entry.Value.m_haveCustomSpawnPoint, entry.Value.m_spawnPoint);
+            }
+            byte[] data = m_playerData ?? Array.Empty<byte>();
+            w.Write(data.Length);
+            w.Write(data);
+        });
+        if (!written) return false;
         SaveSystem.InvalidateCache(SaveDataType.Character);
         return true;
     }

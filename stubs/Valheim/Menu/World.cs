@@ -117,35 +117,28 @@ public partial class World
         return GetWorldSavePath(fileSource).Replace('\\', '/').TrimEnd('/') + "/" + m_fileName;
     }
 
-    public string GetMetaPath() => GetMetaPath(m_fileSource);
+    public string GetMetaPath() => GetRootPath(m_fileSource) + ".fwl";
 
-    public string GetMetaPath(FileHelpers.FileSource fileSource) => GetRootPath(fileSource) + ".fwl";
-
-    public string GetDBPath() => GetDBPath(m_fileSource);
-
-    public string GetDBPath(FileHelpers.FileSource fileSource) => GetRootPath(fileSource) + ".db";
+    public string GetDBPath() => GetRootPath(m_fileSource) + ".db";
 
     // Writes NAME.fwl next to the .db: through NAME.fwl.new, the previous one kept as NAME.fwl.old.
     public void SaveWorldMetaData(DateTime now)
     {
         if (m_menu) return;
         m_saveNumber = SaveSystem.NextSaveNumber();
-        string metaPath = GetMetaPath();
-        string newPath = metaPath + ".new";
-        FileWriter writer = new FileWriter(newPath, Splatform.CloudStorageFileGrouping.Worlds, FileHelpers.FileHelperType.Binary, m_fileSource);
-        BinaryWriter w = writer.m_binary;
-        w.Write(c_metaVersion);
-        w.Write(m_name);
-        w.Write(m_seedName);
-        w.Write(m_seed);
-        w.Write(m_uid);
-        w.Write(m_worldGenVersion);
-        w.Write(m_startingGlobalKeys.Count);
-        foreach (string key in m_startingGlobalKeys) w.Write(key);
-        w.Write(m_saveNumber);
-        w.Write(now.Ticks);
-        writer.Finish();
-        FileHelpers.ReplaceOldFile(metaPath, newPath, metaPath + ".old", Splatform.CloudStorageFileGrouping.Worlds, m_fileSource);
+        FileWriter.WriteReplacing(GetMetaPath(), Splatform.CloudStorageFileGrouping.Worlds, m_fileSource, w =>
+        {
+            w.Write(c_metaVersion);
+            w.Write(m_name);
+            w.Write(m_seedName);
+            w.Write(m_seed);
+            w.Write(m_uid);
+            w.Write(m_worldGenVersion);
+            w.Write(m_startingGlobalKeys.Count);
+            foreach (string key in m_startingGlobalKeys) w.Write(key);
+            w.Write(m_saveNumber);
+            w.Write(now.Ticks);
+        });
         SaveSystem.InvalidateCache(SaveDataType.World);
     }
 

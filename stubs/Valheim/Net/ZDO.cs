@@ -35,8 +35,6 @@ public partial class ZDO
     readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
-    public ZDO() { }
-
     public ZDO(ZDOID id, Vector3 position)
     {
         m_uid = id;

@@ -115,18 +115,12 @@ public partial class ZNetView : MonoBehaviour
     }
 
     // ---- object RPCs ----
-    void Add(string name, ZRoutedRpc.RoutedMethodBase method)
+    public void Register<T>(string name, Action<long, T> f)
     {
         EnsureInit();
         if (m_functions == null) m_functions = new Dictionary<int, ZRoutedRpc.RoutedMethodBase>();
-        m_functions[name.GetStableHashCode()] = method;
+        m_functions[name.GetStableHashCode()] = new ZRoutedRpc.RoutedMethod<T>(f);
     }
-
-    public void Register(string name, Action<long> f) => Add(name, new ZRoutedRpc.RoutedMethod(f));
-    public void Register<T>(string name, Action<long, T> f) => Add(name, new ZRoutedRpc.RoutedMethod<T>(f));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, new ZRoutedRpc.RoutedMethod<T, U>(f));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, new ZRoutedRpc.RoutedMethod<T, U, V>(f));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, new ZRoutedRpc.RoutedMethod<T, U, V, B>(f));
 
     // To the ZDO's owner (in one process: this process, at once).
     public void InvokeRPC(string method, params object[] parameters)

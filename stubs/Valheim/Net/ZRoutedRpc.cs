@@ -41,57 +41,11 @@ public partial class ZRoutedRpc
         void Invoke(long sender, ZPackage pkg);
     }
 
-    public class RoutedMethod : RoutedMethodBase
-    {
-        readonly Action<long> m_action;
-        public RoutedMethod(Action<long> action) { m_action = action; }
-        public void Invoke(long sender, ZPackage pkg) => m_action(sender);
-    }
-
     public class RoutedMethod<T> : RoutedMethodBase
     {
         readonly Action<long, T> m_action;
         public RoutedMethod(Action<long, T> action) { m_action = action; }
-        public void Invoke(long sender, ZPackage pkg) => m_action(sender, (T)ZRpc.ReadValue(typeof(T), pkg));
-    }
-
-    public class RoutedMethod<T, U> : RoutedMethodBase
-    {
-        readonly Action<long, T, U> m_action;
-        public RoutedMethod(Action<long, T, U> action) { m_action = action; }
-        public void Invoke(long sender, ZPackage pkg)
-        {
-            T a = (T)ZRpc.ReadValue(typeof(T), pkg);
-            U b = (U)ZRpc.ReadValue(typeof(U), pkg);
-            m_action(sender, a, b);
-        }
-    }
-
-    public class RoutedMethod<T, U, V> : RoutedMethodBase
-    {
-        readonly Action<long, T, U, V> m_action;
-        public RoutedMethod(Action<long, T, U, V> action) { m_action = action; }
-        public void Invoke(long sender, ZPackage pkg)
-        {
-            T a = (T)ZRpc.ReadValue(typeof(T), pkg);
-            U b = (U)ZRpc.ReadValue(typeof(U), pkg);
-            V c = (V)ZRpc.ReadValue(typeof(V), pkg);
-            m_action(sender, a, b, c);
-        }
-    }
-
-    public class RoutedMethod<T, U, V, B> : RoutedMethodBase
-    {
-        readonly Action<long, T, U, V, B> m_action;
-        public RoutedMethod(Action<long, T, U, V, B> action) { m_action = action; }
-        public void Invoke(long sender, ZPackage pkg)
-        {
-            T a = (T)ZRpc.ReadValue(typeof(T), pkg);
-            U b = (U)ZRpc.ReadValue(typeof(U), pkg);
-            V c = (V)ZRpc.ReadValue(typeof(V), pkg);
-            B d = (B)ZRpc.ReadValue(typeof(B), pkg);
-            m_action(sender, a, b, c, d);
-        }
+        public void Invoke(long sender, ZPackage pkg) => m_action(sender, ZRpc.Read<T>(pkg));
     }
 
     static ZRoutedRpc s_instance;
@@ -116,9 +70,7 @@ public partial class ZRoutedRpc
 
     readonly Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
 
     public void AddPeer(ZNetPeer peer)
     {
@@ -127,9 +79,6 @@ public partial class ZRoutedRpc
     }
 
     public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(Everybody, ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
@@ -145,8 +94,7 @@ public partial class ZRoutedRpc
             m_targetZDO = targetZDO,
             m_methodHash = methodName.GetStableHashCode(),
         };
-        ZPackage parameterPkg = data.m_parameters;
-        ZRpc.Serialize(parameters, ref parameterPkg);
+        ZRpc.Serialize(parameters, data.m_parameters);
         if (targetPeerID == m_id || targetPeerID == Everybody) HandleRoutedRPC(data);
         if (targetPeerID != m_id) RouteRPC(data);
     }

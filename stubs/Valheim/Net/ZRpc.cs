@@ -22,32 +22,14 @@ public partial class ZRpc : IDisposable
     {
         readonly Action<ZRpc, T> m_action;
         public RpcMethod(Action<ZRpc, T> action) { m_action = action; }
-        public void Invoke(ZRpc rpc, ZPackage pkg) => m_action(rpc, (T)ReadValue(typeof(T), pkg));
+        public void Invoke(ZRpc rpc, ZPackage pkg) => m_action(rpc, Read<T>(pkg));
     }
 
     public class RpcMethod<T, U> : RpcMethodBase
     {
         readonly Action<ZRpc, T, U> m_action;
         public RpcMethod(Action<ZRpc, T, U> action) { m_action = action; }
-        public void Invoke(ZRpc rpc, ZPackage pkg)
-        {
-            T a = (T)ReadValue(typeof(T), pkg);
-            U b = (U)ReadValue(typeof(U), pkg);
-            m_action(rpc, a, b);
-        }
-    }
-
-    public class RpcMethod<T, U, V> : RpcMethodBase
-    {
-        readonly Action<ZRpc, T, U, V> m_action;
-        public RpcMethod(Action<ZRpc, T, U, V> action) { m_action = action; }
-        public void Invoke(ZRpc rpc, ZPackage pkg)
-        {
-            T a = (T)ReadValue(typeof(T), pkg);
-            U b = (U)ReadValue(typeof(U), pkg);
-            V c = (V)ReadValue(typeof(V), pkg);
-            m_action(rpc, a, b, c);
-        }
+        public void Invoke(ZRpc rpc, ZPackage pkg) => m_action(rpc, Read<T>(pkg), Read<U>(pkg));
     }
 
     ISocket m_socket;
@@ -72,7 +54,6 @@ public partial class ZRpc : IDisposable
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod<T>(f);
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod<T, U>(f);
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod<T, U, V>(f);
 
     // Sends the call to the other end of the connection: the method's hash, then each argument.
     public void Invoke(string method, params object[] parameters)
@@ -80,9 +61,8 @@ public partial class ZRpc : IDisposable
         if (!IsConnected()) return;
         m_pkg.Clear();
         m_pkg.Write(method.GetStableHashCode());
-        ZPackage pkg = m_pkg;
-        Serialize(parameters, ref pkg);
-        m_socket.Send(pkg);
+        Serialize(parameters, m_pkg);
+        m_socket.Send(m_pkg);
     }
 
     // Handles every call that has arrived; false once the connection is gone.
@@ -109,18 +89,10 @@ public partial class ZRpc : IDisposable
     }
 
     // ---- argument encoding (shared with routed RPCs) ----
-    public static void Serialize(object[] parameters, ref ZPackage pkg)
+    public static void Serialize(object[] parameters, ZPackage pkg)
     {
         if (parameters == null) return;
         foreach (object p in parameters) WriteValue(p, pkg);
-    }
-
-    public static object[] Deserialize(ZRpc rpc, ParameterInfo[] paramInfo, ZPackage pkg)
-    {
-        var result = new object[paramInfo.Length];
-        result[0] = rpc;
-        for (int i = 1; i < paramInfo.Length; i++) result[i] = ReadValue(paramInfo[i].ParameterType, pkg);
-        return result;
     }
 
     // Objects of other types handed to a call inside this process (e.g. HitData without its own encoding).
@@ -163,6 +135,8 @@ public partial class ZRpc : IDisposable
         s_localObjects[key] = p;
         pkg.Write(key);
     }
+
+    internal static T Read<T>(ZPackage pkg) => (T)ReadValue(typeof(T), pkg);
 
     internal static object ReadValue(Type type, ZPackage pkg)
     {

@@ -78,8 +78,8 @@ public partial class Heightmap : MonoBehaviour
         float v = (worldPos.z - (center.z - half)) / m_scale;
         int column = Math.Min(m_width - 1, Math.Max(0, (int)Math.Floor(u)));
         int row = Math.Min(m_width - 1, Math.Max(0, (int)Math.Floor(v)));
-        float fx = Math.Max(0f, Math.Min(1f, u - column));
-        float fy = Math.Max(0f, Math.Min(1f, v - row));
+        float fx = Mathf.Clamp01(u - column);
+        float fy = Mathf.Clamp01(v - row);
         int stride = m_width + 1;
         float near = m_heights[row * stride + column] * (1f - fx) + m_heights[row * stride + column + 1] * fx;
         float far = m_heights[(row + 1) * stride + column] * (1f - fx) + m_heights[(row + 1) * stride + column + 1] * fx;

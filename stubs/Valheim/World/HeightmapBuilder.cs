@@ -37,34 +37,21 @@ public partial class HeightmapBuilder
     public bool IsTerrainReady(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
     {
         if (worldGen == null) return false;
-        if (Find(center, width, scale, distantLod, worldGen) != null) return true;
-        Keep(Build(new HMBuildData(center, width, scale, distantLod, worldGen)));
+        RequestTerrainSync(center, width, scale, distantLod, worldGen);
         return true;
     }
 
     public HMBuildData RequestTerrainSync(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
     {
-        HMBuildData data = Find(center, width, scale, distantLod, worldGen);
-        if (data != null) return data;
-        data = Build(new HMBuildData(center, width, scale, distantLod, worldGen));
-        Keep(data);
+        foreach (HMBuildData ready in m_ready)
+            if (ready.IsEqual(center, width, scale, distantLod, worldGen)) return ready;
+        HMBuildData data = Build(new HMBuildData(center, width, scale, distantLod, worldGen));
+        m_ready.Add(data);
+        if (m_ready.Count > MaxReady) m_ready.RemoveAt(0);
         return data;
     }
 
     public void Clear() => m_ready.Clear();
-
-    HMBuildData Find(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
-    {
-        foreach (HMBuildData data in m_ready)
-            if (data.IsEqual(center, width, scale, distantLod, worldGen)) return data;
-        return null;
-    }
-
-    void Keep(HMBuildData data)
-    {
-        m_ready.Add(data);
-        if (m_ready.Count > MaxReady) m_ready.RemoveAt(0);
-    }
 
     // Vertices row by row (z outer, x inner), from the tile's lower corner, (width + 1) per side.
     static HMBuildData Build(HMBuildData data)

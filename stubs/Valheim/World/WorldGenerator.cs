@@ -114,8 +114,8 @@ public partial class WorldGenerator
         float height = (continent - 0.35f) * 1.2f;
         // The start area is always dry land.
         float start = SmoothStep(300f, 900f, distance);
-        height = Lerp(Math.Max(height, 0.22f), height, start);
-        if (distance > WorldRadius) height = Lerp(height, -0.2f, LerpStep(WorldRadius, WorldEdge, distance));
+        height = Mathf.Lerp(Math.Max(height, 0.22f), height, start);
+        if (distance > WorldRadius) height = Mathf.Lerp(height, -0.2f, LerpStep(WorldRadius, WorldEdge, distance));
         return height;
     }
 
@@ -242,7 +242,7 @@ public partial class WorldGenerator
         // High ground keeps its rock: rivers fade out towards mountain heights, and the start area stays dry.
         t *= 1f - SmoothStep(0.3f, 0.4f, h);
         t *= SmoothStep(400f, 700f, Length(wx, wy));
-        return Lerp(h, bed, t);
+        return Mathf.Lerp(h, bed, t);
     }
 
     // 0 on the ring where the Ashlands begin, rising to 1 within 400 m: the sea channel around the Ashlands.
@@ -301,9 +301,7 @@ public partial class WorldGenerator
     // A slow wobble by angle around the centre, -1..1.
     static float WorldAngle(float wx, float wy) => (float)Math.Sin(Math.Atan2(wx, wy) * 20.0);
 
-    static float Lerp(float a, float b, float t) => a + (b - a) * Math.Max(0f, Math.Min(1f, t));
-
-    static float LerpStep(float from, float to, float value) => Math.Max(0f, Math.Min(1f, (value - from) / (to - from)));
+    static float LerpStep(float from, float to, float value) => Mathf.Clamp01((value - from) / (to - from));
 
     static float SmoothStep(float from, float to, float value)
     {

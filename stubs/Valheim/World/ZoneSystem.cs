@@ -280,27 +280,25 @@ public partial class ZoneSystem : MonoBehaviour
         foreach (ZNetView view in netViews)
         {
             RelativeTo(prefab.transform, view.transform, out Vector3 localPos, out Quaternion localRot);
-            if (mode == SpawnMode.Ghost) ZNetView.StartGhostInit();
-            try
-            {
-                GameObject spawned = Instantiate(view.gameObject, pos + rot * localPos, rot * localRot);
-                if (mode == SpawnMode.Ghost) spawnedGhostObjects.Add(spawned);
-            }
-            finally
-            {
-                if (mode == SpawnMode.Ghost) ZNetView.FinishGhostInit();
-            }
+            SpawnNetObject(view.gameObject, pos + rot * localPos, rot * localRot, mode, spawnedGhostObjects);
         }
 
         if (m_locationProxyPrefab == null) return null;
+        GameObject proxy = SpawnNetObject(m_locationProxyPrefab, pos, rot, mode, spawnedGhostObjects);
+        LocationProxy component = proxy.GetComponent<LocationProxy>();
+        if (component != null) component.SetLocation(location.m_prefab.Name, seed, mode != SpawnMode.Ghost);
+        return proxy;
+    }
+
+    // A networked object; in Ghost mode only its ZDO is kept (the object is listed for destruction).
+    static GameObject SpawnNetObject(GameObject prefab, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedObjects)
+    {
         if (mode == SpawnMode.Ghost) ZNetView.StartGhostInit();
         try
         {
-            GameObject proxy = Instantiate(m_locationProxyPrefab, pos, rot);
-            LocationProxy component = proxy.GetComponent<LocationProxy>();
-            if (component != null) component.SetLocation(location.m_prefab.Name, seed, mode != SpawnMode.Ghost);
-            if (mode == SpawnMode.Ghost) spawnedGhostObjects.Add(proxy);
-            return proxy;
+            GameObject spawned = Instantiate(prefab, pos, rot);
+            if (mode == SpawnMode.Ghost) spawnedObjects.Add(spawned);
+            return spawned;
         }
         finally
         {
@@ -360,16 +358,7 @@ public partial class ZoneSystem : MonoBehaviour
                     if (dx * dx + dz * dz < clear * clear) continue;
                 }
                 point.y += vegetation.m_groundOffset;
-                if (mode == SpawnMode.Ghost) ZNetView.StartGhostInit();
-                try
-                {
-                    GameObject spawned = Instantiate(vegetation.m_prefab, point, Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f));
-                    if (mode == SpawnMode.Ghost) spawnedObjects.Add(spawned);
-                }
-                finally
-                {
-                    if (mode == SpawnMode.Ghost) ZNetView.FinishGhostInit();
-                }
+                SpawnNetObject(vegetation.m_prefab, point, Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f), mode, spawnedObjects);
             }
         }
     }
@@ -377,17 +366,7 @@ public partial class ZoneSystem : MonoBehaviour
     // The zone's control object (the game's spawn system holder), when the zone system has one.
     void PlaceZoneCtrl(Vector2s zoneID, Vector3 zoneCenterPos, SpawnMode mode, List<GameObject> spawnedObjects)
     {
-        if (m_zoneCtrlPrefab == null) return;
-        if (mode == SpawnMode.Ghost) ZNetView.StartGhostInit();
-        try
-        {
-            GameObject control = Instantiate(m_zoneCtrlPrefab, zoneCenterPos, Quaternion.identity);
-            if (mode == SpawnMode.Ghost) spawnedObjects.Add(control);
-        }
-        finally
-        {
-            if (mode == SpawnMode.Ghost) ZNetView.FinishGhostInit();
-        }
+        if (m_zoneCtrlPrefab != null) SpawnNetObject(m_zoneCtrlPrefab, zoneCenterPos, Quaternion.identity, mode, spawnedObjects);
     }
 
     // ---------------------------------------------------------------- ground
@@ -644,12 +623,13 @@ public partial class ZoneSystem : MonoBehaviour
 
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
 
-    // On a client the server is asked; the server keeps the key and sends the keys to everybody.
-    public void SetGlobalKey(string name)
+    public void SetGlobalKey(string name) => ChangeGlobalKey("SetGlobalKey", name, SetGlobalKeyLocal);
+
+    // On a client the server is asked; the server makes the change and sends the keys to everybody.
+    void ChangeGlobalKey(string method, string name, Action<string> change)
     {
-        if (string.IsNullOrWhiteSpace(name)) return;
-        if (AskServer("SetGlobalKey", name)) return;
-        SetGlobalKeyLocal(name);
+        if (string.IsNullOrWhiteSpace(name) || AskServer(method, name)) return;
+        change(name);
         SendGlobalKeys(ZRoutedRpc.Everybody);
     }
 
@@ -662,13 +642,7 @@ public partial class ZoneSystem : MonoBehaviour
 
     public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
 
-    public void RemoveGlobalKey(string name)
-    {
-        if (string.IsNullOrWhiteSpace(name)) return;
-        if (AskServer("RemoveGlobalKey", name)) return;
-        RemoveGlobalKeyLocal(name);
-        SendGlobalKeys(ZRoutedRpc.Everybody);
-    }
+    public void RemoveGlobalKey(string name) => ChangeGlobalKey("RemoveGlobalKey", name, RemoveGlobalKeyLocal);
 
     void RemoveGlobalKeyLocal(string name)
     {
