@@ -562,23 +562,35 @@ internal sealed class DeathRevival : MonoBehaviour
             }
             : RevivalStateWire.NewPlayer();
         state.Write(package);
-        List<Participant> deadNames = _participants.Values
-            .Where(p => p.Rules.IsDead && p.HasGrave)
-            .ToList();
+        List<StatusEntry> deadNames = DeadStatusEntries();
         package.Write(deadNames.Count);
-        foreach (Participant dead in deadNames)
+        foreach (StatusEntry dead in deadNames)
         {
-            package.Write(dead.Name ?? "Unknown");
-            package.Write((float)dead.Rules.RemainingSeconds);
-            package.Write(dead.GravePosition);
+            package.Write(dead.Name);
+            package.Write(dead.Remaining);
+            package.Write(dead.Position);
             package.Write(dead.HasReviver);
-            package.Write((float)dead.Rules.ReviveRemainingSeconds);
+            package.Write(dead.ReviveRemaining);
         }
         rpc.Invoke(StateResponseRpc, package);
     }
 
+    private List<StatusEntry> DeadStatusEntries()
+    {
+        return _participants.Values
+            .Where(p => p.Rules.IsDead && p.HasGrave)
+            .Select(dead => new StatusEntry
+            {
+                Name = dead.Name ?? "Unknown", Remaining = (float)dead.Rules.RemainingSeconds, Position = dead.GravePosition,
+                HasReviver = dead.HasReviver, ReviveRemaining = (float)dead.Rules.ReviveRemainingSeconds,
+            })
+            .ToList();
+    }
+
     private void UpdateLocalServerState()
     {
+        _statusEntries.Clear();
+        _statusEntries.AddRange(DeadStatusEntries());
         Game game = Game.instance;
         PlayerProfile profile = game != null ? game.GetPlayerProfile() : null;
         if (profile == null) return;

@@ -88,14 +88,13 @@ namespace Muckheim.Tests
 
             internal void Send(params string[] lines) { foreach (string line in lines) _p.StandardInput.WriteLine(line); }
 
-            internal string WaitFor(string text, int count = 1, Action poll = null)
+            internal string WaitFor(string text, int count = 1)
             {
                 var clock = Stopwatch.StartNew();
                 while (Count(Output, text) < count)
                 {
                     if (clock.Elapsed.TotalSeconds > 150 || _p.HasExited) Assert.Fail($"No '{text}' (x{count}):\n{Output}");
-                    poll?.Invoke();
-                    Thread.Sleep(poll == null ? 100 : 500);
+                    Thread.Sleep(100);
                 }
                 return Output;
             }

@@ -29,10 +29,11 @@ namespace Muckheim.Tests
         }
 
         [Fact] // J6
-        public void ANewWorldStartsOnDayOneBeforeMorningAndADayLasts480Seconds()
+        public void ANewWorldStartsAt544SecondsADayLasts480AndASavedWorldKeepsItsTime()
         {
-            string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot() + " --seed t2day",
-                "/start", "/inspect _EnvMan", "/screen", "/wait 10", "/screen", "/wait 400", "/screen", "/wait 80", "/screen", "/quit");
+            string save = HostProcess.NewSaveRoot();
+            string output = HostProcess.Run("--save " + save + " --seed t2day", "/start", "/inspect _EnvMan", "/screen", "/wait 10",
+                "/screen", "/wait 400", "/screen", "/wait 80", "/screen", "skiptime 1400", "/quit");
 
             Assert.Contains("EnvMan.m_dayLengthSec = 480", output);
             string[] screens = HostProcess.Screens(output);
@@ -41,16 +42,13 @@ namespace Muckheim.Tests
             Assert.Contains("World: day 1, day", screens[1]);
             Assert.Contains("World: day 1, night", screens[2]);
             Assert.Contains("World: day 2, day", screens[3]);
-        }
+            double saved = HostProcess.Number(output, @"World saved \(.*net time ([\d.]+) \)");
+            Assert.InRange(saved, 544 + 490 + 1400, 544 + 490 + 1400 + 3);
 
-        [Fact] // J6
-        public void AServerRescalesTheSavedNetTimeBy480Over1800()
-        {
-            string save = HostProcess.NewSaveRoot();
-            double saved = HostProcess.Number(HostProcess.Run("--save " + save, "/start", "/wait 200", "/quit"), @"World saved \(.*net time ([\d.]+) \)");
-            string output = HostProcess.Run("--save " + save, "/start", "/quit");
+            output = HostProcess.Run("--save " + save, "/start", "/screen", "/quit");
             Assert.Contains($"(net time {saved.ToString("0.0", CultureInfo.InvariantCulture)})", output);
-            Assert.InRange(HostProcess.Number(output, @"World saved \(.*net time ([\d.]+) \)"), saved * 480 / 1800, saved * 480 / 1800 + 1);
+            Assert.Contains("World: day 5,", HostProcess.Screens(output)[0]);
+            Assert.InRange(HostProcess.Number(output, @"World saved \(.*net time ([\d.]+) \)"), saved, saved + 2);
         }
 
         [Fact] // J7, J8

@@ -74,8 +74,9 @@ namespace Muckheim.Tests
         {
             var (save, x, z) = WorldWithDummy();
             string output = HostProcess.Run(Args + save, "/start", "/wait 2", "dummy revive", "/attack 30", "/attack 30",
-                $"goto {F(x)} {F(z - 1f)}", "/wait 36", "startraid", "/hurt 1000", "/wait 6", "/look 200", "/quit");
+                $"goto {F(x)} {F(z - 1f)}", "/wait 32", "/screen", "/wait 4", "startraid", "/hurt 1000", "/wait 6", "/look 200", "/quit");
             Assert.Contains("[Console] Dummy revive failed: no dead test dummy found.", output);
+            Assert.Matches(@"Status: Reviving Test dummy - \d seconds remaining, stay by the grave", HostProcess.Screens(output)[0]);
             Assert.Contains("Test dummy died. Revival countdown: 30 seconds.", output);
             Assert.DoesNotContain("Gold drop", output);
             Assert.Contains("Test dummy was revived.", output);

@@ -168,9 +168,9 @@ namespace Muckheim.Tests
         {
             using var host = new HostProcess.Live($"--port 24611 --seed mp2 --save {HostProcess.NewSaveRoot()}");
             host.Send("/start");
-            host.WaitFor("Spawning player", 1, () => host.Send("/wait 0.2"));
+            host.WaitFor("Spawning player");
             using var client = new HostProcess.Live($"--connect 127.0.0.1:24611 --name Bob --save {HostProcess.NewSaveRoot()}");
-            host.WaitFor("ZNet: player Bob (Bob) connected", 1, () => host.Send("/wait 0.2"));
+            host.WaitFor("ZNet: player Bob (Bob) connected");
             client.WaitFor("Spawning player");
             client.Send("startraid");
             client.WaitFor("[Console] Cannot start a raid: you are not a server admin.");

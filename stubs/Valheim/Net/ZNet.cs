@@ -51,7 +51,6 @@ public partial class ZNet : MonoBehaviour
 
     // The game starts a new world's clock here: day 1, shortly before morning.
     double m_netTime = 2040.0;
-    bool m_dbRead;
     int m_loadedVersion;
     byte[] m_loadedZDOs;
     byte[] m_zoneData;
@@ -110,7 +109,8 @@ public partial class ZNet : MonoBehaviour
         m_peers = new List<ZNetPeer>();
         m_peerRevisions = new Dictionary<ZNetPeer, Dictionary<ZDOID, ulong>>();
         m_characterID = ZDOID.None;
-        EnsureWorldDB();
+        // The server loads its world here, after any prefix on Awake: a saved world's own clock replaces the start time.
+        LoadWorldDB();
         m_zdoMan = new ZDOMan(32);
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_playerName = HostSettings.PlayerName ?? "";
@@ -202,9 +202,9 @@ public partial class ZNet : MonoBehaviour
 
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
 
-    public double GetTimeSeconds() { EnsureWorldDB(); return m_netTime; }
+    public double GetTimeSeconds() => m_netTime;
 
-    public void SetNetTime(double time) { EnsureWorldDB(); m_netTime = time; }
+    public void SetNetTime(double time) => m_netTime = time;
 
     public List<ZNetPeer> GetPeers() => m_peers;
 
@@ -316,15 +316,6 @@ public partial class ZNet : MonoBehaviour
         {
             ZLog.LogError("Failed to save world: " + e);
         }
-    }
-
-    // The world's .db is read once, on the clock's first use, so the saved clock is there from before
-    // Awake's body on; a new world keeps its starting time.
-    void EnsureWorldDB()
-    {
-        if (m_dbRead) return;
-        m_dbRead = true;
-        LoadWorldDB();
     }
 
     void LoadWorldDB()
