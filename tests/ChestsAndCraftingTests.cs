@@ -13,20 +13,25 @@ namespace Muckheim.Tests
         [Fact] // J17
         public void ABuffChestIsPaidForOpenedOnceAndBrokenOnlyWhenOpen()
         {
-            string output = Play("/start", "/wait 1", "buffchest 2", "/wait 1", "/look", "/interact", "/attack 50",
+            string output = Play("/start", "/wait 1", "buffchest 2", "/wait 1", "/look", "/interact", "/attack 50", "/remove",
                 "buffchest coins 50", "/interact", "/interact", "/skills", "/attack 50", "/wait 1",
                 "buffchest 1", "/wait 1", "buffchest open", "buffchest hit", "/quit");
 
             Assert.Matches(@"TreasureChest_meadows at 5\.0 m: Large buff chest \| \[E\] Pay 50 coins: \+15 levels in a random skill \| \(floating text: Cost: 50g\)", output);
             Assert.Contains("[HUD] Large buff chest costs 50 coins (you have 0).", output);
             Assert.Contains("Buff chest: blocked WearNTear.RPC_Damage on a locked chest.", output);
+            Assert.Contains("Remove TreasureChest_meadows at 5.0 m", output);
+            Assert.Contains("Buff chest: blocked WearNTear.Remove on a locked chest.", output);
             Assert.Contains("[Console] buffchest: added 50 coins.", output);
-            Match raised = Regex.Match(output, @"Large buff chest raised (\w+) from 0 to 15\.");
+            // The hits raise Unarmed, so the chest's random skill may start above 0.
+            Match raised = Regex.Match(output, @"Large buff chest raised (\w+) from (\d+) to (\d+)\.");
             Assert.True(raised.Success, output);
             Assert.Equal(1, HostProcess.Count(output, "Large buff chest raised"));
-            Assert.Contains(raised.Groups[1].Value + ": level 15,", output);
+            Assert.Equal(15, int.Parse(raised.Groups[3].Value) - int.Parse(raised.Groups[2].Value));
+            Assert.Contains(raised.Groups[1].Value + ": level " + raised.Groups[3].Value + ",", output);
             Assert.Contains("[Console] buffchest: opening Small buff chest.", output);
-            Assert.Matches(@"Small buff chest raised \w+ from (0 to 5|15 to 20)\.", output);
+            raised = Regex.Match(output, @"Small buff chest raised \w+ from (\d+) to (\d+)\.");
+            Assert.Equal(5, int.Parse(raised.Groups[2].Value) - int.Parse(raised.Groups[1].Value));
             Assert.Contains("[Console] buffchest: hit TreasureChest_meadows (unlocked).", output);
             Assert.Equal(2, HostProcess.Count(output, "Buff chest: an opened chest was hit and broke."));
         }

@@ -67,9 +67,14 @@ namespace Muckheim.Tests
         }
 
         [Fact] // J15
-        public void RaiseSkillEndsAtTheConfiguredCapAndFactorAndRollsScaleAbove100()
+        public void SkillsRiseByUseAndCheatToTheConfiguredCapAndFactorAndRollsScaleAbove100()
         {
-            string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), "/start", "raiseskill Swords 200", "/skills", "/quit");
+            // 300 unarmed hits at level 149 fill a third of the next level; 1000 reach the cap and go no further.
+            string[] input = new[] { "/start", "raiseskill Swords 200", "raiseskill Unarmed 149", "dummy", "/wait 0.5" }
+                .Concat(Enumerable.Repeat("/attack 0", 300)).Append("/skills").Concat(Enumerable.Repeat("/attack 0", 700)).Append("/skills").ToArray();
+            string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), input);
+            Assert.Matches(@"Unarmed: level 149, .*, next level 33%", output);
+            Assert.Matches(@"Unarmed: level 150, .*, next level 0%", output);
 
             Assert.Contains("Skill Swords = 150", output);
             Assert.Contains("Swords: level 150, factor 1.5, rolls 1.275..1.5", output);
@@ -101,22 +106,20 @@ namespace Muckheim.Tests
         }
 
         [Fact] // J27
-        public void AchievementEventsDoNothingAndTheGameIsMarkedModded()
+        public void PlayingUnlocksAndCountsNothingAndTheGameIsMarkedModded()
         {
-            InProcess.EnsureLog();
-            var harmony = new Harmony("muckheim.tests.noachievements");
-            try
-            {
-                NoAchievements.Apply(harmony);
-                Achievements.AchievementEvent("t2_unlock");
-                Achievements.AchievementStatIncrementEvent("t2_stat", 5);
-                Achievements.AchievementStatSetEvent("t2_stat", 3f);
+            string[] input = { "/start", "/wait 1", "spawn gd_king", "/wait 0.2", "/attack 100000", "/hurt 1000", "/wait 1", "/quit" };
+            string vanilla = HostProcess.Run($"--save {HostProcess.NewSaveRoot()} --plugins {HostProcess.NewSaveRoot()}", input);
+            Assert.Contains("Achievement unlocked: defeated_gdking", vanilla);
+            Assert.Contains("Achievement stat EnemyKills = 1", vanilla);
+            Assert.Contains("Achievement stat Deaths = 1", vanilla);
+            Assert.DoesNotContain("(modded)", vanilla);
 
-                Assert.True(Game.isModded);
-                Assert.False(Achievements.IsUnlocked("t2_unlock"));
-                Assert.Equal(0f, Achievements.GetStat("t2_stat"));
-            }
-            finally { harmony.UnpatchAll(harmony.Id); }
+            string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), input);
+            Assert.Contains("Hit gd_king for 100000 damage: health 0/2500 (dead)", output);
+            Assert.Contains("ZNet: server started for world 'Muckheim' (modded)", output);
+            Assert.DoesNotContain("Achievement unlocked", output);
+            Assert.DoesNotContain("Achievement stat", output);
         }
 
         /// <summary>The shipped BUFF-CHESTS.yaml's cap (150), read as the plug-in reads it.</summary>

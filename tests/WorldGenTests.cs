@@ -67,7 +67,8 @@ namespace Muckheim.Tests
             var plain = Positions(vanilla).Select(p => p.H).ToList();
             Assert.Equal(Points.Length, plain.Count);
             for (int i = 0; i < Points.Length; i++) Assert.NotEqual(seen[i].H, plain[i]);
-            Directory.Move(Path.Combine(save, "worlds_local"), Path.Combine(Directory.CreateDirectory(Path.Combine(save, "Muckheim")).FullName, "worlds_local"));
+            // Without the plug-in the new world went to the (stand-in) cloud folder.
+            Directory.Move(Path.Combine(save, "worlds"), Path.Combine(Directory.CreateDirectory(Path.Combine(save, "Muckheim")).FullName, "worlds"));
             vanilla = HostProcess.Run($"--save {save}", Visit(Points));
             Assert.DoesNotContain("Muckheim continent", vanilla);
             Assert.Equal(plain, Positions(vanilla).Select(p => p.H));

@@ -1,5 +1,5 @@
 // Stand-in for Unity: the engine itself — object registry, activation, messages, cloning, destroying and the frame loop.
-// EngineLoop is not Unity API: it is the public driver the host calls (Frame, RunFor, SceneBuilders, Output, ...).
+// EngineLoop is not Unity API: it is the public driver the host calls (Frame, SceneBuilders, Output, ...).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -38,13 +38,6 @@ namespace UnityEngine
                 s_coroutines.RemoveAll(c => c.m_done);
             }
             finally { s_inFrame = false; }
-        }
-
-        // Runs frames until `seconds` have passed (stops early once QuitRequested).
-        public static void RunFor(float seconds)
-        {
-            int frames = Math.Max(1, (int)Math.Ceiling(seconds / FrameStep - 1E-4));
-            for (int i = 0; i < frames && !QuitRequested; i++) Frame();
         }
 
         // ---------------- registry ----------------

@@ -13,6 +13,7 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     protected ZNetView m_nview;
     protected SEMan m_seman;
     protected int m_level = 1;
+    protected HitData m_lastHit;
 
     // Teleport state: the game moves the character after a short delay (and, far away, once the area is loaded).
     protected bool m_teleporting;
@@ -140,15 +141,20 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     protected virtual void ApplyDamage(HitData hit, float damage)
     {
         if (damage <= 0f) return;
+        m_lastHit = hit;
         SetHealth(GetHealth() - damage);
         if (GetHealth() <= 0f && !IsDead()) OnDeath();
     }
 
-    // A creature dies: a boss sets its defeat key, then the object (and its ZDO) is removed.
+    // A creature dies: a kill by the local player counts toward its achievement stat, a boss sets its defeat key and
+    // reports its achievement, then the object (and its ZDO) is removed.
     public virtual void OnDeath()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         m_nview.GetZDO().Set(ZDOVars.s_dead, true);
+        if (m_lastHit != null && Player.m_localPlayer != null && m_lastHit.m_attacker == Player.m_localPlayer.GetZDOID())
+            Achievements.AchievementStatIncrementEvent("EnemyKills");
+        if (IsBoss()) Achievements.AchievementEvent(m_defeatSetGlobalKey);
         if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
             ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);

@@ -23,7 +23,8 @@ public static partial class HostActions
             Say(CharacterText($"{player.GetPlayerName()} took {damage:0.#} damage: health {player.GetHealth():0.#}/{player.GetMaxHealth():0.#}{dead}"));
         };
 
-        // /skills: every skill with its level, factor and random roll range (as the weapon tooltip uses it), and one roll.
+        // /skills: every skill with its level, factor and random roll range (as the weapon tooltip uses it), one roll and
+        // the progress to the next level (the skills panel's bar).
         Actions["/skills"] = args =>
         {
             Player player = Player.m_localPlayer;
@@ -32,7 +33,7 @@ public static partial class HostActions
             foreach (Skills.SkillDef def in skills.m_skills)
             {
                 skills.GetRandomSkillRange(out float min, out float max, def.m_skill);
-                Say(CharacterText($"{def.m_skill}: level {skills.GetSkillLevel(def.m_skill):0.##}, factor {skills.GetSkillFactor(def.m_skill):0.###}, rolls {min:0.###}..{max:0.###} (rolled {skills.GetRandomSkillFactor(def.m_skill):0.###})"));
+                Say(CharacterText($"{def.m_skill}: level {skills.GetSkillLevel(def.m_skill):0.##}, factor {skills.GetSkillFactor(def.m_skill):0.###}, rolls {min:0.###}..{max:0.###} (rolled {skills.GetRandomSkillFactor(def.m_skill):0.###}), next level {skills.GetSkill(def.m_skill).GetLevelPercentage() * 100f:0}%"));
             }
         };
 
@@ -88,11 +89,14 @@ public static partial class HostActions
                 m_hitType = HitData.HitType.PlayerHit,
             };
             hit.m_damage.m_blunt = damage;
+            // The stand-in player fights unarmed (nothing equips a weapon); as the game's attack, a hit raises the skill.
+            hit.m_skill = Skills.SkillType.Unarmed;
             hit.SetAttacker(player);
             string name = Utils.GetPrefabName(target.gameObject.name);
             Character character = target as Character;
             float maxHealth = character != null ? character.GetMaxHealth() : 0f;
             ((IDestructible)target).Damage(hit);
+            player.RaiseSkill(hit.m_skill);
             if (character != null)
             {
                 // A creature that died is already removed with its ZDO.

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public static partial class GamePrefabs
 {
-    // The status effects the game's ObjectDB holds (C2's "_ObjectDB" takes them into m_StatusEffects).
+    // The status effects the game's ObjectDB holds (ItemPrefabs' "_ObjectDB" takes them into m_StatusEffects).
     public static List<StatusEffect> StatusEffects = new List<StatusEffect>();
 
     static partial void BuildCharacters()

@@ -196,6 +196,7 @@ public partial class Player : Humanoid
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         Debug.Log("Player " + GetPlayerName() + " died");
+        if (this == m_localPlayer) Achievements.AchievementStatIncrementEvent("Deaths");
         CreateTombStone();
         m_foods.Clear();
         if (m_skills != null) m_skills.OnDeath();

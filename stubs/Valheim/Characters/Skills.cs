@@ -110,7 +110,7 @@ public partial class Skills : MonoBehaviour
         return null;
     }
 
-    private Skill GetSkill(SkillType skillType)
+    internal Skill GetSkill(SkillType skillType)
     {
         if (Data.TryGetValue(skillType, out Skill skill)) return skill;
         skill = new Skill(GetSkillDef(skillType) ?? new SkillDef { m_skill = skillType });

@@ -18,6 +18,7 @@ public static partial class HostActions
     {
         Actions["/look"] = args => ItemLook(args.Length > 0 && float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float r) ? r : c_itemReach);
         Actions["/interact"] = args => ItemInteract(args.Length > 0 ? args[0] : null);
+        Actions["/remove"] = args => ItemRemove(args.Length > 0 ? args[0] : null);
         Actions["/inventory"] = args => ItemShowInventory();
         Actions["/inspect"] = args => ItemInspect(args.Length > 0 ? args[0] : null);
     }
@@ -70,25 +71,32 @@ public static partial class HostActions
         foreach (var line in found) Say(line.Value);
     }
 
-    static void ItemInteract(string prefab)
+    // The nearest object within reach (of that prefab, when given) that carries a T.
+    static GameObject ItemNearest<T>(Player player, string prefab, out T found, out float bestDistance) where T : class
     {
-        Player player = Player.m_localPlayer;
-        if (player == null) { Say("No local player."); return; }
         GameObject best = null;
-        Interactable target = null;
-        float bestDistance = float.MaxValue;
+        found = null;
+        bestDistance = float.MaxValue;
         foreach (GameObject go in ItemLiveObjects())
         {
             if (go == player.gameObject) continue;
             if (prefab != null && !string.Equals(ItemHelpers.PrefabName(go.name), prefab, StringComparison.OrdinalIgnoreCase)) continue;
-            Interactable interactable = ItemFirst<Interactable>(go);
-            if (interactable == null) continue;
+            T component = ItemFirst<T>(go);
+            if (component == null) continue;
             float d = Vector3.Distance(player.transform.position, go.transform.position);
             if (d > c_itemReach || d >= bestDistance) continue;
             best = go;
-            target = interactable;
+            found = component;
             bestDistance = d;
         }
+        return best;
+    }
+
+    static void ItemInteract(string prefab)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) { Say("No local player."); return; }
+        GameObject best = ItemNearest(player, prefab, out Interactable target, out float bestDistance);
         if (best == null)
         {
             Say(prefab != null ? "No " + prefab + " to interact with within 10 m." : "Nothing to interact with within 10 m.");
@@ -101,6 +109,21 @@ public static partial class HostActions
         Say("Interact " + name + " at " + ItemDist(bestDistance) + " m: " + (result ? "True" : "False"));
         if (container != null && container && (container.m_openCount != opened || !(target is Container)) && container.GetInventory() != null)
             Say(name + " contains: " + ItemHelpers.Describe(container.GetInventory()));
+    }
+
+    // The hammer's remove: deconstructs the nearest built piece (WearNTear); its contents and resources drop.
+    static void ItemRemove(string prefab)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) { Say("No local player."); return; }
+        GameObject best = ItemNearest(player, prefab, out WearNTear piece, out float distance);
+        if (best == null)
+        {
+            Say(prefab != null ? "No " + prefab + " to remove within 10 m." : "Nothing to remove within 10 m.");
+            return;
+        }
+        Say("Remove " + ItemHelpers.PrefabName(best.name) + " at " + ItemDist(distance) + " m");
+        piece.Remove();
     }
 
     static void ItemShowInventory()

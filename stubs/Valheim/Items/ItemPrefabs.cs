@@ -168,7 +168,7 @@ public static partial class GamePrefabs
         foreach (Recipe recipe in s_recipes)
             recipe.m_repairStation = recipe.m_craftingStation;
 
-        // The item database (the game's "_ObjectDB" prefab); the status effects are C1's list, filled by BuildCharacters.
+        // The item database (the game's "_ObjectDB" prefab); the status effects are CharacterPrefabs' list, filled by BuildCharacters.
         ObjectDB db = Create("_ObjectDB").AddComponent<ObjectDB>();
         db.m_items = new List<GameObject>(s_itemPrefabs);
         db.m_recipes = new List<Recipe>(s_recipes);

@@ -15,7 +15,7 @@ public partial class ObjectDB : MonoBehaviour
     public void Awake()
     {
         m_instance = this;
-        // The game's status effects are C1's objects, built after this prefab; take them if the list was left empty.
+        // The game's status effects are CharacterPrefabs' objects, built after this prefab; take them if the list was left empty.
         if ((m_StatusEffects == null || m_StatusEffects.Count == 0) && GamePrefabs.StatusEffects != null)
             m_StatusEffects = new List<StatusEffect>(GamePrefabs.StatusEffects);
         UpdateRegisters();

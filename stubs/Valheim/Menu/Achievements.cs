@@ -1,4 +1,4 @@
-// Stand-in for Valheim (the game): platform achievements and stats, recorded in memory (no Steam here).
+// Stand-in for Valheim (the game): platform achievements and stats, recorded in memory and logged (no Steam here).
 using System.Collections.Generic;
 
 public partial class Achievements
@@ -15,15 +15,12 @@ public partial class Achievements
     public static void AchievementStatIncrementEvent(string stat, int amount = 1)
     {
         s_stats.TryGetValue(stat, out float value);
-        s_stats[stat] = value + amount;
+        AchievementStatSetEvent(stat, value + amount);
     }
 
     public static void AchievementStatSetEvent(string stat, float value)
     {
         s_stats[stat] = value;
+        ZLog.Log("Achievement stat " + stat + " = " + value);
     }
-
-    public static bool IsUnlocked(string id) => s_unlocked.Contains(id);
-
-    public static float GetStat(string stat) => s_stats.TryGetValue(stat, out float value) ? value : 0f;
 }

@@ -55,6 +55,8 @@ public partial class FejdStartup : MonoBehaviour
             m_startDedicated = ParseServerArguments();
             return;
         }
+        // A client's platform (Steam Cloud) has cloud storage; a dedicated server has none.
+        FileHelpers.m_cloudEnabled = true;
         WorldGenerator.Initialize(World.GetMenuWorld());
         UpdateCharacterList();
         ShowCharacterSelection();

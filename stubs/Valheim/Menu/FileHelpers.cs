@@ -39,7 +39,7 @@ public static partial class FileHelpers
         Json
     }
 
-    // Whether the platform offers cloud storage (Steam Cloud). Not here: new saves are local unless a test turns it on.
+    // Whether the platform offers cloud storage (Steam Cloud): a client's menu turns it on, a dedicated server has none.
     public static bool m_cloudEnabled = false;
 
     public static bool Exists(string path, FileSource fileSource)

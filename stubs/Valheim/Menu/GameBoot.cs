@@ -97,7 +97,7 @@ public static partial class GameBoot
 
 public static partial class GamePrefabs
 {
-    // G1's own prefabs, built last: the session's "_Game".
+    // The menu's own prefabs (GameBoot.cs), built last: the session's "_Game".
     static void BuildMenu()
     {
         GameObject game = Create("_Game");
@@ -107,7 +107,7 @@ public static partial class GamePrefabs
 
 public static partial class HostActions
 {
-    // Runs the game for SECONDS of game time (as EngineLoop.RunFor). While a network session is live (a listening
+    // Runs the game for SECONDS of game time (frames until they have passed). While a network session is live (a listening
     // server, or peers in other processes), each frame also takes its step in real time, so messages can arrive.
     public static void Wait(float seconds)
     {

@@ -46,9 +46,9 @@ public static partial class GamePrefabs
         Object.DontDestroyOnLoad(Root);
     }
 
-    static partial void BuildItems();       // C2
-    static partial void BuildCharacters();  // C1
-    static partial void BuildWorld();       // W
-    static partial void BuildNet();         // N
-    static partial void BuildHud();         // G2
+    static partial void BuildItems();       // ItemPrefabs.cs
+    static partial void BuildCharacters();  // CharacterPrefabs.cs
+    static partial void BuildWorld();       // WorldPrefabs.cs
+    static partial void BuildNet();         // NetPrefabs.cs
+    static partial void BuildHud();         // HudPrefabs.cs
 }

@@ -9,10 +9,10 @@ public static partial class HostActions
 
     static HostActions()
     {
-        RegisterMenuActions();       // G1: /start, /join, /logout, /quit, /wait
-        RegisterHudActions();        // G2: /screen
-        RegisterCharacterActions();  // C1: /hurt, /skills, /power, /attack
-        RegisterItemActions();       // C2: /look, /interact, /inventory, /inspect
+        RegisterMenuActions();       // GameBoot.cs: /start, /join, /logout, /quit, /wait
+        RegisterHudActions();        // HudPrefabs.cs: /screen
+        RegisterCharacterActions();  // CharacterActions.cs: /hurt, /skills, /power, /attack
+        RegisterItemActions();       // ItemActions.cs: /look, /interact, /inventory, /inspect
     }
 
     // A line starting with '/' is a host action; any other line goes to the game's console.

@@ -125,7 +125,7 @@ public partial class ZNet : MonoBehaviour
             TryLoadZoneData();
             if (m_openServer) StartListening();
             ZLog.Log("ZNet: server started for world '" + (m_world != null ? m_world.m_name : "?") + "'" +
-                     (IsDedicated() ? " (dedicated)" : ""));
+                     (IsDedicated() ? " (dedicated)" : "") + (Game.isModded ? " (modded)" : ""));
         }
         else
         {

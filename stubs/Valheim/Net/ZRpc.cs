@@ -95,10 +95,6 @@ public partial class ZRpc : IDisposable
         foreach (object p in parameters) WriteValue(p, pkg);
     }
 
-    // Objects of other types handed to a call inside this process (e.g. HitData without its own encoding).
-    static readonly Dictionary<int, object> s_localObjects = new Dictionary<int, object>();
-    static int s_nextLocalObject = 1;
-
     internal static void WriteValue(object p, ZPackage pkg)
     {
         switch (p)
@@ -124,16 +120,11 @@ public partial class ZRpc : IDisposable
                 return;
             case Enum v: pkg.Write(Convert.ToInt32(v)); return;
         }
-        if (p == null) { pkg.Write(0); return; }
+        if (p == null) throw new ArgumentNullException(nameof(p), "An RPC argument can't be null.");
         MethodInfo ser = p.GetType().GetMethod("Serialize", new[] { typeof(ZPackage) });
-        if (ser != null && FindDeserialize(p.GetType()) != null)
-        {
-            ser.Invoke(p, new object[] { pkg });
-            return;
-        }
-        int key = s_nextLocalObject++;
-        s_localObjects[key] = p;
-        pkg.Write(key);
+        if (ser == null || FindDeserialize(p.GetType()) == null)
+            throw new NotSupportedException("An RPC argument of type " + p.GetType().Name + " can't be encoded.");
+        ser.Invoke(p, new object[] { pkg });
     }
 
     internal static T Read<T>(ZPackage pkg) => (T)ReadValue(typeof(T), pkg);
@@ -164,21 +155,12 @@ public partial class ZRpc : IDisposable
         }
         if (type.IsEnum) return Enum.ToObject(type, pkg.ReadInt());
         MethodInfo des = FindDeserialize(type);
-        if (des != null && type.GetConstructor(Type.EmptyTypes) != null)
-        {
-            object obj = Activator.CreateInstance(type);
-            object[] args = { pkg };
-            des.Invoke(obj, args);
-            return obj;
-        }
-        int key = pkg.ReadInt();
-        if (key == 0) return null;
-        if (s_localObjects.TryGetValue(key, out object local))
-        {
-            s_localObjects.Remove(key);
-            return local;
-        }
-        return null;
+        if (des == null || type.GetConstructor(Type.EmptyTypes) == null)
+            throw new NotSupportedException("An RPC argument of type " + type.Name + " can't be decoded.");
+        object obj = Activator.CreateInstance(type);
+        object[] args = { pkg };
+        des.Invoke(obj, args);
+        return obj;
     }
 
     static MethodInfo FindDeserialize(Type type)

@@ -27,7 +27,6 @@ public partial class Heightmap : MonoBehaviour
     public bool m_isDistantLod;
 
     List<float> m_heights;
-    Biome[] m_cornerBiomes;
     static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
 
     void Awake()
@@ -47,7 +46,6 @@ public partial class Heightmap : MonoBehaviour
         if (generator == null) return;
         HeightmapBuilder.HMBuildData data = HeightmapBuilder.instance.RequestTerrainSync(transform.position, m_width, m_scale, m_isDistantLod, generator);
         m_heights = new List<float>(data.m_baseHeights);
-        m_cornerBiomes = data.m_cornerBiomes;
     }
 
     public bool HaveHeights => m_heights != null;

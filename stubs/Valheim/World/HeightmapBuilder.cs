@@ -14,7 +14,6 @@ public partial class HeightmapBuilder
         public WorldGenerator m_worldGen;
         public List<float> m_baseHeights;
         public List<Color> m_baseMask;
-        public Heightmap.Biome[] m_cornerBiomes;
 
         public HMBuildData(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
         {
@@ -51,8 +50,6 @@ public partial class HeightmapBuilder
         return data;
     }
 
-    public void Clear() => m_ready.Clear();
-
     // Vertices row by row (z outer, x inner), from the tile's lower corner, (width + 1) per side.
     static HMBuildData Build(HMBuildData data)
     {
@@ -70,13 +67,6 @@ public partial class HeightmapBuilder
                 data.m_baseMask.Add(mask);
             }
         }
-        data.m_cornerBiomes = new Heightmap.Biome[]
-        {
-            data.m_worldGen.GetBiome(x0, z0),
-            data.m_worldGen.GetBiome(x0 + data.m_width * data.m_scale, z0),
-            data.m_worldGen.GetBiome(x0, z0 + data.m_width * data.m_scale),
-            data.m_worldGen.GetBiome(x0 + data.m_width * data.m_scale, z0 + data.m_width * data.m_scale),
-        };
         return data;
     }
 }

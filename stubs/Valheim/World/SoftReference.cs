@@ -19,7 +19,5 @@ public partial struct SoftReference<T> where T : Object
         if (m_asset == null && IsValid) m_asset = GamePrefabs.Get(m_name) as T;
     }
 
-    public void Release() { }
-
     public override string ToString() => m_name ?? "(invalid)";
 }
