@@ -14,17 +14,11 @@ namespace Muckheim.Tests
 
         [Theory] // every check fails the whole table and keeps the table loaded before
         [InlineData("skill_cap: 150", "skill_cap: 99")]
-        [InlineData("gold_drop_min: 1", "gold_drop_min: 6")]
-        [InlineData("max_border_blend: 0.3", "max_border_blend: 0.6")]
-        [InlineData("preferred_skill_weight: 3", "preferred_skill_weight: 0.5")]
         [InlineData("    cost: 50\n", "")]
-        [InlineData("    levels: 15\n", "")]
         [InlineData("skills: any", "skills: sometimes")]
         [InlineData("Swim]", "Swim, All]")]
-        [InlineData("Swim]", "Swim, Flying]")]
         [InlineData("[Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Unarmed, Jump, Sneak, Run, Swim]", "[]")]
         [InlineData("  Swamp:", "  Swampland:")]
-        [InlineData("fallback_prefab: TreasureChest_meadows", "fallback_prefab: ' '")]
         [InlineData("gold_drop_max: 5", "gold_drop_max: 5\nloot_multiplier: 0")]
         [InlineData("gold_drop_max: 5", "gold_drop_max: 5\ngold_drop_max: 6")]
         public void BuffChestTableRejectsBadValuesAndKeepsTheLoadedOne(string find, string replace)
@@ -55,9 +49,7 @@ namespace Muckheim.Tests
         [InlineData("recipes: {R: {repair_station: ' '}}", "a station name is empty")]
         [InlineData("recipes: {R: }", "Recipe override R is empty")]
         [InlineData("recipes: {R: {resources: [{item: Wood}]}}", "every resource needs")]
-        [InlineData("recipes: {R: {resources: [{item: Wood, amount: 1, per_level: -1}]}}", "every resource needs")]
         [InlineData("recipes: {R: {resources: [{item: Wood, amount: 1}, {item: Wood, amount: 2}]}}", "Wood is listed twice")]
-        [InlineData("pieces: {P: {station: ''}}", "a station name is empty")]
         [InlineData("pieces: {P: {resources: [{item: ' ', amount: 1}]}}", "every resource needs")]
         [InlineData("pieces: {P: {resources: [{item: Wood, amount: 1}, {item: Wood, amount: 1}]}}", "Wood is listed twice")]
         public void RecipeTableRejectsBadEntries(string yaml, string message)

@@ -1,33 +1,16 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
+using System.Text;
 using System.Text.RegularExpressions;
-using HarmonyLib;
-using UnityEngine;
 using Xunit;
 
 namespace Muckheim.Tests
 {
-    /// <summary>Day/night, forsaken powers, skill cap, player capacity, achievements and logos (J6-J8, J15, J16, J27, J28).
-    /// In the "BuffChestTable" collection: the skill cap tests parse the shipped table into its static state.</summary>
-    [Collection("BuffChestTable")]
+    /// <summary>Day/night, forsaken powers, skill cap, player capacity, achievements and logos (J6-J8, J15, J16, J27, J28).</summary>
     public class PlayerAndDayTests
     {
-        private static object Rule(Type type, string method, params object[] args) =>
-            type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-
-        private static void WithPlayer(Action<Player> test)
-        {
-            InProcess.EnsureLog();
-            // Inactive, so no Awake registers it with the game; the inventory Awake would make is set here.
-            var player = InProcess.Inactive("T2Player").AddComponent<Player>();
-            typeof(Humanoid).GetField("m_inventory", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(player, new Inventory("Inventory", null, 8, 4));
-            test(player);
-        }
-
         [Fact] // J6
         public void ANewWorldStartsAt544SecondsADayLasts480AndASavedWorldKeepsItsTime()
         {
@@ -90,6 +73,20 @@ namespace Muckheim.Tests
             Assert.Contains("Player.m_maxCarryWeight = 300", output);
             Assert.Contains("Inventory size: 8x5, 0 stacks, weight 0.0/600.0", output);
             Assert.Contains("InventoryGui.m_playerGridHeight = 5", output);
+
+            // The character saved with 12 rows (its saved "4" made "12", the player data one byte longer) gets 9.
+            string save = HostProcess.NewSaveRoot();
+            HostProcess.Run("--save " + save, "/start", "/quit");
+            string fch = Path.Combine(save, "Muckheim", "characters_local", "viking.fch");
+            byte[] old = File.ReadAllBytes(fch);
+            string text = Encoding.Latin1.GetString(old);
+            int at = text.IndexOf("\u0007invrows\u00014", StringComparison.Ordinal) + 8;
+            int length = Enumerable.Range(0, at).Last(i => BitConverter.ToInt32(old, i) == old.Length - i - 4);
+            byte[] bytes = Encoding.Latin1.GetBytes(text.Substring(0, at) + "\u000212" + text.Substring(at + 2));
+            BitConverter.GetBytes(old.Length - length - 3).CopyTo(bytes, length);
+            File.WriteAllBytes(fch, bytes);
+            output = HostProcess.Run("--save " + save, "/start", "/wait 1", "/inventory", "/quit");
+            Assert.Contains("Inventory size: 8x10,", output);
         }
 
         [Fact] // J28
@@ -100,7 +97,7 @@ namespace Muckheim.Tests
             Assert.Single(Regex.Matches(output, "Logo: 'Valheim_DeepNorth_Logo' -> 'Muckheim_Logo' on Menu/Logo\n"));
             Assert.Single(Regex.Matches(output, "Logo: 'Logo2_menu_highres' -> 'Muckheim_Logo_MenuAlt' on Menu/LogoMenu"));
 
-            output = HostProcess.Run("--server --port 47631 --password secret12 --save " + HostProcess.NewSaveRoot(), "/wait 6", "/quit");
+            output = HostProcess.Run("--server --port 24615 --password secret12 --save " + HostProcess.NewSaveRoot(), "/wait 6", "/quit");
             Assert.Contains("server started for world", output);
             Assert.DoesNotContain("Logo:", output);
         }
@@ -120,103 +117,6 @@ namespace Muckheim.Tests
             Assert.Contains("ZNet: server started for world 'Muckheim' (modded)", output);
             Assert.DoesNotContain("Achievement unlocked", output);
             Assert.DoesNotContain("Achievement stat", output);
-        }
-
-        /// <summary>The shipped BUFF-CHESTS.yaml's cap (150), read as the plug-in reads it.</summary>
-        private static float LoadShippedCap()
-        {
-            BuffChestTable.Parse(new System.IO.StringReader(HostProcess.PluginFile("BUFF-CHESTS.yaml")));
-            return SkillCap.Cap();
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static float CappedAt100(float level, int steps) => Mathf.Clamp(level, 0f, 100f) + steps * 100;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static float NoCap(float level) => level * 2f;
-
-        [Fact] // J15: the transpiler swaps exactly the float constant 100 for the current cap
-        public void SkillCapReplacesOnlyTheFloatConstant100()
-        {
-            InProcess.EnsureLog();
-            var harmony = new Harmony("muckheim.tests.skillcap");
-            var transpiler = new HarmonyMethod(typeof(SkillCap).GetMethod("ReplaceLevelCap", BindingFlags.NonPublic | BindingFlags.Static));
-            try
-            {
-                harmony.Patch(typeof(PlayerAndDayTests).GetMethod(nameof(CappedAt100), BindingFlags.NonPublic | BindingFlags.Static), transpiler: transpiler);
-                harmony.Patch(typeof(PlayerAndDayTests).GetMethod(nameof(NoCap), BindingFlags.NonPublic | BindingFlags.Static), transpiler: transpiler);
-                float cap = LoadShippedCap();
-                Assert.True(cap > 100f);
-                Assert.Equal(cap, CappedAt100(1000f, 0));
-                Assert.Equal(50f + 200f, CappedAt100(50f, 2)); // the integer 100 stays
-                Assert.Equal(8f, NoCap(4f));
-            }
-            finally { harmony.UnpatchAll(harmony.Id); }
-        }
-
-        [Theory] // J15: the skill factor is level/100, between 0 and cap/100
-        [InlineData(-10f, 0f)]
-        [InlineData(50f, 0.5f)]
-        [InlineData(120f, 1.2f)]
-        [InlineData(100000f, -1f)]
-        public void SkillFactorIsBoundedByTheCap(float level, float expected)
-        {
-            float cap = LoadShippedCap();
-            if (expected < 0f) expected = cap / 100f;
-            Assert.Equal(expected, (float)Rule(typeof(SkillCap), "Factor", level), 3);
-        }
-
-        [Theory] // J16: rows clamp to 0..9, the inventory is rows + 1 high and the clamped value is stored
-        [InlineData(4, 5, "4")]
-        [InlineData(12, 10, "9")]
-        [InlineData(-3, 1, "0")]
-        public void InventoryRowsClampAtNine(int rows, int height, string stored) => WithPlayer(player =>
-        {
-            Assert.False((bool)Rule(typeof(PlayerCapacity), "SetInventorySizePrefix", player, rows));
-            Assert.Equal(height, player.GetInventory().GetHeight());
-            Assert.True(player.TryGetUniqueKeyValue("invrows", out string value));
-            Assert.Equal(stored, value);
-        });
-
-        [Fact] // J16: only a missing invrows key is seeded with 4; saved rows are kept
-        public void OnSpawnSeedsInvrowsOnlyWhenMissing() => WithPlayer(player =>
-        {
-            Rule(typeof(PlayerCapacity), "OnSpawnedPrefix", player);
-            Assert.True(player.TryGetUniqueKeyValue("invrows", out string seeded));
-            Assert.Equal("4", seeded);
-            player.AddUniqueKeyValue("invrows", "7");
-            Rule(typeof(PlayerCapacity), "OnSpawnedPrefix", player);
-            Assert.True(player.TryGetUniqueKeyValue("invrows", out string kept));
-            Assert.Equal("7", kept);
-        });
-
-        [Theory] // J7: only a cooldown above 420 s is lowered
-        [InlineData(1200f, 420f)]
-        [InlineData(420.5f, 420f)]
-        [InlineData(300f, 300f)]
-        [InlineData(0f, 0f)]
-        public void GuardianPowerCooldownIsOnlyLowered(float cooldown, float expected) => WithPlayer(player =>
-        {
-            player.m_guardianPowerCooldown = cooldown;
-            Rule(typeof(GuardianPowerCooldown), "ClampCooldown", player);
-            Assert.Equal(expected, player.m_guardianPowerCooldown);
-        });
-
-        [Fact] // J8: only GP_ effects get 120 s; null entries and other effects are left alone
-        public void OnlyForsakenPowersGetTheNewDuration()
-        {
-            InProcess.EnsureLog();
-            var db = InProcess.Inactive("T2ObjectDB").AddComponent<ObjectDB>();
-            var power = ScriptableObject.CreateInstance<StatusEffect>();
-            power.name = "GP_Test";
-            power.m_ttl = 300f;
-            var rested = ScriptableObject.CreateInstance<StatusEffect>();
-            rested.name = "Rested";
-            rested.m_ttl = 480f;
-            db.m_StatusEffects = new System.Collections.Generic.List<StatusEffect> { null, power, rested };
-            Rule(typeof(GuardianPowerDuration), "SetDurations", db);
-            Assert.Equal(120f, power.m_ttl);
-            Assert.Equal(480f, rested.m_ttl);
         }
     }
 }

@@ -38,10 +38,11 @@ namespace Muckheim.Tests
 
             plugins = HostProcess.CopyPlugins();
             File.AppendAllText(Path.Combine(plugins, "BUFF-CHESTS.yaml"), "\nskill_cap: [oops\n");
-            output = HostProcess.Run($"--save {HostProcess.NewSaveRoot()} --plugins {plugins}", "/screen", "/wait 9", "/screen", "/quit");
+            output = HostProcess.Run($"--save {HostProcess.NewSaveRoot()} --plugins {plugins}", "/screen", "/wait 7", "/screen", "/wait 2", "/screen", "/quit");
             string[] screens = HostProcess.Screens(output);
             Assert.Contains("are invalid", screens[0]);
-            Assert.DoesNotContain("are invalid", screens[1]);
+            Assert.Contains("are invalid", screens[1]);
+            Assert.DoesNotContain("are invalid", screens[2]);
         }
     }
 }

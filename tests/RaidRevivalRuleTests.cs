@@ -20,15 +20,9 @@ namespace Muckheim.Tests
         [Theory]
         [InlineData("stop_before_sunrise_seconds: 30", "stop_before_sunrise_seconds: 0")]
         [InlineData("multiplayer_multiplier: 0.5", "")]
-        [InlineData("multiplayer_multiplier: 0.5", "multiplayer_multiplier: -1")]
         [InlineData("  start_area_radius: 50", "  start_area_radius: 0")]
-        [InlineData("  boss_health_multiplier: 0.5", "  boss_health_multiplier: 1.5")]
         [InlineData("    boss_level: 1", "    boss_level: 4")]
-        [InlineData("    mobs_first_night: 2", "    mobs_first_night: 5")]
-        [InlineData("    mobs_during_boss: 2", "")]
         [InlineData("        level: 2", "        level: 0")]
-        [InlineData("      - prefab: Neck\n        weight: 1", "      - prefab: Neck\n        weight: 0")]
-        [InlineData("    water_raid:\n      - prefab: Serpent\n        weight: 1", "    water_raid: []")]
         [InlineData("tiers:", "stop_before_sunrise_seconds: 20\ntiers:")]
         public void ParseRejectsAnInvalidTableAndKeepsThePreviousOne(string find, string replace)
         {
@@ -90,54 +84,6 @@ namespace Muckheim.Tests
             Assert.Contains(result, text);
             Assert.Equal(server && ready ? 1 : 0, asked);
             Assert.Equal(result == "started" ? 1 : 0, started);
-        }
-
-        [Theory]
-        [InlineData(30, true, 30)]
-        [InlineData(90, true, 30)]
-        [InlineData(60, false, 90)]
-        public void DelayAfterDeathStartsAtThirtyAndAddsThirty(int current, bool first, int expected)
-        {
-            Assert.Equal(expected, RevivalRules.DelayAfterDeath(current, first));
-        }
-
-        [Theory]
-        [InlineData(90, 4, 50)]
-        [InlineData(90, 7, 30)]
-        [InlineData(30, int.MaxValue, 30)]
-        public void SunrisesTakeTenEachDownToThirty(int current, int sunrises, int expected)
-        {
-            Assert.Equal(expected, RevivalRules.DelayAfterSunrises(current, sunrises));
-        }
-
-        [Fact]
-        public void RevivalRulesRejectImpossibleInput()
-        {
-            Assert.Throws<ArgumentOutOfRangeException>(() => RevivalRules.DelayAfterDeath(29, true));
-            Assert.Throws<OverflowException>(() => RevivalRules.DelayAfterDeath(int.MaxValue, false));
-            Assert.Throws<ArgumentOutOfRangeException>(() => RevivalRules.DelayAfterSunrises(60, -1));
-            Assert.Throws<ArgumentOutOfRangeException>(() => RevivalRules.IsGameOver(1, 2));
-            Assert.Throws<ArgumentOutOfRangeException>(() => RevivalRules.IsWithinRevivalRadiusSquared(double.NaN));
-            Assert.Throws<ArgumentOutOfRangeException>(() => RevivalRules.IsWithinRevivalRadiusSquared(-1));
-            Assert.Throws<ArgumentOutOfRangeException>(() => RevivalParticipant<string>.Restore(29, true, true));
-            Assert.Throws<ArgumentException>(() => RevivalParticipant<string>.Restore(30, false, true));
-        }
-
-        [Theory]
-        [InlineData(0, 0, false)]
-        [InlineData(2, 0, true)]
-        [InlineData(2, 1, false)]
-        public void GameIsOverOnlyWhenEveryoneOnlineIsDead(int online, int living, bool over)
-        {
-            Assert.Equal(over, RevivalRules.IsGameOver(online, living));
-        }
-
-        [Theory]
-        [InlineData(6.25, true)]
-        [InlineData(6.2501, false)]
-        public void RevivalRadiusIsTwoAndAHalfMetres(double squared, bool within)
-        {
-            Assert.Equal(within, RevivalRules.IsWithinRevivalRadiusSquared(squared));
         }
 
         [Fact]

@@ -147,6 +147,7 @@ namespace Muckheim.Tests
             Assert.Contains("[Info   :Muckheim] Received Muckheim data from the server (skill cap 150).", client.Output);
             client.Send("/wait 2", "startraid"); // the server sees the new player's object
             client.WaitFor("[Console] Advanced time to day 1; the raid will start when night arrives.");
+            client.WaitFor("[HUD] The forest stirs. Greydwarfs are coming!"); // the server's warning reaches the client
             client.Send("buffchest 2");
             client.WaitFor("[Console] buffchest: spawned");
             Assert.Contains("Buff chest spawned by command:", server.WaitFor("buffchest request: buffchest: spawned"));

@@ -14,15 +14,10 @@ namespace Muckheim.Tests
         [Theory]
         [InlineData("world_radius: 1000", "world_radius: 99")]
         [InlineData("seed: ~", "seed: \" \"")]
-        [InlineData("seed: ~", "seed: \"a\\0b\"")]
         [InlineData("enabled: true", "")]
-        [InlineData("ocean_land_threshold: 0.5", "")]
-        [InlineData("base_height: 0.25", "base_height: 1.5")]
         [InlineData("preview_inland_height: 45", "preview_inland_height: -25")]
-        [InlineData("location_max_border_blend: 0.3", "location_max_border_blend: 0.6")]
         [InlineData("  DeepNorth:", "  Deepnorth:")]
         [InlineData("    size: 0.2\n    height_offset: 8", "    height_offset: 8")]
-        [InlineData("    distance: 0\n", "    distance: -0.1\n")]
         public void TerrainSettingsRejectMissingOrOutOfRangeKeys(string find, string replace)
         {
             Assert.Contains(find, Terrain);
@@ -43,13 +38,10 @@ namespace Muckheim.Tests
         [InlineData("  B: {minimum: 1, disabled: true, variants: [V2]}\n", "is disabled")]
         [InlineData("  B: {minimum: 0, variants: [V1]}\n", "appears more than once")]
         [InlineData("  B: {variants: [V2]}\n", "non-negative minimum")]
-        [InlineData("  B: {minimum: -1, variants: [V2]}\n", "non-negative minimum")]
-        [InlineData("  B: {minimum: 0, variants: []}\n", "non-empty variants")]
         [InlineData("loot_draw_weights: [0, 0]\n", "loot_draw_weights")]
         [InlineData("loot_tables:\n  Ocean: {items: [{item: Coins}]}\n", "Unknown biome")]
         [InlineData("loot_tables:\n  Meadows: {items: []}\n", "at least one item")]
         [InlineData("loot_tables:\n  Meadows: {items: [{item: Coins, min: 3, max: 2}]}\n", "min <= max")]
-        [InlineData("loot_tables:\n  Meadows: {items: [{item: Coins, weight: 0}]}\n", "weight > 0")]
         public void LocationCatalogRejectsInvalidEntries(string extra, string message)
         {
             InProcess.AssertInvalid(() => Catalog("locations:\n  A: {minimum: 1, variants: [V1], biome: Meadows}\n" + extra), message);

@@ -30,7 +30,7 @@ namespace Muckheim.Tests
             return host.Finish();
         }
 
-        static readonly (int X, int Z)[] Points = { (300, 0), (-400, 300), (0, -600), (500, 500), (0, 1500) };
+        static readonly (int X, int Z)[] Points = { (300, 0), (-400, 300), (0, -600), (500, 500), (0, 950), (0, 1500) };
 
         [Fact] // J23
         public void NewWorldsUseTheConfiguredContinentAndOthersKeepTheGameTerrain()
@@ -58,7 +58,15 @@ namespace Muckheim.Tests
                 Assert.Equal(s.Land < 0.5 ? "Ocean" : TerrainGenerator.Order[s.Biome], p.Biome);
             }
             Assert.Equal("Ocean", seen[^1].Biome);
+            Assert.Equal(-25f, seen[^1].H); // the ocean floor outside the continent
+            Assert.InRange(seen[^2].H, -24.9f, 29.9f); // the coast slopes from it to the water line
             Assert.True(seen.Select(p => p.Biome).Distinct().Count() >= 3);
+
+            // A river centre in the Mistlands (+6 m) of a larger world is carved below the water line (30 m).
+            File.WriteAllText(Path.Combine(plugins, "TERRAIN-GEN.yaml"), terrain.Replace("world_radius: 1000", "world_radius: 3000"));
+            var river = Positions(HostProcess.Run($"--save {HostProcess.NewSaveRoot()} --plugins {plugins}", Visit((-560, -1010))))[0];
+            Assert.Equal("Mistlands", river.Biome);
+            Assert.InRange(river.H, 25f, 29.9f);
 
             // The same seed without the plug-in: the game's own terrain, kept when the plug-in opens that world.
             save = HostProcess.NewSaveRoot();
