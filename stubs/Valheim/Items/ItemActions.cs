@@ -71,12 +71,14 @@ public static partial class HostActions
         foreach (var line in found) Say(line.Value);
     }
 
-    // The nearest object within reach (of that prefab, when given) that carries a T.
-    static GameObject ItemNearest<T>(Player player, string prefab, out T found, out float bestDistance) where T : class
+    // The nearest object within reach (of that prefab, when given) that carries a T; says so when there is none.
+    static GameObject ItemNearest<T>(string prefab, string verb, out T found, out float bestDistance) where T : class
     {
         GameObject best = null;
         found = null;
         bestDistance = float.MaxValue;
+        Player player = Player.m_localPlayer;
+        if (player == null) { Say("No local player."); return null; }
         foreach (GameObject go in ItemLiveObjects())
         {
             if (go == player.gameObject) continue;
@@ -89,23 +91,19 @@ public static partial class HostActions
             found = component;
             bestDistance = d;
         }
+        if (best == null)
+            Say(prefab != null ? "No " + prefab + " to " + verb + " within 10 m." : "Nothing to " + verb + " within 10 m.");
         return best;
     }
 
     static void ItemInteract(string prefab)
     {
-        Player player = Player.m_localPlayer;
-        if (player == null) { Say("No local player."); return; }
-        GameObject best = ItemNearest(player, prefab, out Interactable target, out float bestDistance);
-        if (best == null)
-        {
-            Say(prefab != null ? "No " + prefab + " to interact with within 10 m." : "Nothing to interact with within 10 m.");
-            return;
-        }
+        GameObject best = ItemNearest(prefab, "interact with", out Interactable target, out float bestDistance);
+        if (best == null) return;
         string name = ItemHelpers.PrefabName(best.name);
         Container container = best.GetComponent<Container>();
         int opened = container != null ? container.m_openCount : 0;
-        bool result = target.Interact(player, false, false);
+        bool result = target.Interact(Player.m_localPlayer, false, false);
         Say("Interact " + name + " at " + ItemDist(bestDistance) + " m: " + (result ? "True" : "False"));
         if (container != null && container && (container.m_openCount != opened || !(target is Container)) && container.GetInventory() != null)
             Say(name + " contains: " + ItemHelpers.Describe(container.GetInventory()));
@@ -114,14 +112,8 @@ public static partial class HostActions
     // The hammer's remove: deconstructs the nearest built piece (WearNTear); its contents and resources drop.
     static void ItemRemove(string prefab)
     {
-        Player player = Player.m_localPlayer;
-        if (player == null) { Say("No local player."); return; }
-        GameObject best = ItemNearest(player, prefab, out WearNTear piece, out float distance);
-        if (best == null)
-        {
-            Say(prefab != null ? "No " + prefab + " to remove within 10 m." : "Nothing to remove within 10 m.");
-            return;
-        }
+        GameObject best = ItemNearest(prefab, "remove", out WearNTear piece, out float distance);
+        if (best == null) return;
         Say("Remove " + ItemHelpers.PrefabName(best.name) + " at " + ItemDist(distance) + " m");
         piece.Remove();
     }

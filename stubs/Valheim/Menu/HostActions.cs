@@ -12,7 +12,7 @@ public static partial class HostActions
         RegisterMenuActions();       // GameBoot.cs: /start, /join, /logout, /quit, /wait
         RegisterHudActions();        // HudPrefabs.cs: /screen
         RegisterCharacterActions();  // CharacterActions.cs: /hurt, /skills, /power, /attack
-        RegisterItemActions();       // ItemActions.cs: /look, /interact, /inventory, /inspect
+        RegisterItemActions();       // ItemActions.cs: /look, /interact, /remove, /inventory, /inspect
     }
 
     // A line starting with '/' is a host action; any other line goes to the game's console.
