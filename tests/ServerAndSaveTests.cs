@@ -107,19 +107,23 @@ namespace Muckheim.Tests
             Assert.DoesNotContain("server started", output);
         }
 
-        [Fact] // J13, listen host
+        [Fact] // J13, listen host: its menu makes the new world by itself, before anyone presses Start
         public void GameOverDeletesTheWorldAndTheCharacterStartsFresh()
         {
-            string output = HostProcess.Run("--seed j13 --save " + HostProcess.NewSaveRoot(), "/start", "/wait 2", "raiseskill Swords 20",
-                "/hurt 1000", "/wait 3", "/screen", "/wait 40", "/screen", "/start", "/wait 2", "/skills", "/quit");
-            string[] screens = HostProcess.Screens(output);
-            Assert.Contains("HUD: Game Over / Deleting world in 28 seconds.", screens[0]);
-            Assert.Contains("Panel: m_startGamePanel (StartGamePanel): World: Muckheim", screens[1]);
-            Assert.Contains("World restart: deleted the finished world 'Muckheim'.", output);
+            using var host = new HostProcess.Live("--port 24616 --seed j13 --save " + HostProcess.NewSaveRoot());
+            host.Send("/start");
+            host.WaitFor("Spawning player");
+            host.Send("raiseskill Swords 20", "/hurt 1000");
+            host.WaitFor("[HUD] Game Over / Deleting world in 30 seconds.");
+            host.WaitFor("World restart: deleted the finished world 'Muckheim'.");
+            string output = host.WaitFor("World restart: 'Muckheim' is a new world (seed "); // nothing sent since /hurt
             Match seed = Regex.Match(output, @"World restart: 'Muckheim' is a new world \(seed (\S+)\)");
-            Assert.True(seed.Success && seed.Groups[1].Value != "j13", output);
-            Assert.Contains("New world: this character starts fresh.", screens[1]);
-            Assert.Contains("Swords: level 0,", screens[1]);
+            Assert.NotEqual("j13", seed.Groups[1].Value);
+            host.Send("/start", "/wait 2", "/skills", "/screen");
+            output = host.WaitFor("Screen:");
+            Assert.DoesNotContain("still exists", output);
+            Assert.Contains("New world: this character starts fresh.", output);
+            Assert.Contains("Swords: level 0,", output);
         }
 
         [Fact] // J4 refusal

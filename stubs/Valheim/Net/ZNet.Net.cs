@@ -13,10 +13,11 @@ public partial class ZNet
     Dictionary<ZNetPeer, Dictionary<ZDOID, ulong>> m_peerRevisions = new Dictionary<ZNetPeer, Dictionary<ZDOID, ulong>>();
 
     // For the host loop: true while network messages can arrive (a dedicated server process, a process that has joined
-    // a server — also at the menu waiting to rejoin —, a listening host or any session with a peer): frames then run in real time.
+    // a server — also at the menu waiting to rejoin —, a host started with --port — also at the menu, whose frames make
+    // a restarted world — or any session with a peer): frames then run in real time.
     public static bool IsNetworkActive() =>
-        HostSettings.Server || s_wasClient ||
-        (m_instance != null && !m_instance.m_shutDown && (m_instance.m_peers.Count > 0 || m_instance.m_listener != null));
+        HostSettings.Server || HostSettings.Listen || s_wasClient ||
+        (m_instance != null && !m_instance.m_shutDown && m_instance.m_peers.Count > 0);
 
     static bool s_wasClient;
 
