@@ -12,12 +12,10 @@ public partial class ZNet
     // Per peer: the data/owner revision of each ZDO that peer is known to have.
     Dictionary<ZNetPeer, Dictionary<ZDOID, ulong>> m_peerRevisions = new Dictionary<ZNetPeer, Dictionary<ZDOID, ulong>>();
 
-    // For the host loop: true while network messages can arrive (a dedicated server process, a process that has joined
-    // a server — also at the menu waiting to rejoin —, a host started with --port — also at the menu, whose frames make
-    // a restarted world — or any session with a peer): frames then run in real time.
-    public static bool IsNetworkActive() =>
-        HostSettings.Server || HostSettings.Listen || s_wasClient ||
-        (m_instance != null && !m_instance.m_shutDown && m_instance.m_peers.Count > 0);
+    // For the host loop: true while network messages can arrive (a dedicated server process, a host started with --port,
+    // a process that has joined a server), at the menu too, whose frames make a restarted world or rejoin: frames then
+    // run in real time. Only these three ever have a peer.
+    public static bool IsNetworkActive() => HostSettings.Server || HostSettings.Listen || s_wasClient;
 
     static bool s_wasClient;
 
