@@ -491,12 +491,21 @@ namespace Muckheim
                 Plugin.Log.LogError($"Buff chest: could not give {coins} coins; the Coins item was not found.");
                 return false;
             }
-            if (player.GetInventory().AddItem(prefab, coins)) return true;
-
-            // Coins that do not fit are dropped at the player's feet.
+            // AddItem takes one stack at a time; the coins that went in are counted, since a
+            // partial add still returns false.
+            var inventory = player.GetInventory();
             var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            int maxStack = Mathf.Max(1, item.m_shared.m_maxStackSize);
+            int had = inventory.CountItems(item.m_shared.m_name);
+            int left = coins;
+            while (left > 0 && inventory.AddItem(prefab, Mathf.Min(left, maxStack))) left -= maxStack;
+            coins -= inventory.CountItems(item.m_shared.m_name) - had;
+            if (coins <= 0) return true;
+
+            // Coins that do not fit are dropped at the player's feet, a stack at a time.
             item.m_dropPrefab = prefab;
-            ItemDrop.DropItem(item, coins, player.transform.position + Vector3.up, Quaternion.identity);
+            for (left = coins; left > 0; left -= maxStack)
+                ItemDrop.DropItem(item, Mathf.Min(left, maxStack), player.transform.position + Vector3.up, Quaternion.identity);
             Plugin.Log.LogWarning($"Buff chest: inventory full; dropped {coins} coins at the player's feet.");
             return false;
         }
@@ -897,7 +906,7 @@ namespace Muckheim
             {
                 args.Context.AddString(Refund(player, number)
                     ? $"buffchest: added {number} coins."
-                    : $"buffchest: inventory full; dropped {number} coins on the ground.");
+                    : "buffchest: inventory full; dropped the coins that did not fit on the ground.");
                 return;
             }
 

@@ -82,6 +82,7 @@ internal sealed class DeathRevival : MonoBehaviour
     private readonly HashSet<string> _onlinePlayers = new();
     private readonly HashSet<string> _livingPlayers = new();
     private readonly Dictionary<ZRpc, long> _peerPlayerIds = new();
+    private readonly Dictionary<long, string> _playerHosts = new();
     private static readonly List<StatusEntry> _statusEntries = new();
 
     private ZDO _worldData;
@@ -762,6 +763,10 @@ internal sealed class DeathRevival : MonoBehaviour
         {
             result = "Respawn failed: server connection is not ready.";
         }
+        else if (!network.IsAdmin(rpc.GetSocket().GetHostName()))
+        {
+            result = "Respawn failed: you are not a server admin.";
+        }
         else if (!instance._peerPlayerIds.TryGetValue(rpc, out long playerId))
         {
             result = "Respawn failed: your player identity is not registered.";
@@ -856,6 +861,17 @@ internal sealed class DeathRevival : MonoBehaviour
             Plugin.Log.LogWarning("Rejected a revival state request with an empty player identity.");
             return;
         }
+        // A player identity stays with the user (socket host name) that first claimed it, and the
+        // server's own player's identity is never a client's.
+        string host = rpc.GetSocket().GetHostName();
+        PlayerProfile local = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        if ((instance._playerHosts.TryGetValue(playerId, out string owner) && owner != host) ||
+            (local != null && local.GetPlayerID() == playerId))
+        {
+            Plugin.Log.LogWarning("Rejected a revival state request for another user's player identity.");
+            return;
+        }
+        instance._playerHosts[playerId] = host;
         instance._peerPlayerIds[rpc] = playerId;
         instance.MarkPlayerOnline(playerId);
         instance.SendState(rpc, playerId);

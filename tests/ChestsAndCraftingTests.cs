@@ -15,7 +15,7 @@ namespace Muckheim.Tests
         {
             string output = Play("/start", "/wait 1", "buffchest 2", "/wait 1", "/look", "/interact", "/attack 50", "/remove",
                 "buffchest coins 50", "/interact", "/interact", "/skills", "/attack 50", "/wait 1",
-                "buffchest 1", "/wait 1", "buffchest open", "buffchest hit", "/quit");
+                "buffchest 1", "/wait 1", "buffchest open", "buffchest hit", "buffchest coins 1500", "/inventory", "/quit");
 
             Assert.Matches(@"TreasureChest_meadows at 5\.0 m: Large buff chest \| \[E\] Pay 50 coins: \+15 levels in a random skill \| \(floating text: Cost: 50g\)", output);
             Assert.Contains("[HUD] Large buff chest costs 50 coins (you have 0).", output);
@@ -23,6 +23,7 @@ namespace Muckheim.Tests
             Assert.Contains("Remove TreasureChest_meadows at 5.0 m", output);
             Assert.Contains("Buff chest: blocked WearNTear.Remove on a locked chest.", output);
             Assert.Contains("[Console] buffchest: added 50 coins.", output);
+            Assert.Contains("Inventory: Coins x999, Coins x501", output); // more than one stack of coins
             // The hits raise Unarmed, so the chest's random skill may start above 0.
             Match raised = Regex.Match(output, @"Large buff chest raised (\w+) from (\d+) to (\d+)\.");
             Assert.True(raised.Success, output);

@@ -168,10 +168,11 @@ namespace Muckheim.Tests
             Assert.NotEqual("mp1", Seed(output, 1));
         }
 
-        [Fact] // J9 from a non-admin client, J12: a dead client is blocked until revived; `respawn` asks the server
+        [Fact] // J9 from a non-admin client, J12: a dead client is blocked until revived; `respawn` asks the server, admins only
         public void NonAdminClientIsRefusedARaidAndADeadClientWaitsForTheServer()
         {
-            using var host = new HostProcess.Live($"--port 24611 --seed mp2 --save {HostProcess.NewSaveRoot()}");
+            string save = HostProcess.NewSaveRoot();
+            using var host = new HostProcess.Live($"--port 24611 --seed mp2 --save {save}");
             host.Send("/start");
             host.WaitFor("Spawning player");
             using var client = new HostProcess.Live($"--connect 127.0.0.1:24611 --name Bob --save {HostProcess.NewSaveRoot()}");
@@ -192,6 +193,9 @@ namespace Muckheim.Tests
 
             client.Send("/hurt 1000");
             host.WaitFor("Bob died. Revival countdown:", 2);
+            client.Send("respawn");
+            client.WaitFor("[Console] Respawn failed: you are not a server admin.");
+            File.WriteAllText(Path.Combine(save, "adminlist.txt"), "Bob\n");
             client.Send("respawn");
             client.WaitFor("[Console] Respawn authorized.");
             client.WaitFor("Spawning player", 3);

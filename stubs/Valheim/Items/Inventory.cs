@@ -123,13 +123,14 @@ public partial class Inventory
         return left <= 0;
     }
 
+    // As in the game, at most one stack: an amount above the item's stack size is cut to it.
     public bool AddItem(GameObject prefab, int amount)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
         if (drop == null || amount <= 0) return false;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
-        item.m_stack = amount;
+        item.m_stack = Mathf.Min(amount, Mathf.Max(1, item.m_shared.m_maxStackSize));
         return AddItem(item);
     }
 
