@@ -170,7 +170,7 @@ internal static class BuffChestTable
         }
 
         // Blank prefab names are dropped. A biome without a key gets an empty list.
-        var prefabs = new string[8][];
+        var prefabs = new string[TerrainGenerator.BiomeCount][];
         for (int i = 0; i < prefabs.Length; i++)
             prefabs[i] = cfg.ChestPrefabs.TryGetValue(TerrainGenerator.Order[i], out var list) && list != null
                 ? list.Where(p => !string.IsNullOrWhiteSpace(p)).ToArray()
@@ -185,7 +185,7 @@ internal static class BuffChestTable
         if (cfg.LootMultiplier <= 0f)
             throw new InvalidDataException("The buff chest loot_multiplier must be > 0.");
 
-        var loot = new LootTable[8];
+        var loot = new LootTable[TerrainGenerator.BiomeCount];
         foreach (var entry in cfg.LootTables ?? new Dictionary<string, LootTable>())
         {
             int index = Array.IndexOf(TerrainGenerator.Order, entry.Key);

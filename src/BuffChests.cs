@@ -260,7 +260,7 @@ namespace Muckheim
             if (ObjectDB.instance == null) return;
             // Indices 0 to 7 follow TerrainGenerator.Order, as do PrefabCache and the planning
             // loops.
-            for (int biome = 0; biome < 8; biome++)
+            for (int biome = 0; biome < TerrainGenerator.BiomeCount; biome++)
             {
                 var table = BuffChestTable.LootFor(biome);
                 if (table == null) continue;
@@ -644,7 +644,7 @@ namespace Muckheim
         /// <summary>
         /// One slot per biome index; an index outside 0 to 7 throws.
         /// </summary>
-        private static readonly GameObject[] PrefabCache = new GameObject[8];
+        private static readonly GameObject[] PrefabCache = new GameObject[TerrainGenerator.BiomeCount];
 
         private static GameObject ResolvePrefab(int biome)
         {
@@ -699,7 +699,7 @@ namespace Muckheim
 
             // Prefabs and loot items are checked while planning, so missing entries are logged
             // before any zone spawns.
-            for (int biome = 0; biome < 8; biome++) ResolvePrefab(biome);
+            for (int biome = 0; biome < TerrainGenerator.BiomeCount; biome++) ResolvePrefab(biome);
             CheckLootItems();
             LocationLoot.CheckItems();
 
@@ -720,7 +720,7 @@ namespace Muckheim
             int totalPlaced = 0, totalWanted = 0;
             int rejectedBiome = 0, rejectedLocation = 0, rejectedSpacing = 0, rejectedWater = 0, rejectedSlope = 0;
 
-            for (int biome = 0; biome < 8; biome++)
+            for (int biome = 0; biome < TerrainGenerator.BiomeCount; biome++)
             {
                 int placed = 0, wanted = 0, relaxed = 0;
                 for (int tier = 1; tier <= BuffChestTable.Tiers.Length; tier++)

@@ -105,10 +105,10 @@ namespace Muckheim
                 throw new InvalidDataException("Invalid TERRAIN-GEN.yaml: check the radius and terrain parameters.");
             // A count of eight plus every Order name being present means no unknown biome keys are
             // accepted.
-            if (settings.Biomes == null || settings.Biomes.Count != 8)
+            if (settings.Biomes == null || settings.Biomes.Count != TerrainGenerator.BiomeCount)
                 throw new InvalidDataException("TERRAIN-GEN.yaml requires exactly the eight named biomes.");
-            settings._orderedBiomes = new BiomeSettings[8];
-            for (var index = 0; index < 8; ++index)
+            settings._orderedBiomes = new BiomeSettings[TerrainGenerator.BiomeCount];
+            for (var index = 0; index < TerrainGenerator.BiomeCount; ++index)
             {
                 var name = TerrainGenerator.Order[index];
                 // HeightOffset must also lie within the float range.

@@ -65,7 +65,7 @@ namespace Muckheim
             {
                 // AshLands and DeepNorth keep their configured angle and distance exactly. Only
                 // their size is jittered, so they take one draw instead of three.
-                bool coast = i >= 6;
+                bool coast = i >= AshLands;
                 var settingsForBiome = settings.Biome(i);
                 // Jitter is ±7 degrees in angle and ±6% in distance and size.
                 var angle = (settingsForBiome.Angle + (coast ? 0 : (layout.NextDouble() - 0.5) * 14)) * Math.PI / 180.0;

@@ -224,14 +224,14 @@ namespace Muckheim
         {
             if (_layout == null) return true;
             // Index 6 is the Ashlands in BiomeMap; the Deep North check below uses 7.
-            __result = _layout.Lookup(x, y).Biome == 6;
+            __result = _layout.Lookup(x, y).Biome == TerrainGenerator.AshLands;
             return false;
         }
 
         private static bool IsDeepnorthPrefix(float x, float y, ref bool __result)
         {
             if (_layout == null) return true;
-            __result = _layout.Lookup(x, y).Biome == 7;
+            __result = _layout.Lookup(x, y).Biome == TerrainGenerator.DeepNorth;
             return false;
         }
 
@@ -247,7 +247,7 @@ namespace Muckheim
             if (_layout == null | menuTerrain || !_customBaseNoise) return true;
             // Undo the Ashlands shift applied for GetAshlandsHeight.
             if (_bypassBase > 0)
-                wy -= (float)(-9200f + _settings.Biome(6).Distance * _layoutRadius);
+                wy -= (float)(-9200f + _settings.Biome(TerrainGenerator.AshLands).Distance * _layoutRadius);
             __result = _layout.BaseHeight(wx, wy);
             return false;
         }
@@ -367,7 +367,7 @@ namespace Muckheim
             if (_layout == null) return;
             // Worked example: Distance 0.8 and radius 5000 add -9200 + 4000 = -5200 to wy, and
             // BaseHeightPrefix subtracts the same amount.
-            wy += (float)(-9200f + _settings.Biome(6).Distance * _layoutRadius);
+            wy += (float)(-9200f + _settings.Biome(TerrainGenerator.AshLands).Distance * _layoutRadius);
             _bypassBase++;
         }
 
