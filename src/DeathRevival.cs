@@ -278,7 +278,7 @@ internal sealed class DeathRevival : MonoBehaviour
             int kind = zdo.GetInt(StateKind, -1);
             if (kind != PlayerKind && kind != DummyKind) continue;
             string key = zdo.GetString(StateIdentity, "");
-            int delay = zdo.GetInt(StateDelay, 30);
+            int delay = zdo.GetInt(StateDelay, RevivalRules.MinimumDelaySeconds);
             bool hasDied = zdo.GetBool(StateHasDied);
             bool wasDead = zdo.GetBool(StateDead);
             ZDOID graveId = zdo.GetZDOID(StateGrave);
@@ -428,7 +428,7 @@ internal sealed class DeathRevival : MonoBehaviour
 
     private static long SunriseIndex(double time)
     {
-        return (long)Math.Floor((time - 120.0) / 480.0);
+        return (long)Math.Floor((time - 120.0) / DayNightCycle.DayLengthSeconds);
     }
 
     private void TickParticipants(float elapsed)
@@ -605,10 +605,10 @@ internal sealed class DeathRevival : MonoBehaviour
             _localPendingRespawn = false;
             _localHasGrave = false;
             _localGameOver = _gameOver;
-            _localDelay = 30;
+            _localDelay = RevivalRules.MinimumDelaySeconds;
             _localRemaining = 0f;
             _localHasReviver = false;
-            _localReviveRemaining = 5f;
+            _localReviveRemaining = (float)RevivalRules.RevivalSeconds;
         }
     }
 
@@ -912,7 +912,7 @@ internal sealed class DeathRevival : MonoBehaviour
         _localStateKnown = true;
         _localDead = state.Dead;
         _localDeathConfirmed = hasPlayer && state.Dead;
-        _localDelay = Math.Max(30, state.Delay);
+        _localDelay = Math.Max(RevivalRules.MinimumDelaySeconds, state.Delay);
         _localRemaining = Math.Max(0f, state.Remaining);
         _localPendingRespawn = state.Pending;
         _localHasGrave = state.HasGrave;
@@ -1250,7 +1250,7 @@ internal sealed class DeathRevival : MonoBehaviour
             _localPendingRespawn = false;
             _localHasGrave = graveZdo != null || IsValidPosition(position);
             _localGameOver = false;
-            _localDelay = Math.Max(30, _localDelay + 30);
+            _localDelay = Math.Max(RevivalRules.MinimumDelaySeconds, _localDelay + RevivalRules.DeathIncreaseSeconds);
             _localRemaining = _localDelay;
             _localGravePosition = position;
             if (graveZdo != null) MarkGrave(graveZdo, playerId, true);
@@ -1482,7 +1482,7 @@ internal sealed class DeathRevival : MonoBehaviour
         else
         {
             StatusEntry nearby = _statusEntries.FirstOrDefault(entry =>
-                (entry.Position - (Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero)).sqrMagnitude <= 2.5f * 2.5f);
+                (entry.Position - (Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero)).sqrMagnitude <= RevivalRules.RevivalRadius * RevivalRules.RevivalRadius);
             if (nearby != null)
                 message = nearby.Remaining > 0f
                     ? "Revival for " + nearby.Name + " begins in " + Mathf.CeilToInt(nearby.Remaining) + " seconds"

@@ -349,9 +349,9 @@ namespace Muckheim
         private static float SecondsUntilSunrise()
         {
             float fraction = EnvMan.instance.GetDayFraction();
-            // Seconds over a 480 s day (120 * 4), wrapping past midnight. Example: fraction 0.8
-            // gives 0.45 * 480 = 216 s; fraction 0.1 gives 0.15 * 480 = 72 s.
-            return (SunriseDayFraction - fraction + 1f) % 1f * 120f * 4f;
+            // Seconds over a 480 s day (DayNightCycle.DayLengthSeconds), wrapping past midnight.
+            // Example: fraction 0.8 gives 0.45 * 480 = 216 s; fraction 0.1 gives 0.15 * 480 = 72 s.
+            return (SunriseDayFraction - fraction + 1f) % 1f * DayNightCycle.DayLengthSeconds;
         }
 
         /// <summary>
@@ -447,7 +447,7 @@ namespace Muckheim
 
             double now = ZNet.instance.GetTimeSeconds();
             double next = day.HasValue
-                ? ((day.Value + 0.851) * EnvMan.instance.m_dayLengthSec)
+                ? ((day.Value + RaidTime.NightStartFraction) * EnvMan.instance.m_dayLengthSec)
                 : RaidTime.NextRaidTime(now, EnvMan.instance.m_dayLengthSec, _lastStartedDay);
             int raidDay = EnvMan.instance.GetDay(next);
             // The current raid is dropped before the time jump so it does not carry on at the new
