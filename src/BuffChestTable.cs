@@ -152,7 +152,7 @@ internal static class BuffChestTable
             // Enum.TryParse also accepts numeric text, so a number parses even without a matching
             // name. The listed values are rejected explicitly.
             if (!Enum.TryParse(name, ignoreCase: true, out SkillType skill) ||
-                skill == SkillType.None || (int)skill == 999)
+                skill == SkillType.None || skill == SkillType.All)
                 throw new InvalidDataException("Unknown combat/movement skill in the buff chest table: " + name);
             // Repeated names collapse into one entry.
             combat.Add(skill);
@@ -239,7 +239,7 @@ internal static class BuffChestTable
         var cap = pkg.ReadSingle();
         var goldMin = pkg.ReadInt();
         var goldMax = pkg.ReadInt();
-        var blend = pkg.ReadSingle();
+        var preferredWeight = pkg.ReadSingle();
         var combat = new HashSet<SkillType>();
         // The count is read once, as the loop initializer.
         for (int count = pkg.ReadInt(); count > 0; count--) combat.Add((SkillType)pkg.ReadInt());
@@ -260,7 +260,7 @@ internal static class BuffChestTable
         SkillCap = cap;
         GoldDropMin = goldMin;
         GoldDropMax = goldMax;
-        PreferredSkillWeight = blend;
+        PreferredSkillWeight = preferredWeight;
         CombatMovementSkills = combat;
         Tiers = tiers;
 

@@ -19,11 +19,11 @@ namespace Muckheim
         /// The tier lives on the chest's ZDO, so every peer and later sessions see the same state.
         /// 0 means the chest is not a locked buff chest.
         /// </summary>
-        private static readonly int TierHash = "muckheim_buffchest_tier".GetStableHashCode();
+        private static readonly int TierHash = TierKey.GetStableHashCode();
         /// <summary>
         /// Set once a claim succeeds. From then on, any damaging hit breaks the chest.
         /// </summary>
-        private static readonly int OpenedHash = "muckheim_buffchest_opened".GetStableHashCode();
+        private static readonly int OpenedHash = OpenedKey.GetStableHashCode();
 
         /// <summary>
         /// RPCs are matched by name, so every peer must use the same strings.
@@ -400,7 +400,7 @@ namespace Muckheim
             {
                 // Only the owner may decide. Any other peer that receives the claim answers
                 // NotOwner, and the claimant retries.
-                nview.InvokeRPC(sender, ResultRpc, -1);
+                nview.InvokeRPC(sender, ResultRpc, NotOwner);
                 return;
             }
 
@@ -456,7 +456,7 @@ namespace Muckheim
                     claim.Time = Time.realtimeSinceStartup;
                     Pending[uid] = claim;
                     Plugin.Log.LogInfo("Buff chest claim reached a peer that no longer owns the chest; retrying.");
-                    ((MonoBehaviour)container).StartCoroutine(RetryClaim(container, claim.Tier));
+                    container.StartCoroutine(RetryClaim(container, claim.Tier));
                     return;
                 }
             }

@@ -57,7 +57,7 @@ namespace Muckheim
             {
                 // Example: a 25 s cook time becomes 5 s and the factor 2 becomes 10, so food still
                 // burns at 50 s.
-                if (instruction.LoadsConstant(VanillaBurnFactor)) { instruction.operand = SpeedMultiplier * 2.0f; replaced++; }
+                if (instruction.LoadsConstant(VanillaBurnFactor)) { instruction.operand = SpeedMultiplier * VanillaBurnFactor; replaced++; }
                 yield return instruction;
             }
             // Exactly one match is expected; none or several means the method has a different

@@ -100,7 +100,7 @@ namespace Muckheim
                 || !Finite(settings.BaseHeight) || settings.BaseHeight < 0d || settings.BaseHeight > 1d
                 || !Positive(settings.WarpFraction) || !Positive(settings.BorderFraction)
                 || !Positive(settings.CoastMargin) || !Positive(settings.CoastWidth)
-                || !Finite(settings.PreviewInlandHeight) || settings.PreviewInlandHeight <= -25f || !Positive(settings.PreviewLocationRadius)
+                || !Finite(settings.PreviewInlandHeight) || settings.PreviewInlandHeight <= CoastalTerrain.OceanFloor || !Positive(settings.PreviewLocationRadius)
                 || !Finite(settings.LocationMaxBorderBlend) || settings.LocationMaxBorderBlend <= 0d || settings.LocationMaxBorderBlend > 0.5d)
                 throw new InvalidDataException("Invalid TERRAIN-GEN.yaml: check the radius and terrain parameters.");
             // A count of eight plus every Order name being present means no unknown biome keys are

@@ -323,7 +323,7 @@ namespace Muckheim
             if (sample.Land <= 0d)
             {
                 // Parse requires PreviewInlandHeight above this ocean-floor height.
-                __result = -25f;
+                __result = CoastalTerrain.OceanFloor;
                 return;
             }
 
