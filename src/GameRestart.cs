@@ -183,7 +183,7 @@ namespace Muckheim
         {
             ZoneSystem zone = ZoneSystem.instance;
             if (zone.GetGlobalKey(GlobalKeys.defeated_bonemass)) return "victory";
-            if (WinCondition.Enabled && zone.GetGlobalKey("muckheim_victory")) return "victory";
+            if (WinCondition.Enabled && zone.GetGlobalKey(WinCondition.VictoryKey)) return "victory";
             if (DeathRevival.ServerGameOver) return "game over";
             return null;
         }

@@ -358,12 +358,12 @@ namespace Muckheim
             station = null;
             // "none" succeeds with station left null, so it clears the station rather than
             // reporting an unknown name.
-            return string.Equals(name, "none", StringComparison.OrdinalIgnoreCase) || stations.TryGetValue(name, out station);
+            return string.Equals(name, RecipeTable.NoStation, StringComparison.OrdinalIgnoreCase) || stations.TryGetValue(name, out station);
         }
 
         private static string StationName(CraftingStation station)
         {
-            return station != null ? station.gameObject.name : "none";
+            return station != null ? station.gameObject.name : RecipeTable.NoStation;
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace Muckheim
             sb.AppendLine();
             sb.AppendLine("recipes:");
             foreach (IGrouping<string, KeyValuePair<Recipe, Snapshot>> station in Vanilla.Where(p => p.Key != null && p.Key.m_item != null)
-                .GroupBy(p => StationName(p.Value.Station)).OrderBy(g => g.Key == "none" ? 0 : 1).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
+                .GroupBy(p => StationName(p.Value.Station)).OrderBy(g => g.Key == RecipeTable.NoStation ? 0 : 1).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
             {
                 // Every entry in the group has the same station name, so the first entry's station
                 // supplies the display name.

@@ -15,7 +15,7 @@ namespace Muckheim
         /// <summary>The boss comes from the innermost raid ring around the starting player.</summary>
         private const float BossSearchDistance = 50f;
         private const string StartedKey = "muckheim_final_fight";
-        private const string VictoryKey = "muckheim_victory";
+        internal const string VictoryKey = "muckheim_victory";
         private const string FightWarning = "The final fight begins!\n{0} has come for you. Defeat it to win.";
         private static readonly int FinalBossHash = "muckheim_final_boss".GetStableHashCode();
 
