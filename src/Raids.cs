@@ -205,16 +205,12 @@ namespace Muckheim
             public float MultiplayerMultiplier { get; set; } = float.NaN;
             public Tier[] Tiers { get; set; }
             public FinalFightSettings FinalFight { get; set; }
-
-            public Configuration() { }
         }
 
         public sealed class FinalFightSettings
         {
             public float StartAreaRadius { get; set; }
             public float BossHealthMultiplier { get; set; }
-
-            public FinalFightSettings() { }
         }
 
         public sealed class Mob
@@ -227,8 +223,6 @@ namespace Muckheim
             /// Defaults to 1 when the key is missing.
             /// </summary>
             public int Level { get; set; } = 1;
-
-            public Mob() { }
         }
 
         public sealed class Tier
@@ -255,8 +249,6 @@ namespace Muckheim
                 string warning = isBoss ? BossWarningMessage : RaidWarningMessage;
                 return string.IsNullOrWhiteSpace(warning) ? null : warning;
             }
-
-            public Tier() { }
         }
     }
 

@@ -60,7 +60,7 @@ namespace Muckheim
                 (files, "ReplaceOldFile", new[] { typeof(string), typeof(string), typeof(string), cloudGrouping, fileSourceType }),
                 (files, "Copy", new[] { typeof(string), typeof(string), fileSourceType, cloudGrouping }),
                 (files, "Copy", new[] { typeof(string), fileSourceType, typeof(string), cloudGrouping, fileSourceType }),
-                (files, "CopyDirectory", new[] { typeof(string), fileSourceType, typeof(string), fileSourceType, cloudGrouping, typeof(System.Collections.Generic.List<string>) }),
+                (files, "CopyDirectory", new[] { typeof(string), fileSourceType, typeof(string), fileSourceType, cloudGrouping, typeof(List<string>) }),
                 (files, "CloudMove", new[] { typeof(string), typeof(string), cloudGrouping }),
                 (files, "FileCopyIntoCloud", new[] { typeof(string), typeof(string), cloudGrouping }),
                 (files, "FileCopyOutFromCloud", new[] { typeof(string), typeof(string), typeof(bool) }),

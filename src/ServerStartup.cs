@@ -16,7 +16,7 @@ namespace Muckheim
         // Identifiers the game accepts; a missing or other one is set to the base game's.
         private static readonly string[] AcceptedAppIds = { GameAppId, "1223920" };
 
-        public static void Apply(HarmonyLib.Harmony harmony)
+        public static void Apply(Harmony harmony)
         {
             // Runs at plugin load, before Steam starts, because the identifier is read when Steam
             // initialises.

@@ -244,7 +244,7 @@ namespace Muckheim
         {
             // Runs vanilla when there is no layout, for menu terrain, and on older worlds, which
             // use the postfix path instead.
-            if (_layout == null | menuTerrain || !_customBaseNoise) return true;
+            if (_layout == null || menuTerrain || !_customBaseNoise) return true;
             // Undo the Ashlands shift applied for GetAshlandsHeight.
             if (_bypassBase > 0)
                 wy -= (float)(-9200f + _settings.Biome(TerrainGenerator.AshLands).Distance * _layoutRadius);
@@ -256,7 +256,7 @@ namespace Muckheim
         {
             // Inside GetAshlandsHeight the coordinate is shifted, so older worlds keep vanilla's
             // base height there.
-            if (_layout == null | menuTerrain || _bypassBase > 0 || _customBaseNoise) return;
+            if (_layout == null || menuTerrain || _bypassBase > 0 || _customBaseNoise) return;
             __result = _layout.BaseHeight(wx, wy);
         }
 
