@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Muckheim.Tests
 {
-    // The rules under J17 and J20: the buff chest table, the recipe table and the recipe override/undo pass.
+    // The rules under buff chests and recipes: the buff chest table, the recipe table and the recipe override/undo pass.
     public class ChestsAndCraftingRuleTests
     {
         static readonly string Chests = HostProcess.PluginFile("BUFF-CHESTS.yaml");
@@ -73,7 +73,7 @@ namespace Muckheim.Tests
 
         static void Bind(string yaml) => RecipeTable.Bind(RecipeTable.Parse(new StringReader(yaml)));
 
-        [Fact] // J20: overrides take the game's per-level cost and recover flag, bad names leave values, removal restores
+        [Fact] // Overrides take the game's per-level cost and recover flag, bad names leave values, removal restores
         public void RecipeOverridesMergeWithTheGameRecipeAndAreUndone()
         {
             InProcess.EnsureLog();

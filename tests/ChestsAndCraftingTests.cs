@@ -10,7 +10,7 @@ namespace Muckheim.Tests
         private static string Play(params string[] input) =>
             HostProcess.Run("--seed t4 --save " + HostProcess.NewSaveRoot(), input);
 
-        [Fact] // J17
+        [Fact]
         public void ABuffChestIsPaidForOpenedOnceAndBrokenOnlyWhenOpen()
         {
             string output = Play("/start", "/wait 1", "buffchest 2", "/wait 1", "/look", "/interact", "/attack 50", "/remove",
@@ -37,7 +37,7 @@ namespace Muckheim.Tests
             Assert.Equal(2, HostProcess.Count(output, "Buff chest: an opened chest was hit and broke."));
         }
 
-        [Fact] // J19
+        [Fact]
         public void OnlyAWildCreatureDropsCoins()
         {
             string table = HostProcess.PluginFile("BUFF-CHESTS.yaml");
@@ -57,7 +57,7 @@ namespace Muckheim.Tests
             Assert.Equal(1, HostProcess.Count(output, "Gold drop:"));
         }
 
-        [Fact] // J20
+        [Fact]
         public void RecipeOverridesShowDumpAndAreUndoneAtTheNextMenu()
         {
             string plugins = HostProcess.CopyPlugins();
@@ -78,7 +78,7 @@ namespace Muckheim.Tests
             Assert.Contains("[Console] recipes: piece piece_chest_wood near piece_workbench: 10 Wood", after);
         }
 
-        [Fact] // J21
+        [Fact]
         public void StationsWorkFiveTimesFasterAndFoodBurnsAtTheVanillaTime()
         {
             string output = Play("/start", "/wait 1", "spawn smelter", "spawn fermenter", "spawn piece_cookingstation",
@@ -104,7 +104,7 @@ namespace Muckheim.Tests
             Assert.Contains("Beehive ( Honey 2/4", looks[1]);
         }
 
-        [Fact] // J22
+        [Fact]
         public void APlantGrowsTwentyTimesFaster()
         {
             string output = Play("/start", "/wait 1", "spawn sapling_carrot", "/wait 0.1", "/inspect sapling_carrot",

@@ -8,10 +8,10 @@ using Xunit;
 
 namespace Muckheim.Tests
 {
-    /// <summary>Day/night, forsaken powers, skill cap, player capacity, achievements and logos (J6-J8, J15, J16, J27, J28).</summary>
+    /// <summary>Day/night, forsaken powers, skill cap, player capacity, achievements and logos.</summary>
     public class PlayerAndDayTests
     {
-        [Fact] // J6
+        [Fact]
         public void ANewWorldStartsAt544SecondsADayLasts480AndASavedWorldKeepsItsTime()
         {
             string save = HostProcess.NewSaveRoot();
@@ -34,7 +34,7 @@ namespace Muckheim.Tests
             Assert.InRange(HostProcess.Number(output, @"World saved \(.*net time ([\d.]+) \)"), saved, saved + 2);
         }
 
-        [Fact] // J7, J8
+        [Fact]
         public void AForsakenPowerLasts120SecondsAndItsCooldownIsCutTo420()
         {
             string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(),
@@ -49,7 +49,7 @@ namespace Muckheim.Tests
             Assert.DoesNotContain("Effect: Eikthyr", screens[1]);
         }
 
-        [Fact] // J15
+        [Fact]
         public void SkillsRiseByUseAndCheatToTheConfiguredCapAndFactorAndRollsScaleAbove100()
         {
             // 300 unarmed hits at level 149 fill a third of the next level; 1000 reach the cap and go no further.
@@ -65,7 +65,7 @@ namespace Muckheim.Tests
             Assert.Contains("Knives: level 0, factor 0, rolls 0.25..0.55", output);
         }
 
-        [Fact] // J16
+        [Fact]
         public void ANewCharacterCarriesTwiceTheWeightInFiveRows()
         {
             string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), "/start", "/inspect Player", "/inventory", "/inspect _Hud", "/quit");
@@ -89,7 +89,7 @@ namespace Muckheim.Tests
             Assert.Contains("Inventory size: 8x10,", output);
         }
 
-        [Fact] // J28
+        [Fact]
         public void LogosAreSwappedOnceOnAClientAndNotOnADedicatedServer()
         {
             string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), "/wait 6", "/quit");
@@ -102,7 +102,7 @@ namespace Muckheim.Tests
             Assert.DoesNotContain("Logo:", output);
         }
 
-        [Fact] // J27
+        [Fact]
         public void PlayingUnlocksAndCountsNothingAndTheGameIsMarkedModded()
         {
             string[] input = { "/start", "/wait 1", "spawn gd_king", "/wait 0.2", "/attack 100000", "/hurt 1000", "/wait 1", "/quit" };

@@ -6,7 +6,7 @@ namespace Muckheim.Tests
 {
     public class PluginStartTests
     {
-        [Fact] // J1
+        [Fact]
         public void StartAppliesEveryPatchAndShowsTheSaveReminderOnlyAtTheMenu()
         {
             string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), "/screen", "/start", "/wait 3", "/screen", "/quit");
@@ -23,7 +23,7 @@ namespace Muckheim.Tests
             Assert.DoesNotContain("These are your Muckheim characters and worlds", screens[1]);
         }
 
-        [Fact] // J3, and J1's warning on screen for 8 seconds
+        [Fact] // Also the plug-in's warning on screen for 8 seconds
         public void DataFilesLoadAndAMissingOrInvalidFileIsReported()
         {
             string output = HostProcess.Run("--save " + HostProcess.NewSaveRoot(), "/quit");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Muckheim.Tests
 {
-    // The rules under J9, J11, J12 and J14: the raid table's parser and schedule, raid timing, revival rules.
+    // The rules under raids, test dummies, revival and the final fight: the raid table's parser and schedule, raid timing, revival rules.
     public class RaidRevivalRuleTests
     {
         static readonly string Shipped = HostProcess.PluginFile("RAID-TABLE.yaml");

@@ -25,7 +25,7 @@ namespace Muckheim.Tests
             return (save, HostProcess.Float(m.Groups[1].Value), HostProcess.Float(m.Groups[2].Value));
         }
 
-        [Fact] // J9
+        [Fact]
         public void NightRaidRampsUpBringsTheBossAndWaterMobsAtSea()
         {
             string output = HostProcess.Run(Args + HostProcess.NewSaveRoot(), "/start", "/wait 3", "startraid", "/wait 6", "pos",
@@ -45,7 +45,7 @@ namespace Muckheim.Tests
             Assert.Matches(@"(?m)^Serpent at [\d.]+ m:", parts[3]);
         }
 
-        [Fact] // J9: startraid's refusal while a time skip runs
+        [Fact] // startraid's refusal while a time skip runs
         public void StartRaidIsRefusedWhileTheNightIsSkipped()
         {
             string output = HostProcess.Run(Args + HostProcess.NewSaveRoot(), "/start", "/wait 1", "/sleep", "startraid", "/wait 13", "startraid", "/quit");
@@ -53,7 +53,7 @@ namespace Muckheim.Tests
             Assert.Contains("Advanced time to day", output);
         }
 
-        [Fact] // J10
+        [Fact]
         public void DungeonIsSealedAtNightAndCastsThePlayerOut()
         {
             string save = HostProcess.NewSaveRoot();
@@ -69,7 +69,7 @@ namespace Muckheim.Tests
             Assert.True(ys[^2] > 3000f && ys[^1] < 3000f, string.Join(", ", ys));
         }
 
-        [Fact] // J11
+        [Fact]
         public void DummyDiesWithoutCoinsIsRevivedAndDrawsTheRaidAlone()
         {
             var (save, x, z) = WorldWithDummy();
@@ -86,7 +86,7 @@ namespace Muckheim.Tests
             Assert.InRange(mobs[0], 26.5f, 153.5f);
         }
 
-        [Fact] // J12
+        [Fact]
         public void DeadPlayerWaitsIsRevivedAtTheGraveAndAllDeadIsGameOver()
         {
             var (save, x, z) = WorldWithDummy();
@@ -113,7 +113,7 @@ namespace Muckheim.Tests
             Assert.Contains("Game over: no living participants remain online.", output);
         }
 
-        [Fact] // J14
+        [Fact]
         public void FinalBossAtTheStartPointWinsTheRun()
         {
             string output = HostProcess.Run(Args + HostProcess.NewSaveRoot(), "/start", "/wait 3", "skiptime 1950", "/wait 2", "goto 0 0",

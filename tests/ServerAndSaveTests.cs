@@ -13,11 +13,11 @@ namespace Muckheim.Tests
         private static string Seed(string output, int index) =>
             Regex.Matches(output, @"Dedicated server: world Muckheim \(seed (\S+)\)")[index].Groups[1].Value;
 
-        [Fact] // J2
+        [Fact]
         public void SavesStayInTheMuckheimFolderAndAFailedFolderCheckQuits()
         {
             string save = HostProcess.NewSaveRoot();
-            HostProcess.Run("--seed j2 --save " + save, "/start", "/wait 2", "/logout", "/quit");
+            HostProcess.Run("--seed saves --save " + save, "/start", "/wait 2", "/logout", "/quit");
             Assert.True(File.Exists(Path.Combine(save, "Muckheim", "characters_local", "viking.fch")));
             Assert.True(File.Exists(Path.Combine(save, "Muckheim", "worlds_local", "Muckheim.fwl")));
             Assert.True(File.Exists(Path.Combine(save, "Muckheim", "worlds_local", "Muckheim.db")));
@@ -33,7 +33,7 @@ namespace Muckheim.Tests
             Assert.Contains("[Error  :Muckheim] To keep your normal worlds safe, this server will now close.", output);
         }
 
-        [Fact] // J2: the guard, installed by SaveFolders.Apply, in this process
+        [Fact] // The guard, installed by SaveFolders.Apply, in this process
         public void FileOperationsOnANormalSaveFolderThrowAndChangeNothing()
         {
             string root = HostProcess.NewSaveRoot(), before = UnityEngine.Application.persistentDataPath;
@@ -65,7 +65,7 @@ namespace Muckheim.Tests
             }
         }
 
-        [Theory] // J2: which paths count as the game's normal saves (root /r)
+        [Theory] // Which paths count as the game's normal saves (root /r)
         [InlineData("/r/worlds/a.fwl", true)]
         [InlineData("/r/worlds_local", true)]
         [InlineData("/r/CHARACTERS_LOCAL/x.fch", true)]
@@ -83,7 +83,7 @@ namespace Muckheim.Tests
             Assert.Equal(normal, SavePaths.IsInNormalSaveFolder(path, new[] { null, "", "/r/" }));
         }
 
-        [Theory] // J2: the folder check's rule; under a second root /r/Muckheim/old, its worlds folder is a normal one
+        [Theory] // The folder check's rule; under a second root /r/Muckheim/old, its worlds folder is a normal one
         [InlineData("/r/Muckheim/worlds_local", true)]
         [InlineData("/r/muckheim/characters_local/x.fch", true)]
         [InlineData("/r/Muckheim/old/worlds/x.fwl", false)]
@@ -96,7 +96,7 @@ namespace Muckheim.Tests
             Assert.Equal(inside, SavePaths.IsInMuckheimFolder(path, new[] { "/r", "/r/Muckheim/old" }, "Muckheim"));
         }
 
-        [Fact] // J5
+        [Fact]
         public void AServerThatStopsDuringStartShowsTheFramedLinesAgainAndStaysOpen()
         {
             string output = HostProcess.Run("--server --port 24613 --password abc --save " + HostProcess.NewSaveRoot(), "/wait 16", "/screen");
@@ -107,10 +107,10 @@ namespace Muckheim.Tests
             Assert.DoesNotContain("server started", output);
         }
 
-        [Fact] // J13, listen host: its menu makes the new world by itself, before anyone presses Start
+        [Fact] // Listen host: its menu makes the new world by itself, before anyone presses Start
         public void GameOverDeletesTheWorldAndTheCharacterStartsFresh()
         {
-            using var host = new HostProcess.Live("--port 24616 --seed j13 --save " + HostProcess.NewSaveRoot());
+            using var host = new HostProcess.Live("--port 24616 --seed restart --save " + HostProcess.NewSaveRoot());
             host.Send("/start");
             host.WaitFor("Spawning player");
             host.Send("raiseskill Swords 20", "/hurt 1000");
@@ -118,7 +118,7 @@ namespace Muckheim.Tests
             host.WaitFor("World restart: deleted the finished world 'Muckheim'.");
             string output = host.WaitFor("World restart: 'Muckheim' is a new world (seed "); // nothing sent since /hurt
             Match seed = Regex.Match(output, @"World restart: 'Muckheim' is a new world \(seed (\S+)\)");
-            Assert.NotEqual("j13", seed.Groups[1].Value);
+            Assert.NotEqual("restart", seed.Groups[1].Value);
             host.Send("/start", "/wait 2", "/skills", "/screen");
             output = host.WaitFor("Screen:");
             Assert.DoesNotContain("still exists", output);
@@ -126,7 +126,7 @@ namespace Muckheim.Tests
             Assert.Contains("Swords: level 0,", output);
         }
 
-        [Fact] // J4 refusal
+        [Fact]
         public void AClientIsRefusedByAServerWithoutMuckheim()
         {
             using var server = new HostProcess.Live($"--server --port 24612 --plugins {HostProcess.NewSaveRoot()} --save {HostProcess.NewSaveRoot()}");
@@ -139,7 +139,7 @@ namespace Muckheim.Tests
             Assert.DoesNotContain("Spawning player", output);
         }
 
-        [Fact] // J4, J9 and J17 from an admin client, J13 with a dedicated server
+        [Fact] // Server data, startraid and buffchest from an admin client; the restart with a dedicated server
         public void AdminClientGetsTheDataRunsServerCommandsAndRejoinsAfterGameOver()
         {
             string save = HostProcess.NewSaveRoot();
@@ -168,7 +168,7 @@ namespace Muckheim.Tests
             Assert.NotEqual("mp1", Seed(output, 1));
         }
 
-        [Fact] // J9 from a non-admin client, J12: a dead client is blocked until revived; `respawn` asks the server, admins only
+        [Fact] // startraid from a non-admin client; a dead client is blocked until revived; `respawn` asks the server, admins only
         public void NonAdminClientIsRefusedARaidAndADeadClientWaitsForTheServer()
         {
             string save = HostProcess.NewSaveRoot();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Muckheim.Tests
 {
-    // The rules under J23-J26: the data file parsers, the layout, the mandatory pass and the capture format.
+    // The rules under world generation: the data file parsers, the layout, the mandatory pass and the capture format.
     public class WorldGenRuleTests
     {
         static readonly string Terrain = HostProcess.PluginFile("TERRAIN-GEN.yaml");

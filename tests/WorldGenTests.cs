@@ -32,7 +32,7 @@ namespace Muckheim.Tests
 
         static readonly (int X, int Z)[] Points = { (300, 0), (-400, 300), (0, -600), (500, 500), (0, 950), (0, 1500) };
 
-        [Fact] // J23
+        [Fact]
         public void NewWorldsUseTheConfiguredContinentAndOthersKeepTheGameTerrain()
         {
             string plugins = HostProcess.CopyPlugins();
@@ -82,7 +82,7 @@ namespace Muckheim.Tests
             Assert.Equal(plain, Positions(vanilla).Select(p => p.H));
         }
 
-        [Fact] // J24, J18, J17 (placement)
+        [Fact] // Also buff chest placement
         public void LocationsMeetTheirMinimumsAndWorldChestsGetLoot()
         {
             string save = HostProcess.NewSaveRoot();
@@ -130,7 +130,7 @@ namespace Muckheim.Tests
             }
         }
 
-        [Fact] // J25
+        [Fact]
         public void TerrainCaptureReadsBackTheGeneratorsHeights()
         {
             string file = Path.Combine(HostProcess.NewSaveRoot(), "terrain.bin");
@@ -151,7 +151,7 @@ namespace Muckheim.Tests
             finally { File.Delete(file); }
         }
 
-        [Fact] // J26
+        [Fact]
         public void PreviewPlacesEveryMinimumOrNamesTheTypeThatFails()
         {
             TerrainSettings settings = Settings(HostProcess.PluginFile("TERRAIN-GEN.yaml"));
