@@ -1225,10 +1225,9 @@ internal sealed class DeathRevival : MonoBehaviour
             return;
         }
         long playerId = profile.GetPlayerID();
-        ZDO recentGrave = null;
+        ZDO graveZdo = null;
         if (_lastCreatedGraveOwner == playerId && Time.realtimeSinceStartup - _lastCreatedGraveAt <= 2f)
-            recentGrave = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(_lastCreatedGraveId);
-        ZDO graveZdo = recentGrave;
+            graveZdo = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(_lastCreatedGraveId);
         if (graveZdo == null) graveZdo = CreateEmptyGrave(__instance, profile.GetName(), playerId);
         Vector3 position = graveZdo != null ? graveZdo.GetPosition() : __instance.transform.position;
         ZDOID graveId = graveZdo == null ? ZDOID.None : graveZdo.m_uid;
